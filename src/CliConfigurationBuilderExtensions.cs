@@ -178,7 +178,7 @@ public static class CliConfigurationBuilderExtensions
 
                     // Unlike AddNormalizedValue, a blank or null parameter is still written as a
                     // null entry.
-                    values[$"STATUS__PARAMETERS__{key}"] = Normalize(ConvertParameterValue(kvp.Value));
+                    values[$"STATUS__PARAMETERS:{key}"] = Normalize(ConvertParameterValue(kvp.Value));
                 }
             }
         }

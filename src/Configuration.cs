@@ -1,5 +1,4 @@
-using WelsaTo.Core.Services;
-using WelsaTo.Core.Scenarios;
+using System.Collections;
 using WelsaTo.Core.Extensions;
 using WelsaTo.Core.Options;
 using WelsaTo.Core.Streaming;
@@ -28,6 +27,8 @@ public static class Configuration
         // The prefix is stripped from the key, so WELSATO__API__BASE_URL is read as
         // API__BASE_URL.
         hostApplicationBuilder.Configuration.AddEnvironmentVariables(prefix: "WELSATO__");
+        // That provider maps "__" to ":", so the literal keys are added here as well.
+        hostApplicationBuilder.Configuration.AddInMemoryCollection(Environment.GetEnvironmentVariables().Cast<DictionaryEntry>().Where(e => ((string)e.Key).StartsWith("WELSATO__", StringComparison.OrdinalIgnoreCase)).ToDictionary(e => ((string)e.Key)[9..], e => (string?)e.Value));
         // Must run after every source above is added, because it only derives a base URL when none
         // of them supplies one.
         EnsureDefaultApiBaseUrl(hostApplicationBuilder.Configuration);

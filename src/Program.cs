@@ -657,7 +657,7 @@ static async Task<int> RunAsync(string[] args)
                 {
                     // The summary is printed only for the summary subcommand; any handler message,
                     // such as an export notice, follows it.
-                    if (options.Command == IntegrationIncidentsCommand.IntegrationSummary && result is { Summary: not null, ResolvedOptions: not null })
+                    if (options.Command == IntegrationIncidentsCommand.Summary && result is { Summary: not null, ResolvedOptions: not null })
                     {
                         var formatted = IntegrationIncidentsFormatter.Format(result.Summary, result.ResolvedOptions.OutputFormat);
                         Console.Out.WriteLine(formatted);

@@ -10,6 +10,8 @@ namespace WelsaTo.Cli.Models;
 /// </remarks>
 public sealed class AgentInitCliOptions
 {
+	public const string DefaultLanguage = "typescript";
+
 	/// <summary>
 	/// Gets or sets the unique name or identifier associated with the agent.
 	/// </summary>

@@ -69,8 +69,8 @@ public sealed class AuthCommandParseResult
     /// <summary>
     /// ShowUsage decides whether the usage text is shown alongside the error.
     /// </summary>
-    public static AuthCommandParseResult Failure(string errorMessage, bool showUsage)
-        => new(false, null, errorMessage, showUsage);
+    public static AuthCommandParseResult Failure(string? message, bool includeUsage)
+        => new(false, null, message, includeUsage);
 }
 
 public sealed record AuthContextApiRequest

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using WelsaTo.Core.Models;
 
 namespace WelsaTo.Cli.Models;
 

@@ -1,5 +1,3 @@
-using WelsaTo.Core.Models;
-
 namespace WelsaTo.Cli.Models;
 
 /// <summary>

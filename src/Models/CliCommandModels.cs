@@ -103,7 +103,7 @@ public enum AgentPerformanceOutputFormat
     Csv,
 }
 
-public enum ReviewerCoachingCommand { Export }
+public enum ReviewerCoachingCommand { None, Export }
 /// <summary>
 /// Text is first, so an unset format here means Text.
 /// </summary>
@@ -130,7 +130,7 @@ public enum IntegrationIncidentsCommand { Summary, Export }
 /// </summary>
 public enum IntegrationIncidentsOutputFormat { Json, Table }
 
-public enum SecretStorageCommand { Validate, Backfill }
+public enum SecretStorageCommand { None, Validate, Backfill }
 public enum SecretStorageOutputFormat { Table, Json }
 
 public enum ClarifierCommand { Get, Start, Respond, Resolve }

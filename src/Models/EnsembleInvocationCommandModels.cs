@@ -40,12 +40,12 @@ public sealed record EnsembleInvocationCommandParseResult(
             ShowUsage: false);
     }
 
-    public static EnsembleInvocationCommandParseResult Failure(string message, bool showUsage)
+    public static EnsembleInvocationCommandParseResult Failure(string? errorMessage, bool showUsage)
     {
         return new EnsembleInvocationCommandParseResult(
             IsSuccess: false,
             Options: null,
-            ErrorMessage: message,
+            ErrorMessage: errorMessage,
             ShowUsage: showUsage);
     }
 }

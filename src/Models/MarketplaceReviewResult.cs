@@ -34,16 +34,16 @@ public sealed class MarketplaceReviewCommandParseResult
     }
 
     /// <summary>
-    /// On failure Options stays null; showUsage tells the caller whether to print help alongside
+    /// On failure Options stays null; isUsageError tells the caller whether to print help alongside
     /// the message.
     /// </summary>
-    public static MarketplaceReviewCommandParseResult Failure(string message, bool showUsage)
+    public static MarketplaceReviewCommandParseResult Failure(string? message, bool isUsageError)
     {
         return new MarketplaceReviewCommandParseResult
         {
             IsSuccess = false,
             ErrorMessage = message,
-            ShowUsage = showUsage
+            ShowUsage = isUsageError
         };
     }
 }

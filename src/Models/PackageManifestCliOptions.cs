@@ -1,6 +1,3 @@
-using WelsaTo.Core.Updates;
-using WelsaTo.Core;
-
 namespace WelsaTo.Cli.Models;
 
 public class PackageManifestCliOptions

@@ -1,5 +1,3 @@
-using WelsaTo.Core.Clarifier;
-
 namespace WelsaTo.Cli.Models;
 
 /// <summary>

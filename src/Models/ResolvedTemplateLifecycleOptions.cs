@@ -1,5 +1,3 @@
-using WelsaTo.Cli.Templates;
-
 namespace WelsaTo.Cli.Models;
 
 /// <summary>

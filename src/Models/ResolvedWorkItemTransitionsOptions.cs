@@ -1,5 +1,3 @@
-using WelsaTo.Cli.WorkItems;
-
 namespace WelsaTo.Cli.Models;
 
 /// <summary>

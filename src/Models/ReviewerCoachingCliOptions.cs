@@ -39,7 +39,7 @@ public sealed record ReviewerCoachingCliOptions
     /// Gets the selected output format.
     /// </summary>
     public ReviewerCoachingOutputFormat OutputFormat { get; init; }
-        = ReviewerCoachingOutputFormat.Yaml;
+        = ReviewerCoachingOutputFormat.Text;
 
     /// <summary>
     /// Gets an optional lookback-day override.

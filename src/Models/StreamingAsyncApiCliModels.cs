@@ -1,5 +1,3 @@
-using WelsaTo.Core.AsyncApi;
-
 namespace WelsaTo.Cli.Models;
 
 /// <summary>

@@ -7,9 +7,9 @@ using Newtonsoft.Json;
     public sealed record TemplateDashboardCliOptions
     {
     /// <summary>
-    /// Defaults to Summary, so options parsed without an explicit command still run the summary.
+    /// Defaults to Export, so options parsed without an explicit command still run the export.
     /// </summary>
-    public TemplateDashboardCommand Command { get; init; } = TemplateDashboardCommand.Summary;
+    public TemplateDashboardCommand Command { get; init; } = TemplateDashboardCommand.Export;
 
     public Guid? WorkspaceId { get; init; }
 
@@ -46,8 +46,8 @@ using Newtonsoft.Json;
     /// <summary>
     /// A failure always carries no options; the caller decides whether usage is shown.
     /// </summary>
-    public static TemplateDashboardCommandParseResult Failure(string message, bool showUsage)
-        => new(false, null, message, showUsage);
+    public static TemplateDashboardCommandParseResult Failure(string? message, bool showHelp)
+        => new(false, null, message, showHelp);
     }
 
 /// <summary>Top-level dashboard DTO.</summary>

@@ -65,10 +65,5 @@ public sealed record TemplateDashboardTeamTemplateDto
 
     [JsonPropertyName("adoption")]
     [JsonProperty("adoption")]
-    public TemplateDashboardAdoptionSnapshotDto Adoption { get; init; } = new(
-        TotalUsers: 0,
-        SuccessfulUses: 0,
-        FailedUses: 0,
-        IncompleteUses: 0,
-        LastUsedAt: null);
+    public TemplateDashboardAdoptionSnapshotDto Adoption { get; init; } = new();
 }

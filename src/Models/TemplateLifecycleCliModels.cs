@@ -1,5 +1,3 @@
-using WelsaTo.Agents.Models;
-using WelsaTo.Models;
 using System.Diagnostics.CodeAnalysis;
 
 namespace WelsaTo.Cli.Models;
@@ -61,16 +59,16 @@ public sealed record TemplateLifecycleCommandParseResult(
     }
 
     /// <summary>
-    /// A failure never carries options; showUsage tells the caller whether usage guidance follows
+    /// A failure never carries options; displayUsage tells the caller whether usage guidance follows
     /// the message.
     /// </summary>
-    public static TemplateLifecycleCommandParseResult Failure(string message, bool showUsage)
+    public static TemplateLifecycleCommandParseResult Failure(string? message, bool displayUsage)
     {
         return new TemplateLifecycleCommandParseResult(
             IsSuccess: false,
             Options: null,
             ErrorMessage: message,
-            ShowUsage: showUsage);
+            ShowUsage: displayUsage);
     }
 }
 

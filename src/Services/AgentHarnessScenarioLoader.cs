@@ -57,15 +57,14 @@ public sealed class AgentHarnessScenarioLoader
     }
 
     /// <summary>
-    /// The inner dictionary supplies the OrdinalIgnoreCase comparer. ConcurrentDictionary copies
-    /// only its entries, not its comparer, so whether lookups here stay case-insensitive depends on
-    /// that overload. Scenario objects are built eagerly while the type initializes, so a failure
+    /// ConcurrentDictionary copies only the inner dictionary's entries, not its comparer, so the
+    /// OrdinalIgnoreCase comparer is passed again to keep lookups case-insensitive. Scenario objects are built eagerly while the type initializes, so a failure
     /// in a builder surfaces as a type initialization error on first use.
     /// </summary>
     private static readonly IReadOnlyDictionary<string, AgentHarnessScenario> Scenarios = new ConcurrentDictionary<string, AgentHarnessScenario>(new Dictionary<string, AgentHarnessScenario>(StringComparer.OrdinalIgnoreCase)
     {
         ["quickstart"] = CreateQuickstartScenario(),
-    });
+    }, StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// The task payload, the shared context and the response template all name the same two
@@ -84,9 +83,9 @@ public sealed class AgentHarnessScenarioLoader
         // JSON bodies are raw string literals. The closing quotes sit at column zero, so the JSON
         // keeps its indentation exactly as written.
         return new AgentHarnessScenario(
-            name: "quickstart",
-            description: "Refactor TODO markers in the checkout flow using TypeScript agents.",
-            taskPayload: """
+            Name: "quickstart",
+            Description: "Refactor TODO markers in the checkout flow using TypeScript agents.",
+            TaskPayload: """
 {
   "taskId": "00000000-0000-0000-0000-000000000101",
   "workspaceId": "00000000-0000-0000-0000-000000000201",
@@ -110,7 +109,7 @@ public sealed class AgentHarnessScenarioLoader
   ]
 }
 """,
-            sharedContext: """
+            SharedContext: """
 {
   "contextId": "9ff28a7a-c9ad-4c3a-b985-5a74c9e20001",
   "documents": [
@@ -125,7 +124,7 @@ public sealed class AgentHarnessScenarioLoader
   ]
 }
 """,
-            scoringMetadata: """
+            ScoringMetadata: """
 {
   "successCriteria": [
     "All TODO markers replaced with production-ready logic",
@@ -142,7 +141,7 @@ public sealed class AgentHarnessScenarioLoader
   ]
 }
 """,
-            responseTemplate: """
+            ResponseTemplate: """
 {
   "summary": "Describe how the checkout service now validates payment providers and records telemetry.",
   "changes": [
@@ -163,7 +162,7 @@ public sealed class AgentHarnessScenarioLoader
   ]
 }
 """,
-            manifestSample: """
+            ManifestTemplate: """
 {
   "$schema": "https://agent-platform.example/schemas/agent-manifest.schema.json",
   "name": "Sample Checkout Agent",
@@ -182,7 +181,7 @@ public sealed class AgentHarnessScenarioLoader
   }
 }
 """,
-            additionalFiles: supportingFiles);
+            AdditionalFiles: supportingFiles);
     }
 
     /// <summary>

@@ -541,8 +541,10 @@ public sealed class ConversationCommandHandler
             return resolvedPath;
         }
 
-        // Create mode builds a fresh archive. The entry inside always gets the ".json" name, so
-        // unzipping yields the same file a plain export would write.
+        // Create mode builds a fresh archive, replacing any earlier one as the JSON export does. The
+        // entry inside always gets the ".json" name, so unzipping yields the same file a plain
+        // export would write.
+        File.Delete(resolvedPath);
         await using var archiveStream = await ZipFile.OpenAsync(resolvedPath, ZipArchiveMode.Create, ct).ConfigureAwait(false);
         var archiveFileName = BuildExportFileName(export.Thread.Slug, zipExport: false, exportTimestamp);
 

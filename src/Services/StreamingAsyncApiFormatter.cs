@@ -11,7 +11,7 @@ namespace WelsaTo.Cli.Services;
 public sealed class StreamingAsyncApiFormatter
 {
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
-    private readonly ISerializer _yamlSerializer = new SerializerBuilder().Build();
+    private readonly ISerializer _yamlSerializer = new SerializerBuilder().WithQuotingNecessaryStrings().Build();
 
     public string Format(JsonObject document, StreamingAsyncApiOutputFormat format)
     {

@@ -47,7 +47,7 @@ public class TemplateDashboardCommandHandler
 
             return resolved.Command switch
             {
-                TemplateDashboardCommand.Dashboard => new TemplateDashboardCliResult(
+                TemplateDashboardCommand.Export => new TemplateDashboardCliResult(
                     (int)ExitCode.Success,
                     ApplyTeamFilter(await _apiClient.GetDashboardAsync(context, ct).ConfigureAwait(false), resolved.TeamFilter),
                     resolved,

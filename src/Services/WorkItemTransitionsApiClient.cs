@@ -35,16 +35,6 @@ public sealed class WorkItemTransitionsCliValidationException : Exception
 }
 
 /// <summary>
-/// HTTP client abstraction for discovering and applying workspace transitions.
-/// </summary>
-public interface IWorkItemTransitionsApiClient
-{
-    Task<IReadOnlyList<WorkItemTransitionDto>> ListTransitionsAsync(WorkItemTransitionsApiContext context, CancellationToken ct);
-
-    Task<WorkItemTransitionApplyResponseDto> ApplyTransitionAsync(WorkItemTransitionsApiContext context, WorkItemTransitionApplyRequest request, CancellationToken ct);
-}
-
-/// <summary>
 /// Standard workspace transitions API client for the WelsaTo CLI.
 /// </summary>
 public sealed class WorkItemTransitionsApiClient : IWorkItemTransitionsApiClient

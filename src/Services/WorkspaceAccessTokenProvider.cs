@@ -41,13 +41,13 @@ public sealed class WorkspaceAccessTokenProvider
     /// <summary>
     /// Resolves an access token either from configuration or by generating one from RBAC settings.
     /// </summary>
-    /// <param name="explicitToken">An explicitly supplied token (typically from CLI arguments).</param>
+    /// <param name="accessToken">An explicitly supplied token (typically from CLI arguments).</param>
     /// <param name="workspaceId">The workspace identifier associated with the caller.</param>
     /// <returns>The resolved access token.</returns>
     /// <exception cref="WorkspaceAccessTokenConfigurationException">Thrown when required configuration is missing.</exception>
-    public string ResolveAccessToken(string? explicitToken, Guid workspaceId)
+    public string ResolveAccessToken(string? accessToken, Guid workspaceId)
     {
-        var normalizedExplicit = Normalize(explicitToken);
+        var normalizedExplicit = Normalize(accessToken);
         if (!string.IsNullOrWhiteSpace(normalizedExplicit))
         {
             return normalizedExplicit;

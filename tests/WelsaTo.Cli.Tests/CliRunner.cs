@@ -1,0 +1,67 @@
+using System.Diagnostics;
+
+namespace WelsaTo.Cli.Tests;
+
+public sealed record CliRun(int ExitCode, string Stdout, string Stderr);
+
+/// <summary>
+/// Runs the built welsato program in a child process, as a user does.
+/// </summary>
+public static class CliRunner
+{
+    private const string BannerEnd = "\u001B[0m";
+
+    public static string ProgramPath { get; } = Path.Combine(AppContext.BaseDirectory, "welsato.dll");
+
+    /// <summary>
+    /// Runs the program with the given environment on top of a clean one; stdout comes back without
+    /// the banner that every run prints first.
+    /// </summary>
+    public static CliRun Run(IReadOnlyDictionary<string, string?>? environment, string? workingDirectory, params string[] args)
+    {
+        var start = new ProcessStartInfo("dotnet")
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false,
+            WorkingDirectory = workingDirectory ?? Path.GetTempPath()
+        };
+        start.ArgumentList.Add(ProgramPath);
+        foreach (var arg in args)
+        {
+            start.ArgumentList.Add(arg);
+        }
+
+        foreach (var key in start.Environment.Keys.Where(k => k.StartsWith("WELSATO__", StringComparison.OrdinalIgnoreCase)).ToList())
+        {
+            start.Environment.Remove(key);
+        }
+
+        start.Environment["HOME"] = Path.Combine(Path.GetTempPath(), "welsato-tests-home");
+        start.Environment["Logging__LogLevel__Default"] = "Warning";
+        foreach (var (key, value) in environment ?? new Dictionary<string, string?>())
+        {
+            start.Environment[key] = value;
+        }
+
+        using var process = Process.Start(start)!;
+        var stdout = process.StandardOutput.ReadToEndAsync();
+        var stderr = process.StandardError.ReadToEndAsync();
+        if (!process.WaitForExit(60_000))
+        {
+            process.Kill(true);
+            throw new TimeoutException($"welsato {string.Join(' ', args)} did not finish.");
+        }
+
+        var output = stdout.Result;
+        var bannerEnd = output.IndexOf(BannerEnd, StringComparison.Ordinal);
+        if (bannerEnd >= 0)
+        {
+            output = output[(bannerEnd + BannerEnd.Length)..].TrimStart('\r', '\n');
+        }
+
+        return new CliRun(process.ExitCode, output, stderr.Result);
+    }
+
+    public static CliRun Run(params string[] args) => Run(null, null, args);
+}
