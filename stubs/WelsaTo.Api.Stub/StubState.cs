@@ -5,11 +5,11 @@ using System.Text.Json.Nodes;
 namespace WelsaTo.Api.Stub;
 
 /// <summary>The authenticated caller of a request.</summary>
-public sealed record Caller(Guid WorkspaceId, Guid SubjectId, IReadOnlyList<string> Roles, IReadOnlyList<string> Permissions);
+public sealed record Caller(Guid WorkspaceId, Guid SubjectId, IReadOnlyList<string> Roles);
 
 public sealed record SeedWorkspace(Guid Id, string Name, string Slug);
 
-public sealed record SeedToken(string Token, Guid WorkspaceId, Guid SubjectId, string[] Roles, string[]? Permissions);
+public sealed record SeedToken(string Token, Guid WorkspaceId, Guid SubjectId, string[] Roles);
 
 /// <summary>
 /// Everything the stand-in knows. Each family's routes read their own section of the seed;
@@ -40,7 +40,7 @@ public sealed class StubState
     public T? Section<T>(string name) => Seed[name] is { } node ? node.Deserialize<T>(Json) : default;
 
     public Caller? FindCaller(string token) => Tokens.FirstOrDefault(t => t.Token == token) is { } seed
-        ? new Caller(seed.WorkspaceId, seed.SubjectId, seed.Roles, seed.Permissions ?? [])
+        ? new Caller(seed.WorkspaceId, seed.SubjectId, seed.Roles)
         : null;
 
     public SeedWorkspace? FindWorkspace(Guid id) => Workspaces.FirstOrDefault(w => w.Id == id);

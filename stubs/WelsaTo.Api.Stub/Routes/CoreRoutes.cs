@@ -1,5 +1,6 @@
 // Stand-in for the WelsaTo API server: auth context and workspace doctor routes.
 using WelsaTo.Cli.Models;
+using WelsaTo.Core.Rbac;
 
 namespace WelsaTo.Api.Stub;
 
@@ -7,7 +8,7 @@ public static class CoreRoutes
 {
     public static void MapCoreRoutes(this WebApplication app, StubState state)
     {
-        var doctorChecks = state.Section<Dictionary<Guid, List<WorkspaceDoctorCheckCliDto>>>("doctorChecks") ?? [];
+        var roleCatalog = RoleCatalog.CreateDefault();
 
         app.MapGet("/api/auth/context", (HttpContext http) =>
         {
@@ -18,28 +19,31 @@ public static class CoreRoutes
                 WorkspaceId = caller.WorkspaceId,
                 SubjectId = caller.SubjectId,
                 Roles = caller.Roles,
-                Permissions = caller.Permissions,
+                Permissions = roleCatalog.GetPermissions(caller.Roles),
                 WorkspaceName = workspace?.Name,
                 WorkspaceSlug = workspace?.Slug
             });
         });
 
-        // The report is computed from the workspace's seeded checks plus the caller's own access.
+        // Each check is computed from what the stand-in holds for the workspace.
         app.MapGet("/api/workspaces/{workspaceId:guid}/doctor", (Guid workspaceId, HttpContext http) =>
         {
-            if (state.FindWorkspace(workspaceId) is null)
+            var workspace = state.FindWorkspace(workspaceId);
+            if (workspace is null)
             {
-                return Results.NotFound($"Workspace {workspaceId:D} was not found.");
+                return Results.Text($"Workspace {workspaceId:D} was not found.", statusCode: StatusCodes.Status404NotFound);
             }
 
-            var caller = http.Caller();
-            var access = new WorkspaceDoctorCheckCliDto
+            var ownAccess = http.Caller().WorkspaceId == workspaceId;
+            var administrators = state.Tokens.Count(t => t.WorkspaceId == workspaceId
+                && t.Roles.Any(r => r.Equals("owner", StringComparison.OrdinalIgnoreCase) || r.Equals("admin", StringComparison.OrdinalIgnoreCase)));
+            var profileComplete = !string.IsNullOrWhiteSpace(workspace.Name) && !string.IsNullOrWhiteSpace(workspace.Slug);
+            var checks = new List<WorkspaceDoctorCheckCliDto>
             {
-                Name = "workspace-access",
-                IsSuccess = caller.WorkspaceId == workspaceId,
-                Message = caller.WorkspaceId == workspaceId ? "Token belongs to this workspace." : "Token belongs to another workspace."
+                new() { Name = "workspace-access", IsSuccess = ownAccess, Message = ownAccess ? "Token belongs to this workspace." : "Token belongs to another workspace." },
+                new() { Name = "workspace-profile", IsSuccess = profileComplete, Message = profileComplete ? $"{workspace.Name} ({workspace.Slug})" : "Workspace name or slug is missing." },
+                new() { Name = "administrators", IsSuccess = administrators > 0, Message = $"{administrators} administrator(s)." }
             };
-            var checks = new[] { access }.Concat(doctorChecks.GetValueOrDefault(workspaceId) ?? []).ToList();
             return Results.Ok(new WorkspaceDoctorResultCliDto
             {
                 WorkspaceId = workspaceId,
