@@ -28,6 +28,7 @@ app.Use(async (context, next) =>
 });
 
 app.MapCoreRoutes(state);
+app.MapStatusRoutes(state);
 
 app.Run();
 
