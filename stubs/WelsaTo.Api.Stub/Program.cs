@@ -28,7 +28,9 @@ app.Use(async (context, next) =>
 });
 
 app.MapCoreRoutes(state);
+app.MapClarifierRoutes(state);
 app.MapStatusRoutes(state);
+app.MapConversationRoutes(state);
 
 app.Run();
 
