@@ -28,6 +28,7 @@ app.Use(async (context, next) =>
 });
 
 app.MapCoreRoutes(state);
+app.MapTemplatesRoutes(state);
 app.MapClarifierRoutes(state);
 app.MapStatusRoutes(state);
 app.MapConversationRoutes(state);

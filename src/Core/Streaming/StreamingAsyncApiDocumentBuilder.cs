@@ -39,6 +39,7 @@ public sealed partial class StreamingAsyncApiDocumentBuilder
 
             var message = new JsonObject
             {
+                ["messageId"] = definition.Name,
                 ["name"] = definition.Name,
                 ["summary"] = definition.Summary,
                 ["contentType"] = "application/json",
