@@ -102,7 +102,7 @@ public static class AgentMemoryTelemetryFormatter
 
             builder.AppendLine(string.Create(
                 System.Globalization.CultureInfo.InvariantCulture,
-                $"{record.MemoryId,-34} | {Truncate(record.AgentId, 15),-15} | {Truncate(record.Domain, 15),-15} | {record.CreatedUtc,-20:u} | {Truncate(tags, 40)}"));
+                $"{record.MemoryId,-34} | {Truncate(record.AgentId, 15),-15} | {Truncate(record.Domain ?? "-", 15),-15} | {record.CreatedUtc,-20:u} | {Truncate(tags, 40)}"));
         }
 
         return builder.ToString().TrimEnd();

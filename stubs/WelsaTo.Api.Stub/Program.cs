@@ -28,6 +28,8 @@ app.Use(async (context, next) =>
 });
 
 app.MapCoreRoutes(state);
+app.MapWorkItemsRoutes(state);
+app.MapCoachingAnalyticsRoutes(state);
 app.MapTemplatesRoutes(state);
 app.MapClarifierRoutes(state);
 app.MapStatusRoutes(state);
