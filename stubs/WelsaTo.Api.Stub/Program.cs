@@ -30,6 +30,7 @@ app.Use(async (context, next) =>
 app.MapCoreRoutes(state);
 app.MapWorkItemsRoutes(state);
 app.MapCoachingAnalyticsRoutes(state);
+app.MapMarketplaceRoutes(state);
 app.MapTemplatesRoutes(state);
 app.MapClarifierRoutes(state);
 app.MapStatusRoutes(state);
