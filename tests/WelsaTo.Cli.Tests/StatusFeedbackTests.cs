@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
 
 namespace WelsaTo.Cli.Tests;
@@ -176,35 +173,5 @@ public class StatusFeedbackTests
 
         Assert.Equal(2, run.ExitCode);
         Assert.StartsWith(message, run.Stderr);
-    }
-
-    /// <summary>A server that answers every request with 200 and the JSON body <c>null</c>.</summary>
-    private sealed class NullJsonServer : IDisposable
-    {
-        private readonly HttpListener _listener = new();
-
-        public NullJsonServer()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            BaseUrl = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-            probe.Stop();
-            _listener.Prefixes.Add(BaseUrl);
-            _listener.Start();
-            _ = Task.Run(async () =>
-            {
-                while (_listener.IsListening)
-                {
-                    var context = await _listener.GetContextAsync();
-                    context.Response.ContentType = "application/json";
-                    await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes("null"));
-                    context.Response.Close();
-                }
-            });
-        }
-
-        public string BaseUrl { get; }
-
-        public void Dispose() => _listener.Close();
     }
 }
