@@ -44,6 +44,17 @@ public sealed class StubState
         : null;
 
     public SeedWorkspace? FindWorkspace(Guid id) => Workspaces.FirstOrDefault(w => w.Id == id);
+
+    /// <summary>404 for an unknown workspace, 403 when the caller's token belongs to another; null when allowed.</summary>
+    public IResult? CheckWorkspace(HttpContext http, Guid workspaceId)
+    {
+        if (FindWorkspace(workspaceId) is null)
+        {
+            return Results.NotFound($"Workspace {workspaceId:D} was not found.");
+        }
+
+        return http.Caller().WorkspaceId == workspaceId ? null : Results.Json("The token does not belong to this workspace.", statusCode: StatusCodes.Status403Forbidden);
+    }
 }
 
 public static class HttpContextExtensions

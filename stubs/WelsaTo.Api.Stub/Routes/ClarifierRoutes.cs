@@ -48,6 +48,20 @@ public static class ClarifierRoutes
         SeedClarifierTask? FindTask(Guid taskId, HttpContext http) =>
             tasks.FirstOrDefault(t => t.Id == taskId && t.WorkspaceId == http.Caller().WorkspaceId);
 
+        // Responses and resolutions need the task's clarifier, still open.
+        IResult? OpenClarifier(Guid taskId, HttpContext http, out ClarifierStateDto clarifier)
+        {
+            if (FindTask(taskId, http) is null || !clarifiers.TryGetValue(taskId, out clarifier!))
+            {
+                clarifier = null!;
+                return Results.NotFound($"No clarifier exists for task {taskId:D}.");
+            }
+
+            return clarifier.Resolution is null
+                ? null
+                : Results.Conflict($"Clarifier {clarifier.ClarifierId:D} is already resolved ({clarifier.Resolution.Outcome}).");
+        }
+
         IResult Snapshot(ClarifierStateDto clarifier) =>
             Results.Text(JsonSerializer.Serialize(clarifier, StubState.Json), "application/json");
 
@@ -134,14 +148,9 @@ public static class ClarifierRoutes
 
             lock (state.Sync)
             {
-                if (FindTask(taskId, http) is null || !clarifiers.TryGetValue(taskId, out var clarifier))
+                if (OpenClarifier(taskId, http, out var clarifier) is { } refused)
                 {
-                    return Results.NotFound($"No clarifier exists for task {taskId:D}.");
-                }
-
-                if (clarifier.Resolution is not null)
-                {
-                    return Results.Conflict($"Clarifier {clarifier.ClarifierId:D} is already resolved ({clarifier.Resolution.Outcome}).");
+                    return refused;
                 }
 
                 var now = DateTimeOffset.UtcNow;
@@ -171,14 +180,9 @@ public static class ClarifierRoutes
 
             lock (state.Sync)
             {
-                if (FindTask(taskId, http) is null || !clarifiers.TryGetValue(taskId, out var clarifier))
+                if (OpenClarifier(taskId, http, out var clarifier) is { } refused)
                 {
-                    return Results.NotFound($"No clarifier exists for task {taskId:D}.");
-                }
-
-                if (clarifier.Resolution is not null)
-                {
-                    return Results.Conflict($"Clarifier {clarifier.ClarifierId:D} is already resolved ({clarifier.Resolution.Outcome}).");
+                    return refused;
                 }
 
                 var now = DateTimeOffset.UtcNow;

@@ -76,11 +76,11 @@ public static class CoachingAnalyticsRoutes
         const string performancePath = "/api/workspaces/{workspaceId:guid}/analytics/agent-performance";
 
         app.MapGet(performancePath, (Guid workspaceId, string? agent, string? taskType, HttpContext http) =>
-            WorkItemsRoutes.CheckWorkspace(state, http, workspaceId) ?? Results.Ok(Filter(snapshots, workspaceId, agent, taskType)));
+            state.CheckWorkspace(http, workspaceId) ?? Results.Ok(Filter(snapshots, workspaceId, agent, taskType)));
 
         app.MapGet(performancePath + "/export", (Guid workspaceId, string? agent, string? taskType, HttpContext http) =>
         {
-            if (WorkItemsRoutes.CheckWorkspace(state, http, workspaceId) is { } denied)
+            if (state.CheckWorkspace(http, workspaceId) is { } denied)
             {
                 return denied;
             }
@@ -104,7 +104,7 @@ public static class CoachingAnalyticsRoutes
                 return Results.BadRequest("workspaceId is required.");
             }
 
-            if (WorkItemsRoutes.CheckWorkspace(state, http, workspaceId.Value) is { } denied)
+            if (state.CheckWorkspace(http, workspaceId.Value) is { } denied)
             {
                 return denied;
             }
@@ -123,7 +123,7 @@ public static class CoachingAnalyticsRoutes
         // summary or domain.
         app.MapGet("/workspaces/{workspaceId:guid}/agent-memory", (Guid workspaceId, string? agentId, string? tag, string? search, int? limit, HttpContext http) =>
         {
-            if (WorkItemsRoutes.CheckWorkspace(state, http, workspaceId) is { } denied)
+            if (state.CheckWorkspace(http, workspaceId) is { } denied)
             {
                 return denied;
             }

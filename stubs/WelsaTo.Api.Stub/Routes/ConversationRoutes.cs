@@ -232,12 +232,7 @@ public static class ConversationRoutes
             return Results.BadRequest("workspaceId is required.");
         }
 
-        if (state.FindWorkspace(workspaceId.Value) is null)
-        {
-            return Results.NotFound($"Workspace {workspaceId:D} was not found.");
-        }
-
-        return http.Caller().WorkspaceId == workspaceId ? null : Results.StatusCode(StatusCodes.Status403Forbidden);
+        return state.CheckWorkspace(http, workspaceId.Value);
     }
 
     private static List<ConversationMessageDto> Transcript(Guid threadId) =>

@@ -51,7 +51,7 @@ public static class StatusRoutes
 
         app.MapPost("/workspaces/{workspaceId:guid}/status/queries", (Guid workspaceId, StatusQueryRequestDto query, HttpContext http) =>
         {
-            if (CheckWorkspace(state, http, workspaceId) is { } denied)
+            if (state.CheckWorkspace(http, workspaceId) is { } denied)
             {
                 return denied;
             }
@@ -114,7 +114,7 @@ public static class StatusRoutes
 
         app.MapPost("/workspaces/{workspaceId:guid}/feedback", (Guid workspaceId, FeedbackSubmissionDto body, HttpContext http) =>
         {
-            if (CheckWorkspace(state, http, workspaceId) is { } denied)
+            if (state.CheckWorkspace(http, workspaceId) is { } denied)
             {
                 return denied;
             }
@@ -159,7 +159,7 @@ public static class StatusRoutes
                 return Results.NotFound($"Task {taskId:D} was not found in workspace {body.WorkspaceId:D}.");
             }
 
-            if (CheckWorkspace(state, http, task.WorkspaceId) is { } denied)
+            if (state.CheckWorkspace(http, task.WorkspaceId) is { } denied)
             {
                 return denied;
             }
@@ -190,7 +190,7 @@ public static class StatusRoutes
         // lacks fails after all its attempts, and the stages after it are not run.
         app.MapPost("/api/workspaces/{workspaceId:guid}/ensembles/invoke", (Guid workspaceId, AgentEnsembleInvocationRequest request, HttpContext http) =>
         {
-            if (CheckWorkspace(state, http, workspaceId) is { } denied)
+            if (state.CheckWorkspace(http, workspaceId) is { } denied)
             {
                 return denied;
             }
@@ -274,16 +274,6 @@ public static class StatusRoutes
 
             return Results.Ok(run);
         });
-    }
-
-    private static IResult? CheckWorkspace(StubState state, HttpContext http, Guid workspaceId)
-    {
-        if (state.FindWorkspace(workspaceId) is null)
-        {
-            return Results.NotFound($"Workspace {workspaceId:D} was not found.");
-        }
-
-        return http.Caller().WorkspaceId == workspaceId ? null : Results.Json("The token does not belong to this workspace.", statusCode: StatusCodes.Status403Forbidden);
     }
 
     private static IEnumerable<TaskContextUpdate> TaskUpdates(SeedContextTask task, Guid? except = null)

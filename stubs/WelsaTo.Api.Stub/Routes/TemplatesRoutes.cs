@@ -31,7 +31,7 @@ public static class TemplatesRoutes
         // the ones it has installed, and the active ones are those with a successful installation.
         app.MapGet("/api/workspaces/{workspaceId:guid}/templates/dashboard", (Guid workspaceId, HttpContext http) =>
         {
-            if (CheckWorkspace(http, state, workspaceId) is { } denied)
+            if (state.CheckWorkspace(http, workspaceId) is { } denied)
             {
                 return denied;
             }
@@ -79,7 +79,7 @@ public static class TemplatesRoutes
 
         app.MapGet("/api/workspaces/{workspaceId:guid}/templates/lifecycle/{template}", (Guid workspaceId, string template, HttpContext http) =>
         {
-            if (CheckWorkspace(http, state, workspaceId) is { } denied)
+            if (state.CheckWorkspace(http, workspaceId) is { } denied)
             {
                 return denied;
             }
@@ -107,7 +107,7 @@ public static class TemplatesRoutes
     private static IResult Decide(HttpContext http, StubState state, Guid workspaceId, string template, Guid promotionId,
         TemplateLifecyclePromotionDecision body, WorkspaceTemplatePromotionState decision)
     {
-        if (CheckWorkspace(http, state, workspaceId) is { } denied)
+        if (state.CheckWorkspace(http, workspaceId) is { } denied)
         {
             return denied;
         }
@@ -163,14 +163,4 @@ public static class TemplatesRoutes
         _templates.FirstOrDefault(t => t.WorkspaceId == workspaceId && SameName(t.Name, name));
 
     private static bool SameName(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
-
-    private static IResult? CheckWorkspace(HttpContext http, StubState state, Guid workspaceId)
-    {
-        if (state.FindWorkspace(workspaceId) is null)
-        {
-            return Results.NotFound($"Workspace {workspaceId:D} was not found.");
-        }
-
-        return http.Caller().WorkspaceId == workspaceId ? null : Results.StatusCode(StatusCodes.Status403Forbidden);
-    }
 }

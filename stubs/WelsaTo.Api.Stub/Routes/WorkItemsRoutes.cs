@@ -143,7 +143,7 @@ public static class WorkItemsRoutes
     /// <summary>Workspace admin routes: the workspace must exist and the caller must be its admin.</summary>
     internal static IResult? CheckAdmin(StubState state, HttpContext http, Guid workspaceId)
     {
-        if (CheckWorkspace(state, http, workspaceId) is { } denied)
+        if (state.CheckWorkspace(http, workspaceId) is { } denied)
         {
             return denied;
         }
@@ -151,15 +151,5 @@ public static class WorkItemsRoutes
         return http.Caller().Roles.Contains("admin", StringComparer.OrdinalIgnoreCase)
             ? null
             : Results.Json("The admin role is required.", statusCode: StatusCodes.Status403Forbidden);
-    }
-
-    internal static IResult? CheckWorkspace(StubState state, HttpContext http, Guid workspaceId)
-    {
-        if (state.FindWorkspace(workspaceId) is null)
-        {
-            return Results.NotFound($"Workspace {workspaceId:D} was not found.");
-        }
-
-        return http.Caller().WorkspaceId == workspaceId ? null : Results.Json("The token does not belong to this workspace.", statusCode: StatusCodes.Status403Forbidden);
     }
 }
