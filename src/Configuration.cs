@@ -28,7 +28,12 @@ public static class Configuration
         // API__BASE_URL.
         hostApplicationBuilder.Configuration.AddEnvironmentVariables(prefix: "WELSATO__");
         // That provider maps "__" to ":", so the literal keys are added here as well.
-        hostApplicationBuilder.Configuration.AddInMemoryCollection(Environment.GetEnvironmentVariables().Cast<DictionaryEntry>().Where(e => ((string)e.Key).StartsWith("WELSATO__", StringComparison.OrdinalIgnoreCase)).ToDictionary(e => ((string)e.Key)[9..], e => (string?)e.Value));
+        // The keys ignore case and the last value wins, as in the provider above.
+        hostApplicationBuilder.Configuration.AddInMemoryCollection(Environment.GetEnvironmentVariables()
+            .Cast<DictionaryEntry>()
+            .Where(e => ((string)e.Key).StartsWith("WELSATO__", StringComparison.OrdinalIgnoreCase))
+            .GroupBy(e => ((string)e.Key)[9..], StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => (string?)g.Last().Value));
         // Must run after every source above is added, because it only derives a base URL when none
         // of them supplies one.
         EnsureDefaultApiBaseUrl(hostApplicationBuilder.Configuration);

@@ -134,9 +134,9 @@ static async Task<int> RunAsync(string[] args)
                 // reports no validation errors.
                 if (result.Manifest is not null && result.ResolvedOptions is not null)
                 {
-                    // Camel-case indented JSON is built here and handed to the writer together
-                    // with the manifest object, so the file's property names depend on this
-                    // serializer setup.
+                    // Camel-case indented JSON (or, with --output yaml, the same document as YAML) is
+                    // built here and handed to the writer together with the manifest object, so the
+                    // file's property names depend on this serializer setup.
                     var json = System.Text.Json.JsonSerializer.Serialize(
                         result.Manifest,
                         new System.Text.Json.JsonSerializerOptions
@@ -144,6 +144,11 @@ static async Task<int> RunAsync(string[] args)
                             WriteIndented = true,
                             PropertyNamingPolicy = System.Text.Json.JsonNamingPolicy.CamelCase
                         });
+                    if (result.ResolvedOptions.OutputFormat == PackageManifestOutputFormat.Yaml)
+                    {
+                        json = scope.ServiceProvider.GetRequiredService<StreamingAsyncApiFormatter>()
+                            .Format(System.Text.Json.Nodes.JsonNode.Parse(json)!.AsObject(), StreamingAsyncApiOutputFormat.Yaml);
+                    }
 
                     var validationErrors = await writer.WriteAsync(json, result.Manifest, result.ResolvedOptions, CancellationToken.None).ConfigureAwait(false);
 

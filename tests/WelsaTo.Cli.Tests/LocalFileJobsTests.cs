@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 using NJsonSchema;
+using YamlDotNet.Serialization;
 
 namespace WelsaTo.Cli.Tests;
 
@@ -104,6 +105,25 @@ public class LocalFileJobsTests
             var bytes = Convert.FromBase64String(File.ReadAllText(Path.Combine(dist, signature)));
             Assert.True(rsa.VerifyData(File.ReadAllBytes(signed), bytes, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1), signature);
         }
+    }
+
+    [Fact]
+    public void PackageManifest_OutputYaml_WritesTheManifestAsYaml()
+    {
+        var work = NewDirectory();
+        File.WriteAllText(Path.Combine(work, "a.bin"), "runtime bytes");
+
+        var run = Run(work, "package", "manifest", "--version", "1.2.3", "--channel", "beta", "--output", "yaml",
+            "--output-file", "out/manifest.yaml", "--artifact", "runtime=linux-x64;file=a.bin;kind=archive");
+
+        var yaml = File.ReadAllText(Path.Combine(work, "out", "manifest.yaml"));
+        Assert.Equal(0, run.ExitCode);
+        Assert.StartsWith("schemaVersion: ", yaml);
+        var manifest = new DeserializerBuilder().Build().Deserialize<Dictionary<string, object>>(yaml);
+        Assert.Equal("1.2.3", manifest["version"]);
+        Assert.Equal("beta", manifest["channel"]);
+        var artifact = (Dictionary<object, object>)((List<object>)manifest["artifacts"])[0];
+        Assert.Equal(Convert.ToHexStringLower(SHA256.HashData("runtime bytes"u8)), artifact["sha256"]);
     }
 
     [Fact]

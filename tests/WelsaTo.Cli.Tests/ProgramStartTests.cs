@@ -69,7 +69,8 @@ public class ProgramStartTests
         var environment = new Dictionary<string, string?>
         {
             ["WELSATO__PROFILE__FILE"] = profileFile,
-            ["WELSATO__API__BASE_URL"] = "http://api.example.test/"
+            ["WELSATO__API__BASE_URL"] = "http://api.example.test/",
+            ["WelsaTo__Api__Base_Url"] = "http://api.example.test/"
         };
 
         var run = CliRunner.Run(environment, null, "auth", "login", "--profile", "env", "--workspace-id", Guid.NewGuid().ToString(), "--access-token", "tok");

@@ -185,13 +185,13 @@ public class WorkItemsNotificationsAnalyticsTests
     [Fact]
     public void AgentPerformance_Export_FiltersTheSnapshotsInEveryOutput()
     {
-        var table = Run("analytics", "agent-performance", "export", "--agent", "PLANNER");
+        var table = Run("analytics", "agent-performance", "export", "--agent", "PLANN");
         Assert.Equal(0, table.ExitCode);
         Assert.Contains("planner                  triage                  90%      10%       4%      12%       2%          1      0.25", table.Stdout);
         Assert.Contains("Snapshots returned: 2 (last updated 2025-05-03 10:00:00Z)", table.Stdout);
         Assert.DoesNotContain("builder", table.Stdout);
 
-        var json = Run("analytics", "agent-performance", "export", "--task-type", "code-review", "--output", "json");
+        var json = Run("analytics", "agent-performance", "export", "--task-type", "REVIEW", "--output", "json");
         var rows = JsonDocument.Parse(json.Stdout).RootElement.EnumerateArray().ToList();
         Assert.Equal(["planner", "reviewer"], rows.Select(r => r.GetProperty("agent").GetString()));
         Assert.Equal(JsonValueKind.Null, rows[1].GetProperty("successRate").ValueKind);

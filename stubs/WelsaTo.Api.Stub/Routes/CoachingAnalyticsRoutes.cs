@@ -169,8 +169,8 @@ public static class CoachingAnalyticsRoutes
 
     private static List<AgentPerformanceSnapshotCliDto> Filter(List<AgentPerformanceSnapshotCliDto> snapshots, Guid workspaceId, string? agent, string? taskType) => snapshots
         .Where(s => s.WorkspaceId == workspaceId)
-        .Where(s => string.IsNullOrWhiteSpace(agent) || string.Equals(s.Agent, agent, StringComparison.OrdinalIgnoreCase))
-        .Where(s => string.IsNullOrWhiteSpace(taskType) || string.Equals(s.TaskType, taskType, StringComparison.OrdinalIgnoreCase))
+        .Where(s => string.IsNullOrWhiteSpace(agent) || s.Agent.Contains(agent, StringComparison.OrdinalIgnoreCase))
+        .Where(s => string.IsNullOrWhiteSpace(taskType) || s.TaskType.Contains(taskType, StringComparison.OrdinalIgnoreCase))
         .OrderBy(s => s.Agent, StringComparer.Ordinal).ThenBy(s => s.TaskType, StringComparer.Ordinal)
         .ToList();
 
