@@ -10,6 +10,9 @@ namespace WelsaTo.Cli.Models;
 /// </remarks>
 public sealed class AgentInitCliOptions
 {
+	/// <summary>
+	/// Gets the language of the generated project, the only one supported.
+	/// </summary>
 	public const string DefaultLanguage = "typescript";
 
 	/// <summary>

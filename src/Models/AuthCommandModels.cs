@@ -69,7 +69,7 @@ public sealed class AuthCommandParseResult
     /// <summary>
     /// ShowUsage decides whether the usage text is shown alongside the error.
     /// </summary>
-    public static AuthCommandParseResult Failure(string? message, bool includeUsage)
+    public static AuthCommandParseResult Failure(string message, bool includeUsage)
         => new(false, null, message, includeUsage);
 }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using WelsaTo.Core.Models;
 
 namespace WelsaTo.Cli.Models;
 

@@ -1,3 +1,5 @@
+using WelsaTo.Core.Models;
+
 namespace WelsaTo.Cli.Models;
 
 /// <summary>

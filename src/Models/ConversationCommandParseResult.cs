@@ -22,6 +22,6 @@ public sealed record ConversationCommandParseResult(
     /// <summary>
     /// Creates a failed parse result.
     /// </summary>
-    public static ConversationCommandParseResult Failure(string? message, bool showUsage) =>
+    public static ConversationCommandParseResult Failure(string message, bool showUsage) =>
         new(false, null, message, showUsage);
 }

@@ -23,7 +23,7 @@ public sealed record DoctorCommandParseResult(
             ShowUsage: false);
     }
 
-    public static DoctorCommandParseResult Failure(string? message, bool showUsage)
+    public static DoctorCommandParseResult Failure(string message, bool showUsage)
     {
         return new DoctorCommandParseResult(
             IsSuccess: false,

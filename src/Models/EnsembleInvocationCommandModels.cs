@@ -40,7 +40,7 @@ public sealed record EnsembleInvocationCommandParseResult(
             ShowUsage: false);
     }
 
-    public static EnsembleInvocationCommandParseResult Failure(string? errorMessage, bool showUsage)
+    public static EnsembleInvocationCommandParseResult Failure(string errorMessage, bool showUsage)
     {
         return new EnsembleInvocationCommandParseResult(
             IsSuccess: false,

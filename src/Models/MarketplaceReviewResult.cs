@@ -37,7 +37,7 @@ public sealed class MarketplaceReviewCommandParseResult
     /// On failure Options stays null; isUsageError tells the caller whether to print help alongside
     /// the message.
     /// </summary>
-    public static MarketplaceReviewCommandParseResult Failure(string? message, bool isUsageError)
+    public static MarketplaceReviewCommandParseResult Failure(string message, bool isUsageError)
     {
         return new MarketplaceReviewCommandParseResult
         {

@@ -1,7 +1,8 @@
 namespace WelsaTo.Cli.Models;
 
 /// <summary>
-/// Success carries options; Failure carries a message, or none when only usage is shown (help).
+/// Exactly one of Options or ErrorMessage is set: Success carries options, Failure carries a
+/// message.
 /// </summary>
 public sealed record OutcomeLearningCommandParseResult(
     bool IsSuccess,
@@ -17,7 +18,7 @@ public sealed record OutcomeLearningCommandParseResult(
     /// <summary>
     /// showUsage tells the caller whether to print usage text alongside the error.
     /// </summary>
-    public static OutcomeLearningCommandParseResult Failure(string? message, bool showUsage)
+    public static OutcomeLearningCommandParseResult Failure(string message, bool showUsage)
     {
         return new OutcomeLearningCommandParseResult(false, null, message, showUsage);
     }

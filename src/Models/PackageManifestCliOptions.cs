@@ -1,3 +1,5 @@
+using WelsaTo.Core;
+
 namespace WelsaTo.Cli.Models;
 
 public class PackageManifestCliOptions

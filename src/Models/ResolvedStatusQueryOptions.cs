@@ -19,7 +19,7 @@ public sealed record ResolvedStatusQueryOptions
 
     public string? ExplicitIntentId { get; init; }
 
-    public required IReadOnlyDictionary<string, string?> Parameters { get; init; }
+    public required IReadOnlyDictionary<string, string> Parameters { get; init; }
 
     public required Uri ApiBaseUri { get; init; }
 

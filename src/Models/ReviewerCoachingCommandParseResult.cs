@@ -48,7 +48,7 @@ public sealed record ReviewerCoachingCommandParseResult(
     /// </param>
     /// <returns>A failed parse result.</returns>
     public static ReviewerCoachingCommandParseResult Failure(
-        string? message,
+        string message,
         bool isHelpRequest)
     {
         // Failure always leaves Options null; ShowUsage is the caller's choice, letting errors

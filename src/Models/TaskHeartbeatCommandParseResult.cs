@@ -1,8 +1,7 @@
 namespace WelsaTo.Cli.Models;
 
 /// <summary>
-/// Success always has options and no message; Failure has null options and a message, except
-/// for help, which has none.
+/// Success always has options and no message; Failure has a message and null options.
 /// </summary>
 public sealed record TaskHeartbeatCommandParseResult(
     bool IsSuccess,
@@ -13,6 +12,6 @@ public sealed record TaskHeartbeatCommandParseResult(
     public static TaskHeartbeatCommandParseResult Success(TaskHeartbeatCliOptions options)
         => new(true, options, null, false);
 
-    public static TaskHeartbeatCommandParseResult Failure(string? message, bool isUsageError)
+    public static TaskHeartbeatCommandParseResult Failure(string message, bool isUsageError)
         => new(false, null, message, isUsageError);
 }

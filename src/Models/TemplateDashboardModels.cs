@@ -46,7 +46,7 @@ using Newtonsoft.Json;
     /// <summary>
     /// A failure always carries no options; the caller decides whether usage is shown.
     /// </summary>
-    public static TemplateDashboardCommandParseResult Failure(string? message, bool showHelp)
+    public static TemplateDashboardCommandParseResult Failure(string message, bool showHelp)
         => new(false, null, message, showHelp);
     }
 

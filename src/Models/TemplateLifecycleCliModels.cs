@@ -1,3 +1,4 @@
+using WelsaTo.Agents.Models;
 using System.Diagnostics.CodeAnalysis;
 
 namespace WelsaTo.Cli.Models;
@@ -62,7 +63,7 @@ public sealed record TemplateLifecycleCommandParseResult(
     /// A failure never carries options; displayUsage tells the caller whether usage guidance follows
     /// the message.
     /// </summary>
-    public static TemplateLifecycleCommandParseResult Failure(string? message, bool displayUsage)
+    public static TemplateLifecycleCommandParseResult Failure(string message, bool displayUsage)
     {
         return new TemplateLifecycleCommandParseResult(
             IsSuccess: false,

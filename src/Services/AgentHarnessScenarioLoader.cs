@@ -57,8 +57,9 @@ public sealed class AgentHarnessScenarioLoader
     }
 
     /// <summary>
-    /// ConcurrentDictionary copies only the inner dictionary's entries, not its comparer, so the
-    /// OrdinalIgnoreCase comparer is passed again to keep lookups case-insensitive. Scenario objects are built eagerly while the type initializes, so a failure
+    /// The inner dictionary supplies the OrdinalIgnoreCase comparer. ConcurrentDictionary copies
+    /// only its entries, not its comparer, so the comparer is passed to it as well. Scenario
+    /// objects are built eagerly while the type initializes, so a failure
     /// in a builder surfaces as a type initialization error on first use.
     /// </summary>
     private static readonly IReadOnlyDictionary<string, AgentHarnessScenario> Scenarios = new ConcurrentDictionary<string, AgentHarnessScenario>(new Dictionary<string, AgentHarnessScenario>(StringComparer.OrdinalIgnoreCase)

@@ -234,7 +234,7 @@ public sealed class ConversationApiClient : IConversationApiClient
         return dto;
     }
 
-    private static void ApplyHeaders(HttpRequestMessage message, string? accessToken)
+    private static void ApplyHeaders(HttpRequestMessage message, string accessToken)
     {
         // Any default User-Agent is cleared first so each request carries only the client's own
         // product token.

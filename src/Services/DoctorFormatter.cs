@@ -18,26 +18,19 @@ public sealed class DoctorFormatter
 
     public static string Format(DoctorCliResult result)
     {
-        ArgumentNullException.ThrowIfNull(result);
-
         // Only the report is written as JSON: the resolved options hold the access token.
         if ((result.ResolvedOptions?.OutputFormat ?? DoctorOutputFormat.Table) == DoctorOutputFormat.Json)
         {
             return JsonSerializer.Serialize(result.Report, SerializerOptions);
         }
 
-        var report = result.Report ?? new WorkspaceDoctorResultCliDto();
+        var report = result.Report!;
         var builder = new StringBuilder();
         builder.AppendLine("Workspace diagnostics");
         builder.AppendLine($"Workspace: {report.WorkspaceId:D}");
         builder.AppendLine($"Checked at: {report.Timestamp.ToString("O", CultureInfo.InvariantCulture)}");
         builder.AppendLine($"Status: {(report.IsSuccess ? "Healthy" : "Issues found")}");
         builder.AppendLine();
-
-        if (report.Checks.Count == 0)
-        {
-            builder.AppendLine("(no checks returned)");
-        }
 
         foreach (var check in report.Checks)
         {

@@ -165,17 +165,12 @@ public class EnsembleInvocationCommandHandler
             return configuredUri;
         }
 
-        // Fallback to default local API host
-        if (!Uri.TryCreate("https://localhost:5001", UriKind.Absolute, out var defaultUri))
-        {
-            throw new EnsembleInvocationCliValidationException("Unable to resolve WelsaTo API base URL.");
-        }
-
-        return defaultUri;
+        return new Uri("https://localhost:5001");
     }
 
     /// <summary>
-    /// A missing, unreadable or empty file, invalid JSON and a JSON null are all validation errors.
+    /// A missing file, invalid JSON (an empty file included) and a JSON null are all validation
+    /// errors.
     /// </summary>
     private static async Task<AgentEnsembleInvocationRequest> LoadRequestAsync(string path, CancellationToken ct)
     {
@@ -184,21 +179,7 @@ public class EnsembleInvocationCommandHandler
             throw new EnsembleInvocationCliValidationException($"Request file '{path}' was not found.");
         }
 
-        string content;
-        try
-        {
-            content = await File.ReadAllTextAsync(path, ct).ConfigureAwait(false);
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            throw new EnsembleInvocationCliValidationException($"Unable to read request file '{path}': {ex.Message}");
-        }
-
-        if (string.IsNullOrWhiteSpace(content))
-        {
-            throw new EnsembleInvocationCliValidationException($"Request file '{path}' is empty.");
-        }
-
+        var content = await File.ReadAllTextAsync(path, ct).ConfigureAwait(false);
         AgentEnsembleInvocationRequest? request;
         try
         {

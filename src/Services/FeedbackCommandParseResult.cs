@@ -18,6 +18,6 @@ public sealed record FeedbackCommandParseResult(
     /// <summary>
     /// Creates a failure result with an optional error message.
     /// </summary>
-    public static FeedbackCommandParseResult Failure(string? errorMessage, bool showUsage)
+    public static FeedbackCommandParseResult Failure(string errorMessage, bool showUsage)
         => new(false, null, errorMessage, showUsage);
 }

@@ -8,5 +8,5 @@ namespace WelsaTo.Cli.Services;
 public sealed record NotificationRoutingCommandParseResult(bool IsSuccess, NotificationRoutingCliOptions? Options, string? ErrorMessage, bool ShowUsage)
 {
     public static NotificationRoutingCommandParseResult Success(NotificationRoutingCliOptions options) => new(true, options, null, false);
-    public static NotificationRoutingCommandParseResult Failure(string? errorMessage, bool showUsage) => new(false, null, errorMessage, showUsage);
+    public static NotificationRoutingCommandParseResult Failure(string errorMessage, bool showUsage) => new(false, null, errorMessage, showUsage);
 }

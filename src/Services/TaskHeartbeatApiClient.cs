@@ -19,7 +19,7 @@ public sealed class TaskHeartbeatApiClient : ITaskHeartbeatApiClient
         _httpClient = httpClient;
     }
 
-    public async Task<TaskContextHeartbeatSnapshot> TriggerAsync(TaskHeartbeatApiContext context, TaskContextHeartbeatTriggerRequest request, CancellationToken ct)
+    public async Task<TaskContextHeartbeatSnapshot?> TriggerAsync(TaskHeartbeatApiContext context, TaskContextHeartbeatTriggerRequest request, CancellationToken ct)
     {
         ArgumentNullException.ThrowIfNull(context);
         ArgumentNullException.ThrowIfNull(request);

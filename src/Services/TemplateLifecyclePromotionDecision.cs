@@ -3,4 +3,4 @@ namespace WelsaTo.Cli.Services;
 /// <summary>
 /// Reviewer and Notes are stored exactly as given; this record does not check them.
 /// </summary>
-public sealed record TemplateLifecyclePromotionDecision(string Reviewer, string? Notes);
+public sealed record TemplateLifecyclePromotionDecision(string Reviewer, string Notes);

@@ -37,5 +37,3 @@ app.MapStatusRoutes(state);
 app.MapConversationRoutes(state);
 
 app.Run();
-
-public partial class Program;

@@ -20,8 +20,6 @@ public sealed partial class StreamingAsyncApiDocumentBuilder
 
     public JsonObject Build(StreamingAsyncApiDocumentOptions options)
     {
-        ArgumentNullException.ThrowIfNull(options);
-
         var channels = new JsonObject();
         var messages = new JsonObject();
 
@@ -74,13 +72,12 @@ public sealed partial class StreamingAsyncApiDocumentBuilder
             ["description"] = options.Description
         };
 
-        if (!string.IsNullOrWhiteSpace(options.TermsOfService))
+        if (options.TermsOfService is not null)
         {
             info["termsOfService"] = options.TermsOfService;
         }
 
-        if (options.Contact is { } contact
-            && (!string.IsNullOrWhiteSpace(contact.Name) || !string.IsNullOrWhiteSpace(contact.Email) || !string.IsNullOrWhiteSpace(contact.Url)))
+        if (options.Contact is { } contact)
         {
             var contactNode = new JsonObject();
             AddIfSet(contactNode, "name", contact.Name);
@@ -89,7 +86,7 @@ public sealed partial class StreamingAsyncApiDocumentBuilder
             info["contact"] = contactNode;
         }
 
-        if (options.License is { } license && !string.IsNullOrWhiteSpace(license.Name))
+        if (options.License is { } license)
         {
             var licenseNode = new JsonObject { ["name"] = license.Name };
             AddIfSet(licenseNode, "url", license.Url);
@@ -130,7 +127,7 @@ public sealed partial class StreamingAsyncApiDocumentBuilder
 
     private static void AddIfSet(JsonObject node, string name, string? value)
     {
-        if (!string.IsNullOrWhiteSpace(value))
+        if (value is not null)
         {
             node[name] = value;
         }

@@ -7,20 +7,20 @@ namespace WelsaTo.Core.Streaming;
 /// </summary>
 public sealed class StreamingAsyncApiDocumentOptions
 {
-    public string AsyncApiVersion { get; init; } = "2.6.0";
-    public string Title { get; init; } = string.Empty;
-    public string Version { get; init; } = string.Empty;
-    public string Description { get; init; } = string.Empty;
-    public string ServerUrl { get; init; } = string.Empty;
-    public string ServerProtocol { get; init; } = string.Empty;
-    public string ServerDescription { get; init; } = string.Empty;
+    public required string AsyncApiVersion { get; init; }
+    public required string Title { get; init; }
+    public required string Version { get; init; }
+    public required string Description { get; init; }
+    public required string ServerUrl { get; init; }
+    public required string ServerProtocol { get; init; }
+    public required string ServerDescription { get; init; }
     public string? TermsOfService { get; init; }
     public AsyncApiContact? Contact { get; init; }
     public AsyncApiLicense? License { get; init; }
     /// <summary>
     /// When set, each message carries its catalog sample payload as an example.
     /// </summary>
-    public bool IncludeSamples { get; init; } = true;
+    public bool IncludeSamples { get; init; }
 }
 
 public sealed record AsyncApiContact(string? Name, string? Email, string? Url);

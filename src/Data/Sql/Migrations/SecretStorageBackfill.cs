@@ -41,17 +41,14 @@ public static class SecretStorageBackfill
         CancellationToken cancellationToken)
     {
         var updated = 0;
-        Guid? after = null;
-
-        while (true)
-        {
-            // The page is read completely before any update runs on the same connection.
-            var page = await ReadSecretPageAsync(connection, table, after, pageSize, cancellationToken).ConfigureAwait(false);
-            foreach (var row in page)
+        await ForEachRowAsync(
+            after => ReadSecretPageAsync(connection, table, after, pageSize, cancellationToken),
+            pageSize,
+            async row =>
             {
                 if (!row.HasSecret || secretProtector.IsProtected(row.Value!))
                 {
-                    continue;
+                    return;
                 }
 
                 var protectedValue = await secretProtector.ProtectAsync(row.WorkspaceId, row.Value!, cancellationToken).ConfigureAwait(false);
@@ -59,15 +56,7 @@ public static class SecretStorageBackfill
                 {
                     updated++;
                 }
-            }
-
-            if (page.Count < pageSize)
-            {
-                break;
-            }
-
-            after = page[^1].Id;
-        }
+            }).ConfigureAwait(false);
 
         return updated;
     }
@@ -79,16 +68,14 @@ public static class SecretStorageBackfill
         CancellationToken cancellationToken)
     {
         var updated = 0;
-        Guid? after = null;
-
-        while (true)
-        {
-            var page = await ReadTokenPageAsync(connection, table, after, pageSize, cancellationToken).ConfigureAwait(false);
-            foreach (var row in page)
+        await ForEachRowAsync(
+            after => ReadTokenPageAsync(connection, table, after, pageSize, cancellationToken),
+            pageSize,
+            async row =>
             {
                 if (string.IsNullOrEmpty(row.TokenHash) || IsValidTokenHash(row.TokenHash))
                 {
-                    continue;
+                    return;
                 }
 
                 var hash = HashToken(row.TokenHash);
@@ -96,15 +83,7 @@ public static class SecretStorageBackfill
                 {
                     updated++;
                 }
-            }
-
-            if (page.Count < pageSize)
-            {
-                break;
-            }
-
-            after = page[^1].Id;
-        }
+            }).ConfigureAwait(false);
 
         return updated;
     }

@@ -18,6 +18,34 @@ internal static class SecretStorageTables
     internal static readonly TokenTable AccessTokens = new("access_tokens");
     internal static readonly TokenTable Invites = new("invites");
 
+    /// <summary>
+    /// Reads the table one page at a time and hands each row to visit. A page is read completely
+    /// before its rows are visited, so visit may run commands on the same connection.
+    /// </summary>
+    internal static async Task ForEachRowAsync<TRow>(
+        Func<Guid?, Task<IReadOnlyList<TRow>>> readPage,
+        int pageSize,
+        Func<TRow, Task> visit)
+        where TRow : PagedRow
+    {
+        Guid? after = null;
+        while (true)
+        {
+            var page = await readPage(after).ConfigureAwait(false);
+            foreach (var row in page)
+            {
+                await visit(row).ConfigureAwait(false);
+            }
+
+            if (page.Count < pageSize)
+            {
+                return;
+            }
+
+            after = page[^1].Id;
+        }
+    }
+
     internal static async Task<IReadOnlyList<SecretRow>> ReadSecretPageAsync(
         DbConnection connection,
         SecretTable table,
@@ -117,7 +145,7 @@ internal static class SecretStorageTables
         return " WHERE id > @after ORDER BY id LIMIT @page_size";
     }
 
-    private static void AddParameter(DbCommand command, string name, DbType type, object value)
+    internal static void AddParameter(DbCommand command, string name, DbType type, object value)
     {
         var parameter = command.CreateParameter();
         parameter.ParameterName = name;
@@ -134,10 +162,12 @@ internal static class SecretStorageTables
 
     internal sealed record TokenTable(string Name);
 
-    internal sealed record SecretRow(Guid Id, Guid WorkspaceId, string? Value, bool IsSecret)
+    internal abstract record PagedRow(Guid Id);
+
+    internal sealed record SecretRow(Guid Id, Guid WorkspaceId, string? Value, bool IsSecret) : PagedRow(Id)
     {
         public bool HasSecret => this.IsSecret && !string.IsNullOrEmpty(this.Value);
     }
 
-    internal sealed record TokenRow(Guid Id, string? TokenHash);
+    internal sealed record TokenRow(Guid Id, string? TokenHash) : PagedRow(Id);
 }

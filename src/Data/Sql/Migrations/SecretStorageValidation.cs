@@ -40,24 +40,22 @@ public static class SecretStorageValidation
         CancellationToken cancellationToken)
     {
         int records = 0, secrets = 0, protectedValues = 0, plaintext = 0, failures = 0;
-        Guid? after = null;
-
-        while (true)
-        {
-            var page = await ReadSecretPageAsync(connection, table, after, pageSize, cancellationToken).ConfigureAwait(false);
-            foreach (var row in page)
+        await ForEachRowAsync(
+            after => ReadSecretPageAsync(connection, table, after, pageSize, cancellationToken),
+            pageSize,
+            async row =>
             {
                 records++;
                 if (!row.HasSecret)
                 {
-                    continue;
+                    return;
                 }
 
                 secrets++;
                 if (!secretProtector.IsProtected(row.Value!))
                 {
                     plaintext++;
-                    continue;
+                    return;
                 }
 
                 try
@@ -70,15 +68,7 @@ public static class SecretStorageValidation
                     // Missing or unwrappable data key, bad tag, or malformed value.
                     failures++;
                 }
-            }
-
-            if (page.Count < pageSize)
-            {
-                break;
-            }
-
-            after = page[^1].Id;
-        }
+            }).ConfigureAwait(false);
 
         return new SecretStorageEntityValidationResult(records, secrets, protectedValues, plaintext, failures);
     }
@@ -90,33 +80,23 @@ public static class SecretStorageValidation
         CancellationToken cancellationToken)
     {
         int records = 0, tokens = 0, invalid = 0;
-        Guid? after = null;
-
-        while (true)
-        {
-            var page = await ReadTokenPageAsync(connection, table, after, pageSize, cancellationToken).ConfigureAwait(false);
-            foreach (var row in page)
+        await ForEachRowAsync(
+            after => ReadTokenPageAsync(connection, table, after, pageSize, cancellationToken),
+            pageSize,
+            row =>
             {
                 records++;
-                if (string.IsNullOrEmpty(row.TokenHash))
+                if (!string.IsNullOrEmpty(row.TokenHash))
                 {
-                    continue;
+                    tokens++;
+                    if (!IsValidTokenHash(row.TokenHash))
+                    {
+                        invalid++;
+                    }
                 }
 
-                tokens++;
-                if (!IsValidTokenHash(row.TokenHash))
-                {
-                    invalid++;
-                }
-            }
-
-            if (page.Count < pageSize)
-            {
-                break;
-            }
-
-            after = page[^1].Id;
-        }
+                return Task.CompletedTask;
+            }).ConfigureAwait(false);
 
         return new TokenHashValidationResult(records, tokens, invalid);
     }

@@ -54,13 +54,11 @@ public sealed class SecretProtector : ISecretProtector
 
     public bool IsProtected(string value)
     {
-        return value is not null && value.StartsWith(Prefix, StringComparison.Ordinal);
+        return value.StartsWith(Prefix, StringComparison.Ordinal);
     }
 
     public async Task<string> ProtectAsync(Guid workspaceId, string plaintext, CancellationToken cancellationToken)
     {
-        ArgumentNullException.ThrowIfNull(plaintext);
-
         var key = await this.keyService.GetOrCreateKeyAsync(workspaceId, cancellationToken).ConfigureAwait(false);
         var plainBytes = Encoding.UTF8.GetBytes(plaintext);
         var payload = new byte[NonceSize + plainBytes.Length + TagSize];
@@ -81,7 +79,6 @@ public sealed class SecretProtector : ISecretProtector
 
     public async Task<string> UnprotectAsync(Guid workspaceId, string value, CancellationToken cancellationToken)
     {
-        ArgumentNullException.ThrowIfNull(value);
         if (!this.IsProtected(value))
         {
             return value;

@@ -41,11 +41,6 @@ public sealed class WorkspaceKeyService
         this.timeProvider = timeProvider;
         this.keyCacheTtl = settings.KeyCacheTtl;
 
-        if (string.IsNullOrWhiteSpace(settings.MasterKey))
-        {
-            throw new InvalidOperationException("Secret protection master key is not configured.");
-        }
-
         this.currentMasterKey = DecodeMasterKey(settings.MasterKey, "master key");
 
         var keys = new List<byte[]> { this.currentMasterKey };
