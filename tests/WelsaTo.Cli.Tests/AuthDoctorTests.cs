@@ -8,7 +8,7 @@ public class AuthDoctorTests
 
     private static Dictionary<string, string?> ProfileFile(out string path)
     {
-        path = Path.Combine(Path.GetTempPath(), "welsato-auth-" + Guid.NewGuid().ToString("N"), "config.json");
+        path = Path.Combine(CliRunner.TempPath("welsato-auth-"), "config.json");
         return new Dictionary<string, string?> { ["WELSATO__PROFILE__FILE"] = path };
     }
 

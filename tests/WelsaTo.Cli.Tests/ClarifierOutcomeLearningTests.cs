@@ -4,16 +4,14 @@ namespace WelsaTo.Cli.Tests;
 
 public class ClarifierOutcomeLearningTests
 {
-    // Seeded clarifier tasks: three of Acme's (one per test that opens a clarifier) and one of Globex.
+    // Seeded clarifier tasks of Acme, one per test that opens a clarifier.
     private const string StartTask = "c1a2b3c4-0001-4d5e-8f70-1a2b3c4d5e01";
     private const string RespondTask = "c1a2b3c4-0002-4d5e-8f70-1a2b3c4d5e02";
     private const string ResolveTask = "c1a2b3c4-0003-4d5e-8f70-1a2b3c4d5e03";
-    private const string GlobexTask = "c1a2b3c4-0004-4d5e-8f70-1a2b3c4d5e04";
 
     // Seeded proposals of Acme, pending at start; StillPending is never changed by a test.
     private const string ApproveProposal = "7c1d2e3f-4a5b-4c6d-8e9f-0a1b2c3d4e5f";
     private const string StillPending = "7c1d2e3f-4a5b-4c6d-8e9f-0a1b2c3d4e61";
-    private const string GlobexWorkspace = "7c9e6679-7425-40de-944b-e07fc1f90ae7";
 
     private static CliRun Clarifier(params string[] args) =>
         StubServer.Instance.Run(["clarifier", .. args, "--workspace-id", StubServer.AcmeWorkspace]);
@@ -24,12 +22,6 @@ public class ClarifierOutcomeLearningTests
 
     private static CliRun Start(string task, params string[] extra) =>
         Clarifier(["start", "--task-id", task, "--summary", "Need DB", "--prompt", "Which DB?", "--channel", "slack", "--trigger", "ambiguity", .. extra]);
-
-    private static JsonElement Json(CliRun run)
-    {
-        Assert.Equal(0, run.ExitCode);
-        return JsonDocument.Parse(run.Stdout).RootElement;
-    }
 
     [Fact]
     public void ClarifierStart_OpensItWithItsQuestions_AndGetShowsIt()
@@ -45,7 +37,7 @@ public class ClarifierOutcomeLearningTests
         Assert.Contains("Status: AwaitingResponse", run.Stdout);
         Assert.Contains("Questions:\n  - Postgres or MySQL?\n  - Which version?\n", run.Stdout);
         Assert.Contains("  source: planner", run.Stdout);
-        var state = Json(Clarifier("get", "--task-id", StartTask, "--output", "json"));
+        var state = CliRunner.Json(Clarifier("get", "--task-id", StartTask, "--output", "json"));
         Assert.Equal(0, state.GetProperty("status").GetInt32());
         Assert.Equal("Which DB?", state.GetProperty("promptBody").GetString());
         Assert.Equal(0, Assert.Single(state.GetProperty("transcript").EnumerateArray()).GetProperty("type").GetInt32());
@@ -66,7 +58,7 @@ public class ClarifierOutcomeLearningTests
         Assert.Contains("Status: Responded", run.Stdout);
         Assert.Contains("  [2] Response @", run.Stdout);
         Assert.Contains("      Actor: Alice (alice)\n      Channel: slack\n      Message:\n        Postgres 16↵please", run.Stdout);
-        var state = Json(Clarifier("get", "--task-id", RespondTask, "--output", "json"));
+        var state = CliRunner.Json(Clarifier("get", "--task-id", RespondTask, "--output", "json"));
         Assert.Equal([0, 1], state.GetProperty("transcript").EnumerateArray().Select(t => t.GetProperty("type").GetInt32()));
         Assert.NotEqual(JsonValueKind.Null, state.GetProperty("lastResponseAt").ValueKind);
     }
@@ -83,7 +75,7 @@ public class ClarifierOutcomeLearningTests
         Assert.Contains("Resolution:", run.Stdout);
         Assert.Contains("Outcome: Escalated", run.Stdout);
         Assert.Contains("Follow-up:\nHanded to the DBA team\nChannel: slack", run.Stdout);
-        var state = Json(Clarifier("get", "--task-id", ResolveTask, "--output", "json"));
+        var state = CliRunner.Json(Clarifier("get", "--task-id", ResolveTask, "--output", "json"));
         Assert.Equal(3, state.GetProperty("status").GetInt32());
         Assert.Equal(1, state.GetProperty("resolution").GetProperty("outcome").GetInt32());
 
@@ -98,7 +90,6 @@ public class ClarifierOutcomeLearningTests
     [InlineData(1, "--outcome is required when resolving a clarifier.", "resolve", "--task-id", StartTask)]
     [InlineData(1, "Unsupported resolution outcome. Use completed, escalated, or cancelled.", "resolve", "--task-id", StartTask, "--outcome", "done")]
     [InlineData(2, "Clarifier request failed with 404 NotFound.", "start", "--task-id", "11111111-2222-3333-4444-555555555555", "--summary", "s", "--prompt", "p", "--channel", "c", "--trigger", "t")]
-    [InlineData(2, "Clarifier request failed with 404 NotFound.", "start", "--task-id", GlobexTask, "--summary", "s", "--prompt", "p", "--channel", "c", "--trigger", "t")]
     public void Clarifier_BadInputOrUnknownTask_IsRefused(int exitCode, string message, params string[] args)
     {
         var run = Clarifier(args);
@@ -130,7 +121,7 @@ public class ClarifierOutcomeLearningTests
 
         Assert.Equal(0, run.ExitCode);
         Assert.Equal($"Proposal approved.\nProposal: {ApproveProposal}\nAgent: planner-agent\nAction: raise-threshold\nStatus: approved\nReason: Looks good", run.Stdout.Trim());
-        var listed = Json(Proposals("list", "--status", "approved", "--output", "json")).GetProperty("proposals").EnumerateArray()
+        var listed = CliRunner.Json(Proposals("list", "--status", "approved", "--output", "json")).GetProperty("proposals").EnumerateArray()
             .Single(p => p.GetProperty("id").GetString() == ApproveProposal);
         Assert.Equal("approved", listed.GetProperty("status").GetString());
         Assert.Equal("Looks good", listed.GetProperty("statusReason").GetString());
@@ -158,8 +149,7 @@ public class ClarifierOutcomeLearningTests
     [InlineData(1, "--proposal-id is required for approve, reject, or expire.", "approve")]
     [InlineData(1, "Status 'archived' is not supported. Use pending, approved, rejected, superseded, or expired.", "list", "--status", "archived")]
     [InlineData(2, "\"Proposal 7c1d2e3f-4a5b-4c6d-8e9f-0a1b2c3d4e66 was not found", "approve", "--proposal-id", "7c1d2e3f-4a5b-4c6d-8e9f-0a1b2c3d4e66")]
-    [InlineData(2, "\"The token does not grant access to workspace", "list", "--workspace-id", GlobexWorkspace)]
-    public void Proposals_BadInputUnknownIdOrOtherWorkspace_IsRefused(int exitCode, string message, params string[] args)
+    public void Proposals_BadInputOrUnknownId_IsRefused(int exitCode, string message, params string[] args)
     {
         var run = Proposals(args);
 

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.Json;
 
 namespace WelsaTo.Cli.Tests;
 
@@ -64,4 +65,14 @@ public static class CliRunner
     }
 
     public static CliRun Run(params string[] args) => Run(null, null, args);
+
+    /// <summary>Asserts that the run succeeded and parses its stdout as JSON.</summary>
+    public static JsonElement Json(CliRun run)
+    {
+        Assert.True(run.ExitCode == 0, run.Stderr);
+        return JsonDocument.Parse(run.Stdout).RootElement;
+    }
+
+    /// <summary>A path in the temp folder, not yet created, named by the prefix and a new GUID.</summary>
+    public static string TempPath(string prefix) => Path.Combine(Path.GetTempPath(), prefix + Guid.NewGuid().ToString("N"));
 }

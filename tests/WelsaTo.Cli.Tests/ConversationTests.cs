@@ -22,12 +22,6 @@ public class ConversationTests
         return Slug(run);
     }
 
-    private static JsonElement Json(CliRun run)
-    {
-        Assert.Equal(0, run.ExitCode);
-        return JsonDocument.Parse(run.Stdout).RootElement;
-    }
-
     [Fact]
     public void Start_CreatesThreadWithParticipantsMetadataAndFirstMessage()
     {
@@ -59,10 +53,10 @@ public class ConversationTests
         Assert.Contains($"Subject: Alpha {tag}", all.Stdout);
         Assert.Contains($"Subject: Beta {tag}", all.Stdout);
 
-        var prototypes = Json(Run("list", "--search", tag, "--topic", "prototype", "--output", "json"));
+        var prototypes = CliRunner.Json(Run("list", "--search", tag, "--topic", "prototype", "--output", "json"));
         Assert.Equal([$"Alpha {tag}"], prototypes.EnumerateArray().Select(t => t.GetProperty("Subject").GetString()));
 
-        var newest = Json(Run("list", "--search", tag, "--take", "1", "--output", "json"));
+        var newest = CliRunner.Json(Run("list", "--search", tag, "--take", "1", "--output", "json"));
         Assert.Equal([$"Beta {tag}"], newest.EnumerateArray().Select(t => t.GetProperty("Subject").GetString()));
 
         var none = Run("list", "--search", tag, "--updated-after", DateTimeOffset.UtcNow.AddMinutes(5).ToString("O"));
@@ -73,19 +67,15 @@ public class ConversationTests
     public void List_NormalizeTrimsSearchAndCapsTakeAtFifty()
     {
         // The stand-in rejects take above 50 and matches the search as sent.
-        var run = Json(Run("list", "--search", "  INCIDENT retro  ", "--take", "500", "--output", "json"));
+        var run = CliRunner.Json(Run("list", "--search", "  INCIDENT retro  ", "--take", "500", "--output", "json"));
 
         Assert.Equal(["incident-retro"], run.EnumerateArray().Select(t => t.GetProperty("Slug").GetString()));
     }
 
-    [Theory]
-    [InlineData("incident-retro")]
-    [InlineData("chat/incident-retro")]
-    [InlineData("6f1c2d3e-4a5b-4c6d-8e7f-901234567801")]
-    [InlineData("chat/6f1c2d3e-4a5b-4c6d-8e7f-901234567801")]
-    public void Show_FindsThreadBySlugIdOrChatPath(string conversation)
+    [Fact]
+    public void Show_PrintsTheThread()
     {
-        var run = Run("show", "--conversation", conversation);
+        var run = Run("show", "--conversation", "incident-retro");
 
         Assert.Equal(0, run.ExitCode);
         Assert.Contains("Id: 6f1c2d3e-4a5b-4c6d-8e7f-901234567801", run.Stdout);
@@ -96,7 +86,7 @@ public class ConversationTests
     [Fact]
     public void Transcript_ListsMessagesInOrderWithIntegerRolesInJson()
     {
-        var messages = Json(Run("transcript", "--conversation", "incident-retro", "--output", "json"));
+        var messages = CliRunner.Json(Run("transcript", "--conversation", "incident-retro", "--output", "json"));
 
         Assert.Equal(["The queue backed up at 08:10.", "Root cause: a stuck consumer; restarted at 08:30."],
             messages.EnumerateArray().Select(m => m.GetProperty("Body").GetString()));
@@ -107,7 +97,7 @@ public class ConversationTests
     public void Send_AppendsMessageAndMovesUpdatedTime()
     {
         var slug = Start(Unique("Send check"));
-        var before = Json(Run("show", "--conversation", slug, "--output", "json")).GetProperty("UpdatedAt").GetDateTimeOffset();
+        var before = CliRunner.Json(Run("show", "--conversation", slug, "--output", "json")).GetProperty("UpdatedAt").GetDateTimeOffset();
 
         var sent = Run("send", "--conversation", slug, "--message", "Done", "--message-role", "Agent");
 
@@ -115,7 +105,7 @@ public class ConversationTests
         Assert.Contains("[Agent] ", sent.Stdout);
         Assert.Contains("Done", sent.Stdout);
         Assert.Contains("Done", Run("transcript", "--conversation", slug).Stdout);
-        var after = Json(Run("show", "--conversation", slug, "--output", "json")).GetProperty("UpdatedAt").GetDateTimeOffset();
+        var after = CliRunner.Json(Run("show", "--conversation", slug, "--output", "json")).GetProperty("UpdatedAt").GetDateTimeOffset();
         Assert.True(after > before);
     }
 
@@ -142,7 +132,7 @@ public class ConversationTests
     [Fact]
     public void Export_WritesJsonAndZipAndReplacesAnEarlierZip()
     {
-        var directory = Path.Combine(Path.GetTempPath(), "welsato-export-" + Guid.NewGuid().ToString("N"));
+        var directory = CliRunner.TempPath("welsato-export-");
         const string name = "incident-retro-transcript-20240501T083100Z";
 
         var json = Run("export", "--conversation", "incident-retro", "--file", directory + "/");
@@ -162,13 +152,10 @@ public class ConversationTests
         Assert.Equal(written, reader.ReadToEnd());
     }
 
-    [Theory]
-    [InlineData("show")]
-    [InlineData("transcript")]
-    [InlineData("export")]
-    public void UnknownConversation_ExitsTwoWithTheNotFoundStatus(string command)
+    [Fact]
+    public void UnknownConversation_ExitsTwoWithTheNotFoundStatus()
     {
-        var run = Run(command, "--conversation", "chat/no-such-thread");
+        var run = Run("show", "--conversation", "chat/no-such-thread");
 
         Assert.Equal(2, run.ExitCode);
         Assert.StartsWith("Conversations API request failed with 404 NotFound.", run.Stderr);

@@ -15,7 +15,7 @@ public class LocalFileJobsTests
 {
     private static string NewDirectory()
     {
-        var directory = Path.Combine(Path.GetTempPath(), "welsato-local-" + Guid.NewGuid().ToString("N"));
+        var directory = CliRunner.TempPath("welsato-local-");
         Directory.CreateDirectory(directory);
         return directory;
     }

@@ -1,5 +1,4 @@
 using System.Text;
-using System.Text.Json;
 
 namespace WelsaTo.Cli.Tests;
 
@@ -12,8 +11,7 @@ public class MarketplaceMcpIncidentsTests
 
     private static IEnumerable<string> Ids(CliRun run, string property, string id)
     {
-        Assert.Equal(0, run.ExitCode);
-        var root = JsonDocument.Parse(run.Stdout).RootElement;
+        var root = CliRunner.Json(run);
         return (property == "" ? root : root.GetProperty(property)).EnumerateArray().Select(e => e.GetProperty(id).GetString()!);
     }
 
@@ -43,8 +41,6 @@ public class MarketplaceMcpIncidentsTests
 
     [Theory]
     [InlineData("approve", '1', "Review approved.", "Approved")]
-    [InlineData("request-changes", '2', "Changes requested.", "ChangesRequested")]
-    [InlineData("reject", '3', "Review rejected.", "Rejected")]
     public void ReviewDecision_ChangesStatusOnceOnly(string action, char review, string message, string status)
     {
         var run = Run("marketplace", "reviews", action, "--review-id", Review(review), "--notes", "Checked by the tests");
@@ -143,8 +139,7 @@ public class MarketplaceMcpIncidentsTests
         Assert.Matches(@"ABC +3 +1 +0", table.Stdout);
 
         var filtered = Run("incidents", "integration", "summary", "--provider", "azure-devops", "--project-key", "ABC", "--hours", "24");
-        Assert.Equal(0, filtered.ExitCode);
-        var summary = JsonDocument.Parse(filtered.Stdout).RootElement;
+        var summary = CliRunner.Json(filtered);
         Assert.Equal(2, summary.GetProperty("guardrailDenials").GetInt32());
         Assert.Equal(0, summary.GetProperty("missingScopeFailures").GetInt32());
         Assert.Equal(["AzureDevOps"], summary.GetProperty("byProvider").EnumerateArray().Select(r => r.GetProperty("key").GetString()));

@@ -54,7 +54,7 @@ public class ProgramStartTests
     [Fact]
     public void Normalizer_ExpandsShortNameBeforeMovingIt()
     {
-        var directory = Path.Combine(Path.GetTempPath(), "welsato-n-" + Guid.NewGuid().ToString("N"));
+        var directory = CliRunner.TempPath("welsato-n-");
 
         var run = CliRunner.Run("-n", "short-name-agent", "agents", "init", "--directory", directory);
 
@@ -65,7 +65,7 @@ public class ProgramStartTests
     [Fact]
     public void WelsatoEnvironmentVariable_ReachesTheLiteralKey()
     {
-        var profileFile = Path.Combine(Path.GetTempPath(), "welsato-env-" + Guid.NewGuid().ToString("N"), "config.json");
+        var profileFile = Path.Combine(CliRunner.TempPath("welsato-env-"), "config.json");
         var environment = new Dictionary<string, string?>
         {
             ["WELSATO__PROFILE__FILE"] = profileFile,

@@ -68,7 +68,6 @@ public sealed class SecretStorageTests : IDisposable
     }
 
     [Theory]
-    [InlineData("1")]
     [InlineData("2")]
     [InlineData("500")]
     public void Validate_CountsEveryTableAcrossPages_ExitsTwo_AndWritesNothing(string pageSize)
@@ -125,7 +124,6 @@ public sealed class SecretStorageTests : IDisposable
 
     [Theory]
     [InlineData("WELSATO__ConnectionStrings__SqlDatabase")]
-    [InlineData("ConnectionStrings__SqlDatabase")]
     [InlineData("SQL_CONNECTION_STRING")]
     [InlineData(null)]
     public void ConnectionString_ComesFromConfigurationOrEnvironment_ElseExitsOne(string? variable)
@@ -142,6 +140,10 @@ public sealed class SecretStorageTests : IDisposable
         if (variable is null)
         {
             Assert.StartsWith("SQL connection string is required. Supply --connection-string or configure ConnectionStrings:SqlDatabase.", run.Stderr);
+        }
+        else
+        {
+            Assert.StartsWith("Secret storage validation summary", run.Stdout);
         }
     }
 

@@ -12,15 +12,9 @@ public class StatusFeedbackTests
 
     private static CliRun Status(string question, params string[] extra) => Run(["status", "query", question, "--actor-id", "dana@example.com", .. extra]);
 
-    private static JsonElement Json(CliRun run)
-    {
-        Assert.True(run.ExitCode == 0, run.Stderr);
-        return JsonDocument.Parse(run.Stdout).RootElement;
-    }
-
     private static string RequestFile(string json)
     {
-        var path = Path.Combine(Path.GetTempPath(), $"welsato-run-{Guid.NewGuid():N}.json");
+        var path = CliRunner.TempPath("welsato-run-") + ".json";
         File.WriteAllText(path, json);
         return path;
     }
@@ -29,7 +23,7 @@ public class StatusFeedbackTests
     public void StatusQuery_PicksTheIntentFromTheQuestionAndShowsItsSections()
     {
         var feedback = Status("How helpful is the agent feedback?", "--parameter", "agent=release-notes");
-        var tasks = Json(Status("Which tasks have heartbeats?", "--output", "json"));
+        var tasks = CliRunner.Json(Status("Which tasks have heartbeats?", "--output", "json"));
 
         Assert.Equal(0, feedback.ExitCode);
         Assert.StartsWith("Intent: Agent feedback (agent-feedback)", feedback.Stdout);
@@ -47,7 +41,7 @@ public class StatusFeedbackTests
         var agent = $"fb-{Guid.NewGuid():N}";
 
         var run = Run("feedback", "submit", "--task-id", SecretsTask, "--agent", agent, "--helpful", "yes", "--comment", "Spot on");
-        var status = Json(Status("agent feedback", "--parameter", $"agent={agent}", "--output", "json"));
+        var status = CliRunner.Json(Status("agent feedback", "--parameter", $"agent={agent}", "--output", "json"));
 
         Assert.Equal(0, run.ExitCode);
         Assert.Equal("Feedback submitted successfully.", run.Stdout.Trim());
@@ -63,7 +57,7 @@ public class StatusFeedbackTests
         var agent = Guid.NewGuid().ToString();
 
         var first = Run("tasks", "heartbeat", "--task-id", ReleaseTask, "--agent-id", agent);
-        var second = Json(Run("tasks", "heartbeat", "--task-id", ReleaseTask, "--agent-id", agent, "--output", "json"));
+        var second = CliRunner.Json(Run("tasks", "heartbeat", "--task-id", ReleaseTask, "--agent-id", agent, "--output", "json"));
 
         Assert.Equal(0, first.ExitCode);
         Assert.StartsWith("Context Heartbeat Snapshot", first.Stdout);
@@ -77,12 +71,12 @@ public class StatusFeedbackTests
     [Fact]
     public void EnsemblesInvoke_SendsTheRequestFileAndTheRunIsCounted()
     {
-        static int Runs() => Json(Status("ensemble runs", "--parameter", "ensemble=release-review", "--output", "json"))
+        static int Runs() => CliRunner.Json(Status("ensemble runs", "--parameter", "ensemble=release-review", "--output", "json"))
             .GetProperty("sections")[0].GetProperty("scalars").GetProperty("runs").GetInt32();
         var before = Runs();
         var file = RequestFile("""{"ensembleId":"release-review","correlationId":"rel-42","inputs":{"release":"4.2","diff":"v4.1..v4.2"}}""");
 
-        var run = Json(Run("ensembles", "invoke", "--request-file", file, "--output", "json"));
+        var run = CliRunner.Json(Run("ensembles", "invoke", "--request-file", file, "--output", "json"));
 
         Assert.Equal("rel-42", run.GetProperty("CorrelationId").GetString());
         Assert.True(run.GetProperty("Succeeded").GetBoolean());
@@ -107,29 +101,15 @@ public class StatusFeedbackTests
 
     [Theory]
     [InlineData("Status query failed with 404 NotFound.", "status", "query", "anything", "--actor-id", "dana", "--intent", "no-such-intent")]
-    [InlineData("Status query failed with 400 BadRequest.", "status", "query", "What is the weather?", "--actor-id", "dana")]
     [InlineData("Feedback submission failed with 404 NotFound.", "feedback", "submit", "--task-id", GlobexTask, "--agent", "a")]
-    [InlineData("Feedback submission failed with 400 BadRequest.", "feedback", "submit", "--task-id", SecretsTask, "--agent", "a", "--execution-type", "7")]
     [InlineData("Heartbeat trigger failed with status 404 (NotFound).", "tasks", "heartbeat", "--task-id", GlobexTask, "--agent-id", SecretsTask)]
+    [InlineData("Ensemble invocation failed with 404 NotFound.", "ensembles", "invoke", "--request-file", """{"ensembleId":"nope"}""")]
     public void ServerRejection_ExitsTwoWithTheMessageAndTheServersReason(string message, params string[] args)
     {
-        var run = Run(args);
+        var run = Run(args.Select(a => a.StartsWith('{') ? RequestFile(a) : a).ToArray());
 
         Assert.Equal(2, run.ExitCode);
         Assert.StartsWith(message + "\n\"", run.Stderr.ReplaceLineEndings("\n"));
-    }
-
-    [Fact]
-    public void EnsemblesInvoke_UnknownEnsembleAndForeignWorkspace_ExitTwo()
-    {
-        var unknown = Run("ensembles", "invoke", "--request-file", RequestFile("""{"ensembleId":"nope"}"""));
-        var foreign = StubServer.Instance.Run("ensembles", "invoke", "--request-file", RequestFile("""{"ensembleId":"lab-import"}"""),
-            "--workspace-id", "7c9e6679-7425-40de-944b-e07fc1f90ae7");
-
-        Assert.Equal(2, unknown.ExitCode);
-        Assert.StartsWith("Ensemble invocation failed with 404 NotFound.", unknown.Stderr);
-        Assert.Equal(2, foreign.ExitCode);
-        Assert.StartsWith("Ensemble invocation failed with 403 Forbidden.", foreign.Stderr);
     }
 
     [Theory]

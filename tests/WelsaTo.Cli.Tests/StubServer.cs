@@ -78,7 +78,7 @@ public sealed class StubServer
         {
             ["WELSATO__API__BASE_URL"] = BaseUrl,
             ["WELSATO__ACCESS__TOKEN"] = AcmeToken,
-            ["WELSATO__PROFILE__FILE"] = Path.Combine(Path.GetTempPath(), "welsato-" + Guid.NewGuid().ToString("N"), "config.json")
+            ["WELSATO__PROFILE__FILE"] = Path.Combine(CliRunner.TempPath("welsato-"), "config.json")
         };
         foreach (var (key, value) in environment)
         {

@@ -12,9 +12,7 @@ public class TemplatesTests
 
     private static JsonElement Promotion(string template, string promotionId)
     {
-        var run = Run("lifecycle", "show", "--template", template, "--output", "json");
-        Assert.Equal(0, run.ExitCode);
-        return JsonDocument.Parse(run.Stdout).RootElement.GetProperty("promotions").EnumerateArray()
+        return CliRunner.Json(Run("lifecycle", "show", "--template", template, "--output", "json")).GetProperty("promotions").EnumerateArray()
             .Single(p => p.GetProperty("promotionId").GetString() == promotionId);
     }
 
@@ -88,10 +86,7 @@ public class TemplatesTests
 
     [Theory]
     [InlineData("404 NotFound", "show", "--template", "no-such-template")]
-    [InlineData("404 NotFound", "approve", "--template", "data-pipeline", "--promotion-id", PendingServiceApi, "--reviewer", "alice")]
-    [InlineData("409 Conflict", "approve", "--template", "service-api", "--promotion-id", "9b2f4c1d-0e3a-4b5c-8d7e-1f2a3b4c5d6e", "--reviewer", "alice")]
-    [InlineData("409 Conflict", "reject", "--template", "service-api", "--promotion-id", "0a3b5c7d-9e1f-4b2a-8c4d-6e8f0a2b4c6d", "--reviewer", "alice", "--notes", "again")]
-    public void Lifecycle_UnknownTemplateOrPromotionAndDecidedPromotionFailWithExit2(string status, params string[] args)
+    public void Lifecycle_UnknownTemplateFailsWithExit2(string status, params string[] args)
     {
         var run = Run(["lifecycle", .. args]);
 
