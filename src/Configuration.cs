@@ -42,6 +42,7 @@ public static class Configuration
         {
             options.SingleLine = true;
             options.TimestampFormat = "yyyy-MM-ddTHH:mm:ss.fffZ ";
+            options.UseUtcTimestamp = true;
         });
 
         // Services get the fully built configuration, including any derived base URL.

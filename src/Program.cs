@@ -18,9 +18,12 @@ static async Task<int> RunAsync(string[] args)
     var hostBuilder = Configuration.CreateHostBuilder(normalizedArgs);
     using var host = hostBuilder.Build();
 
-    // The banner is written to standard output on every run, before any command output, so scripts
-    // reading stdout must skip it; it uses a 24-bit color escape and is reset at the end.
-    Console.WriteLine("\u001B[38;2;139;69;19m     ▄\n   █ █ █      ██████╗ ██████╗ ███████╗███████╗███████╗███████╗██████╗ ██████╗ ███████╗ █████╗ ██╗  ██╗ █████╗ ██╗\n ████████╗   ██╔════╝██╔═══██╗██╔════╝██╔════╝██╔════╝██╔════╝██╔══██╗██╔══██╗██╔════╝██╔══██╗██║ ██╔╝██╔══██╗██║\n █▄▄▄▄▄▄█║   ██║     ██║   ██║█████╗  █████╗  █████╗  █████╗  ██████╔╝██████╔╝█████╗  ███████║█████╔╝ ███████║██║\n ████████║   ██║     ██║   ██║██╔══╝  ██╔══╝  ██╔══╝  ██╔══╝  ██╔══██╗██╔══██╗██╔══╝  ██╔══██║██╔═██╗ ██╔══██║██║\n ████████╝   ╚██████╗╚██████╔╝██║     ██║     ███████╗███████╗██████╔╝██║  ██║███████╗██║  ██║██║  ██╗██║  ██║██║\n              ╚═════╝ ╚═════╝ ╚═╝     ╚═╝     ╚══════╝╚══════╝╚═════╝ ╚═╝  ╚═╝╚══════╝╚═╝  ╚═╝╚═╝  ╚═╝╚═╝  ╚═╝╚═╝\u001B[0m");
+    // The banner is written only when standard output is a terminal, so redirected output holds
+    // the command's output alone; it uses a 24-bit color escape and is reset at the end.
+    if (!Console.IsOutputRedirected)
+    {
+        Console.WriteLine("\u001B[38;2;139;69;19m     ▄\n   █ █ █      ██████╗ ██████╗ ███████╗███████╗███████╗███████╗██████╗ ██████╗ ███████╗ █████╗ ██╗  ██╗ █████╗ ██╗\n ████████╗   ██╔════╝██╔═══██╗██╔════╝██╔════╝██╔════╝██╔════╝██╔══██╗██╔══██╗██╔════╝██╔══██╗██║ ██╔╝██╔══██╗██║\n █▄▄▄▄▄▄█║   ██║     ██║   ██║█████╗  █████╗  █████╗  █████╗  ██████╔╝██████╔╝█████╗  ███████║█████╔╝ ███████║██║\n ████████║   ██║     ██║   ██║██╔══╝  ██╔══╝  ██╔══╝  ██╔══╝  ██╔══██╗██╔══██╗██╔══╝  ██╔══██║██╔═██╗ ██╔══██║██║\n ████████╝   ╚██████╗╚██████╔╝██║     ██║     ███████╗███████╗██████╔╝██║  ██║███████╗██║  ██║██║  ██╗██║  ██║██║\n              ╚═════╝ ╚═════╝ ╚═╝     ╚═╝     ╚══════╝╚══════╝╚═════╝ ╚═╝  ╚═╝╚══════╝╚═╝  ╚═╝╚═╝  ╚═╝╚═╝  ╚═╝╚═╝\u001B[0m");
+    }
 
     // No arguments is an error: usage goes to stderr and the exit code is 1, unlike an explicit
     // help request below.

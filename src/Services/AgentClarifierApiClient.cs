@@ -37,7 +37,7 @@ public sealed class AgentClarifierApiClient : IAgentClarifierApiClient
     {
         ArgumentNullException.ThrowIfNull(context);
 
-        var requestUri = new Uri(context.ApiBaseUri, $"/api/tasks/{context.TaskId:D}/clarifier");
+        var requestUri = new Uri(context.ApiBaseUri, $"api/tasks/{context.TaskId:D}/clarifier");
         using var request = new HttpRequestMessage(HttpMethod.Get, requestUri);
         ApplyHeaders(request, context.AccessToken);
 
@@ -53,7 +53,7 @@ public sealed class AgentClarifierApiClient : IAgentClarifierApiClient
         ArgumentNullException.ThrowIfNull(context);
         ArgumentNullException.ThrowIfNull(payload);
 
-        var requestUri = new Uri(context.ApiBaseUri, $"/api/tasks/{context.TaskId:D}/clarifier");
+        var requestUri = new Uri(context.ApiBaseUri, $"api/tasks/{context.TaskId:D}/clarifier");
         using var request = new HttpRequestMessage(HttpMethod.Post, requestUri)
         {
             Content = JsonContent.Create(payload, options: SerializerOptions)
@@ -73,7 +73,7 @@ public sealed class AgentClarifierApiClient : IAgentClarifierApiClient
         ArgumentNullException.ThrowIfNull(context);
         ArgumentNullException.ThrowIfNull(payload);
 
-        var requestUri = new Uri(context.ApiBaseUri, $"/api/tasks/{context.TaskId:D}/clarifier/responses");
+        var requestUri = new Uri(context.ApiBaseUri, $"api/tasks/{context.TaskId:D}/clarifier/responses");
         using var request = new HttpRequestMessage(HttpMethod.Post, requestUri)
         {
             Content = JsonContent.Create(payload, options: SerializerOptions)
@@ -93,7 +93,7 @@ public sealed class AgentClarifierApiClient : IAgentClarifierApiClient
         ArgumentNullException.ThrowIfNull(context);
         ArgumentNullException.ThrowIfNull(payload);
 
-        var requestUri = new Uri(context.ApiBaseUri, $"/api/tasks/{context.TaskId:D}/clarifier/resolve");
+        var requestUri = new Uri(context.ApiBaseUri, $"api/tasks/{context.TaskId:D}/clarifier/resolve");
         using var request = new HttpRequestMessage(HttpMethod.Post, requestUri)
         {
             Content = JsonContent.Create(payload, options: SerializerOptions)

@@ -34,7 +34,7 @@ public sealed class AgentMemoryTelemetryApiClient : IAgentMemoryTelemetryApiClie
 
         var endpoint = new Uri(
             request.ApiBaseUri,
-            $"/api/agent-memory/telemetry?workspaceId={request.WorkspaceId:D}");
+            $"api/agent-memory/telemetry?workspaceId={request.WorkspaceId:D}");
 
         using var message = new HttpRequestMessage(HttpMethod.Get, endpoint);
         // Clearing first makes the CLI identifier the only User-Agent product on the request.
@@ -160,8 +160,8 @@ public sealed class AgentMemoryTelemetryApiClient : IAgentMemoryTelemetryApiClie
             builder.Append(limit.ToString(CultureInfo.InvariantCulture));
         }
 
-        // The leading '/' drops any path on the base URI, as in the telemetry endpoint.
-        var path = $"/workspaces/{request.WorkspaceId:D}/agent-memory{builder}";
+        // The path is relative, so a base path that ends in "/" is kept, as in the telemetry endpoint.
+        var path = $"workspaces/{request.WorkspaceId:D}/agent-memory{builder}";
         return new Uri(request.ApiBaseUri, path);
     }
 }

@@ -201,8 +201,8 @@ public sealed class AgentMemoryTelemetryCommandHandler
     }
 
     /// <summary>
-    /// Tries the option, then configuration, then a localhost default; an option or configured
-    /// value that is not an absolute URI is skipped rather than rejected.
+    /// Tries the option, then configuration, then a localhost default; an option that is not an
+    /// absolute URI is rejected, a configured one is skipped.
     /// </summary>
     private Uri ResolveApiBaseUri(AgentMemoryTelemetryCliOptions options)
     {
@@ -210,6 +210,11 @@ public sealed class AgentMemoryTelemetryCommandHandler
             Uri.TryCreate(options.ApiBaseUrl.Trim(), UriKind.Absolute, out var optionUri))
         {
             return optionUri;
+        }
+
+        if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl))
+        {
+            throw new AgentMemoryTelemetryCliValidationException("--api-base-url must be an absolute URI.");
         }
 
         var configured = configuration["API__BASE_URL"];

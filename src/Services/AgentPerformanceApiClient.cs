@@ -82,7 +82,7 @@ public sealed class AgentPerformanceApiClient : IAgentPerformanceApiClient
 
     private static Uri BuildUri(AgentPerformanceApiContext context, string suffix, string? agent, string? taskType)
     {
-        var path = $"/api/workspaces/{context.WorkspaceId:D}/analytics/agent-performance{suffix}";
+        var path = $"api/workspaces/{context.WorkspaceId:D}/analytics/agent-performance{suffix}";
         // Filters are added only when they are not blank, so an empty filter never produces an
         // "agent=" parameter.
         var query = new Dictionary<string, string?>(StringComparer.OrdinalIgnoreCase);

@@ -171,11 +171,16 @@ public class AgentPerformanceCommandHandler
 
     private Uri ResolveApiBaseUri(AgentPerformanceCliOptions options)
     {
-        // A given URL that is not absolute is silently ignored and configuration is tried next,
-        // not reported as an error.
+        // A given URL that is not absolute is reported as an error; without one, configuration is
+        // tried next.
         if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl) && Uri.TryCreate(options.ApiBaseUrl.Trim(), UriKind.Absolute, out var uri))
         {
             return uri;
+        }
+
+        if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl))
+        {
+            throw new AgentPerformanceCliValidationException("--api-base-url must be an absolute URI.");
         }
 
         var configured = _configuration["API__BASE_URL"];

@@ -295,12 +295,17 @@ public sealed class AuthCommandHandler
 
     private Uri ResolveApiBaseUri(AuthCliOptions options)
     {
-        // A base URL option that is not a valid absolute URI is silently skipped in favour of
-        // configuration, then the local default.
+        // A base URL option that is not a valid absolute URI is an error; without one,
+        // configuration and then the local default are used.
         if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl) &&
             Uri.TryCreate(options.ApiBaseUrl.Trim(), UriKind.Absolute, out var fromOptions))
         {
             return fromOptions;
+        }
+
+        if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl))
+        {
+            throw new AuthCliValidationException("--api-base-url must be an absolute URI.");
         }
 
         var fromConfiguration = _configuration["API__BASE_URL"];

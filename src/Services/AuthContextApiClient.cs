@@ -30,7 +30,7 @@ public sealed class AuthContextApiClient : IAuthContextApiClient
     {
         ArgumentNullException.ThrowIfNull(request);
 
-        var requestUri = new Uri(request.ApiBaseUri, "/api/auth/context");
+        var requestUri = new Uri(request.ApiBaseUri, "api/auth/context");
 
         using var httpRequest = new HttpRequestMessage(HttpMethod.Get, requestUri);
         // Clearing first keeps only this tool's agent value if the client was created with

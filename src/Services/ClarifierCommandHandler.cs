@@ -237,14 +237,19 @@ public sealed class ClarifierCommandHandler
 
     /// <summary>
     /// The first usable absolute URI wins, in this order: the option, CLARIFIER__API__BASE_URL,
-    /// API__BASE_URL, then the local default. A relative or malformed value at one level is passed
-    /// over silently, and the next level is tried.
+    /// API__BASE_URL, then the local default. A relative or malformed option is an error; such a
+    /// configured value is passed over silently, and the next level is tried.
     /// </summary>
     private Uri ResolveApiBaseUri(ClarifierCliOptions options)
     {
         if (TryCreateUri(options.ApiBaseUrl, out var direct))
         {
             return direct;
+        }
+
+        if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl))
+        {
+            throw new ClarifierCliValidationException("--api-base-url must be an absolute URI.");
         }
 
         if (TryCreateUri(_configuration["CLARIFIER__API__BASE_URL"], out var configured))

@@ -36,9 +36,8 @@ public sealed class ConversationApiClient : IConversationApiClient
         ArgumentNullException.ThrowIfNull(context);
         ArgumentNullException.ThrowIfNull(request);
 
-        // A relative URI that starts with "/" replaces the whole path of the base URI, so any path
-        // prefix on ApiBaseUri is not kept here.
-        var requestUri = new Uri(context.ApiBaseUri, "/api/conversations");
+        // The base path is kept, as in the other conversation endpoints.
+        var requestUri = new UriBuilder(context.ApiBaseUri) { Path = CombinePaths(context.ApiBaseUri.AbsolutePath, "/api/conversations") }.Uri;
         using var message = new HttpRequestMessage(HttpMethod.Post, requestUri);
         message.Content = JsonContent.Create(request);
         ApplyHeaders(message, context.AccessToken);
@@ -94,7 +93,7 @@ public sealed class ConversationApiClient : IConversationApiClient
             parameters["updatedAfter"] = normalized.UpdatedAfter.Value.ToString("O", CultureInfo.InvariantCulture);
         }
 
-        var baseUri = new Uri(context.ApiBaseUri, "/api/conversations");
+        var baseUri = new UriBuilder(context.ApiBaseUri) { Path = CombinePaths(context.ApiBaseUri.AbsolutePath, "/api/conversations") }.Uri;
         var requestUri = QueryHelpers.AddQueryString(baseUri.ToString(), parameters);
 
         using var message = new HttpRequestMessage(HttpMethod.Get, requestUri);

@@ -295,14 +295,19 @@ public sealed class ConversationCommandHandler
     }
 
     /// <summary>
-    /// The order is the command-line URL, then the configured URL, then the local default. A value
-    /// that is not an absolute URI is skipped silently rather than rejected.
+    /// The order is the command-line URL, then the configured URL, then the local default. A
+    /// command-line value that is not an absolute URI is rejected; a configured one is skipped.
     /// </summary>
     private Uri ResolveApiBaseUri(ConversationCliOptions options)
     {
         if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl) && Uri.TryCreate(options.ApiBaseUrl.Trim(), UriKind.Absolute, out var providedUri))
         {
             return providedUri;
+        }
+
+        if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl))
+        {
+            throw new ConversationCliValidationException("--api-base-url must be an absolute URI.");
         }
 
         var configured = _configuration["API__BASE_URL"];

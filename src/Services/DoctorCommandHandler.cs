@@ -106,6 +106,11 @@ public sealed class DoctorCommandHandler
             return overrideUri;
         }
 
+        if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl))
+        {
+            throw new DoctorCliValidationException("--api-base-url must be an absolute URI.");
+        }
+
         var configured = _configuration["API__BASE_URL"];
         if (!string.IsNullOrWhiteSpace(configured) && Uri.TryCreate(configured.Trim(), UriKind.Absolute, out var configuredUri))
         {

@@ -26,7 +26,7 @@ public sealed class EnsembleInvocationApiClient : IEnsembleInvocationApiClient
         ArgumentNullException.ThrowIfNull(context);
         ArgumentNullException.ThrowIfNull(request);
 
-        var endpoint = new Uri(context.ApiBaseUri, $"/api/workspaces/{context.WorkspaceId:D}/ensembles/invoke");
+        var endpoint = new Uri(context.ApiBaseUri, $"api/workspaces/{context.WorkspaceId:D}/ensembles/invoke");
 
         // The request holds the request file's properties as extension data, so the body is the
         // file's JSON object as the user wrote it.

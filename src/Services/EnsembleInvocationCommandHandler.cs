@@ -152,11 +152,16 @@ public class EnsembleInvocationCommandHandler
 
     private Uri ResolveApiBaseUri(EnsembleInvocationCliOptions options)
     {
-        // An override that is not an absolute URI is silently ignored and the configured or
-        // default base is used instead.
+        // An override that is not an absolute URI is an error; without one, the configured or
+        // default base is used.
         if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl) && Uri.TryCreate(options.ApiBaseUrl.Trim(), UriKind.Absolute, out var overrideUri))
         {
             return overrideUri;
+        }
+
+        if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl))
+        {
+            throw new EnsembleInvocationCliValidationException("--api-base-url must be an absolute URI.");
         }
 
         var configured = _configuration["API__BASE_URL"];

@@ -27,7 +27,7 @@ public sealed class FeedbackApiClient : IFeedbackApiClient
     {
         ArgumentNullException.ThrowIfNull(request);
 
-        var relativePath = new Uri($"/workspaces/{request.WorkspaceId:D}/feedback", UriKind.Relative);
+        var relativePath = new Uri($"workspaces/{request.WorkspaceId:D}/feedback", UriKind.Relative);
         var absoluteUri = new Uri(request.ApiBaseUri, relativePath);
         using var message = new HttpRequestMessage(HttpMethod.Post, absoluteUri);
         message.Content = JsonContent.Create(request.Payload);

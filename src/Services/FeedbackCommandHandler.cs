@@ -290,14 +290,16 @@ public class FeedbackCommandHandler
 
     private Uri ResolveApiBaseUri(FeedbackCliOptions options)
     {
-        // An invalid CLI URL is silently ignored here and falls back to configuration, then to the
-        // local default.
+        // An invalid CLI URL is a validation error; without one, configuration and then the local
+        // default are used.
         if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl))
         {
             if (Uri.TryCreate(options.ApiBaseUrl.Trim(), UriKind.Absolute, out var cliBaseUri))
             {
                 return cliBaseUri;
             }
+
+            throw new FeedbackCliValidationException("--api-base-url must be an absolute URI.");
         }
 
         var configuredBaseUrl = configuration["API__BASE_URL"];

@@ -123,7 +123,7 @@ public sealed class IntegrationIncidentsApiClient : IIntegrationIncidentsApiClie
             query["projectKey"] = filter.ProjectKey;
         }
 
-        var resource = $"/api/admin/integration-incidents{suffix}";
+        var resource = $"api/admin/integration-incidents{suffix}";
         var pathAndQuery = QueryHelpers.AddQueryString(resource, query);
         return new Uri(baseUri, pathAndQuery);
     }

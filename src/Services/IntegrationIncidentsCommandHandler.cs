@@ -161,12 +161,17 @@ public class IntegrationIncidentsCommandHandler
     }
     private Uri ResolveApiBaseUri(IntegrationIncidentsCliOptions options)
     {
-        // A malformed argument URL falls through silently to configuration and then to the
-        // localhost default, with no validation error.
+        // A malformed argument URL is a validation error; without one, configuration and then the
+        // localhost default are used.
         if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl) &&
             Uri.TryCreate(options.ApiBaseUrl.Trim(), UriKind.Absolute, out var argumentUri))
         {
             return argumentUri;
+        }
+
+        if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl))
+        {
+            throw new IntegrationIncidentsCliValidationException("--api-base-url must be an absolute URI.");
         }
 
         var configured = _configuration["API__BASE_URL"];

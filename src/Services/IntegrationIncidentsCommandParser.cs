@@ -260,11 +260,11 @@ Options:
     private static bool TryParseProvider(string value, out ProjectSystemType provider)
     {
         // Dashes and underscores are removed first, so "azure-devops" and "AZURE_DEVOPS" both
-        // parse as AzureDevOps. Numeric strings also pass Enum.TryParse.
+        // parse as AzureDevOps. Numeric strings pass Enum.TryParse, so the value must be defined.
         string normalized = value
             .Replace("-", string.Empty, StringComparison.Ordinal)
             .Replace("_", string.Empty, StringComparison.Ordinal);
 
-        return Enum.TryParse(normalized, ignoreCase: true, out provider);
+        return Enum.TryParse(normalized, ignoreCase: true, out provider) && Enum.IsDefined(provider);
     }
 }

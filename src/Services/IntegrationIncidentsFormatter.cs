@@ -35,7 +35,7 @@ public sealed class IntegrationIncidentsFormatter
     private static string FormatTable(IntegrationIncidentSummaryCliDto summary)
     {
         // Column widths here must match the header text: 32-character key, then right-aligned
-        // counts of widths 10, 14 and 7. Longer keys push the other columns to the right.
+        // counts of widths 10, 13 and 7. Longer keys push the other columns to the right.
         List<string> lines =
         [
             $"Guardrail denials: {summary.GuardrailDenials}",
@@ -47,7 +47,7 @@ public sealed class IntegrationIncidentsFormatter
         ];
 
         lines.AddRange(summary.ByProvider.Select(row =>
-            $"{row.Key,-32} {row.GuardrailDenials,10}   {row.MissingScopeFailures,14}   {row.ConfigurationExports,7}"));
+            $"{row.Key,-32} {row.GuardrailDenials,10}   {row.MissingScopeFailures,13}   {row.ConfigurationExports,7}"));
 
         lines.Add(string.Empty);
         lines.Add("By project:");
@@ -55,7 +55,7 @@ public sealed class IntegrationIncidentsFormatter
 
         // Rows keep the order of the summary collections; nothing here sorts them.
         lines.AddRange(summary.ByProject.Select(row =>
-            $"{row.Key,-32} {row.GuardrailDenials,10}   {row.MissingScopeFailures,14}   {row.ConfigurationExports,7}"));
+            $"{row.Key,-32} {row.GuardrailDenials,10}   {row.MissingScopeFailures,13}   {row.ConfigurationExports,7}"));
 
         return string.Join(Environment.NewLine, lines);
     }

@@ -36,7 +36,7 @@ public sealed class MarketplaceListingExecutionApiClient : IMarketplaceListingEx
 
         // The tenant GUID uses the "D" format (hyphens, no braces). ListingId is inserted without
         // escaping.
-        var segment = $"/api/publisher/tenants/{context.TenantId:D}/marketplace/listings/{context.ListingId}/execution";
+        var segment = $"api/publisher/tenants/{context.TenantId:D}/marketplace/listings/{context.ListingId}/execution";
         var requestUri = new Uri(context.ApiBaseUri, segment);
 
         using var message = new HttpRequestMessage(HttpMethod.Put, requestUri)

@@ -200,12 +200,17 @@ public sealed class MarketplaceListingExecutionCommandHandler
 
     private Uri ResolveApiBaseUri(MarketplaceListingExecutionCliOptions options)
     {
-        // A malformed or relative URL on the command line is silently ignored and configuration is
-        // tried next, instead of failing.
+        // A malformed or relative URL on the command line fails; without one, configuration is
+        // tried next.
         if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl) &&
             Uri.TryCreate(options.ApiBaseUrl.Trim(), UriKind.Absolute, out var uri))
         {
             return uri;
+        }
+
+        if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl))
+        {
+            throw new MarketplaceListingExecutionCliValidationException("--api-base-url must be an absolute URI.");
         }
 
         var configured = _configuration["API__BASE_URL"]

@@ -55,7 +55,7 @@ public sealed class MarketplaceReviewApiClient : IMarketplaceReviewApiClient
 
         // AddQueryString returns the path unchanged when the dictionary is empty, so a blank
         // status lists every review with no "?status=" suffix.
-        var relativePath = QueryHelpers.AddQueryString("/api/admin/marketplace/reviews", query);
+        var relativePath = QueryHelpers.AddQueryString("api/admin/marketplace/reviews", query);
         var requestUri = new Uri(context.ApiBaseUri, relativePath);
 
         using var requestMessage = new HttpRequestMessage(HttpMethod.Get, requestUri);
@@ -96,7 +96,7 @@ public sealed class MarketplaceReviewApiClient : IMarketplaceReviewApiClient
         ArgumentNullException.ThrowIfNull(context);
         // The "D" format gives the hyphenated 36-character form, for example
         // 00000000-0000-0000-0000-000000000000 for an empty Guid.
-        var relativePath = $"/api/admin/marketplace/reviews/{reviewId:D}";
+        var relativePath = $"api/admin/marketplace/reviews/{reviewId:D}";
         var requestUri = new Uri(context.ApiBaseUri, relativePath);
 
         using var requestMessage = new HttpRequestMessage(HttpMethod.Get, requestUri);
@@ -150,7 +150,7 @@ public sealed class MarketplaceReviewApiClient : IMarketplaceReviewApiClient
 
         // The action segment is one of "approve", "request-changes" or "reject", passed by the
         // three public decision methods.
-        var relativePath = $"/api/admin/marketplace/reviews/{reviewId:D}/{action}";
+        var relativePath = $"api/admin/marketplace/reviews/{reviewId:D}/{action}";
         var requestUri = new Uri(context.ApiBaseUri, relativePath);
 
         using var requestMessage = new HttpRequestMessage(HttpMethod.Post, requestUri)

@@ -189,14 +189,19 @@ public sealed class MarketplaceReviewCommandHandler
     }
 
     /// <summary>
-    /// An option value that is not an absolute URI is ignored and configuration is tried instead,
-    /// with no error. The last fallback is a fixed local address, so this never fails.
+    /// An option value that is not an absolute URI is an error; without one, configuration is
+    /// tried. The last fallback is a fixed local address.
     /// </summary>
     private Uri ResolveApiBaseUri(MarketplaceReviewCliOptions options)
     {
         if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl) && Uri.TryCreate(options.ApiBaseUrl.Trim(), UriKind.Absolute, out Uri? fromOption))
         {
             return fromOption;
+        }
+
+        if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl))
+        {
+            throw new MarketplaceReviewCliValidationException("--api-base-url must be an absolute URI.");
         }
 
         string? configured = _configuration["API__BASE_URL"] ?? _configuration["WelsaTo__Api__BaseUrl"];

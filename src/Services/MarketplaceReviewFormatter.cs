@@ -59,15 +59,15 @@ public static class MarketplaceReviewFormatter
                 tableBuilder.AppendLine("Marketplace Reviews");
                 tableBuilder.AppendLine();
                 // The header spacing assumes 36-character GUIDs and the pad widths below. Change
-                // the header, the pads and the 118-dash rule together.
-                tableBuilder.AppendLine("ID                                   Tenant                             Status              Submitted              Updated");
-                tableBuilder.AppendLine(new string('-', 118));
+                // the header, the pads and the 134-dash rule together.
+                tableBuilder.AppendLine("ID                                   Tenant                               Status             Submitted            Updated");
+                tableBuilder.AppendLine(new string('-', 134));
 
                 foreach (var review in result.Reviews)
                 {
                     tableBuilder.Append(review.Id);
                     tableBuilder.Append(' ');
-                    tableBuilder.Append(review.TenantId.ToString().PadRight(34));
+                    tableBuilder.Append(review.TenantId.ToString().PadRight(36));
                     tableBuilder.Append(' ');
                     // Status is padded to 18 but never cut, so a longer value pushes the later
                     // columns out of line.

@@ -40,7 +40,7 @@ public sealed class McpAgentsApiClient : IMcpAgentsApiClient
     {
         ArgumentNullException.ThrowIfNull(context);
 
-        var endpoint = new Uri(context.ApiBaseUri, "/api/mcp/agents");
+        var endpoint = new Uri(context.ApiBaseUri, "api/mcp/agents");
         return SendAsync(context, endpoint, ct);
     }
 
@@ -52,7 +52,7 @@ public sealed class McpAgentsApiClient : IMcpAgentsApiClient
 
         // The capability is escaped so characters such as spaces, ampersands or equals signs stay
         // inside the single query value.
-        var endpoint = new Uri(context.ApiBaseUri, $"/api/mcp/agents/by-capability?capability={Uri.EscapeDataString(capability)}");
+        var endpoint = new Uri(context.ApiBaseUri, $"api/mcp/agents/by-capability?capability={Uri.EscapeDataString(capability)}");
         return SendAsync(context, endpoint, ct);
     }
 
@@ -69,7 +69,7 @@ public sealed class McpAgentsApiClient : IMcpAgentsApiClient
 
         var endpoint = new Uri(
             context.ApiBaseUri,
-            $"/api/mcp/agents/match?capability={Uri.EscapeDataString(capability)}&repositoryType={Uri.EscapeDataString(repositoryType)}");
+            $"api/mcp/agents/match?capability={Uri.EscapeDataString(capability)}&repositoryType={Uri.EscapeDataString(repositoryType)}");
 
         return SendAsync(context, endpoint, ct);
     }
@@ -80,7 +80,7 @@ public sealed class McpAgentsApiClient : IMcpAgentsApiClient
         ArgumentNullException.ThrowIfNull(context);
         ArgumentException.ThrowIfNullOrWhiteSpace(repositoryType);
 
-        var endpoint = new Uri(context.ApiBaseUri, $"/api/mcp/agents/by-repository?repositoryType={Uri.EscapeDataString(repositoryType)}");
+        var endpoint = new Uri(context.ApiBaseUri, $"api/mcp/agents/by-repository?repositoryType={Uri.EscapeDataString(repositoryType)}");
         return SendAsync(context, endpoint, ct);
     }
 

@@ -189,11 +189,16 @@ public class McpAgentsCommandHandler
 
     private Uri ResolveApiBaseUri(McpAgentsCliOptions options)
     {
-        // A value that is not an absolute URI is silently skipped, and resolution falls back to
+        // A value that is not an absolute URI is an error; without one, resolution falls back to
         // configuration and then the local default.
         if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl) && Uri.TryCreate(options.ApiBaseUrl.Trim(), UriKind.Absolute, out var overrideUri))
         {
             return overrideUri;
+        }
+
+        if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl))
+        {
+            throw new McpAgentsCliValidationException("--api-base-url must be an absolute URI.");
         }
 
         var configured = _configuration["API__BASE_URL"];

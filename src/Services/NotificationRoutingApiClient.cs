@@ -30,9 +30,8 @@ public sealed class NotificationRoutingApiClient : INotificationRoutingApiClient
     {
         ArgumentNullException.ThrowIfNull(context);
 
-        // The path starts with "/", so it replaces any path already on ApiBaseUri and keeps only
-        // its scheme, host and port.
-        var requestUri = new Uri(context.ApiBaseUri, $"/admin/workspaces/{context.WorkspaceId:D}/notifications/routing");
+        // The path is relative, so it is appended to a base path that ends in "/".
+        var requestUri = new Uri(context.ApiBaseUri, $"admin/workspaces/{context.WorkspaceId:D}/notifications/routing");
         using var message = new HttpRequestMessage(HttpMethod.Get, requestUri);
         ApplyHeaders(message, context.AccessToken);
 
@@ -79,7 +78,7 @@ public sealed class NotificationRoutingApiClient : INotificationRoutingApiClient
         ArgumentNullException.ThrowIfNull(context);
         ArgumentNullException.ThrowIfNull(ruleSet);
 
-        var requestUri = new Uri(context.ApiBaseUri, $"/admin/workspaces/{context.WorkspaceId:D}/notifications/routing");
+        var requestUri = new Uri(context.ApiBaseUri, $"admin/workspaces/{context.WorkspaceId:D}/notifications/routing");
         // Defaults are filled in before serialization, so the PUT body never carries the gaps
         // EnsureDefaults fills.
         ruleSet.EnsureDefaults();
@@ -323,11 +322,16 @@ public class NotificationRoutingCommandHandler
 
     private Uri ResolveApiBaseUri(NotificationRoutingCliOptions options)
     {
-        // A command-line URL that is not absolute is skipped silently and configuration is tried
-        // next; this method never throws for a bad value unless the fallback too fails to parse.
+        // A command-line URL that is not absolute is an error; without one, configuration is tried
+        // next.
         if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl) && Uri.TryCreate(options.ApiBaseUrl.Trim(), UriKind.Absolute, out var supplied))
         {
             return supplied;
+        }
+
+        if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl))
+        {
+            throw new NotificationRoutingCliValidationException("--api-base-url must be an absolute URI.");
         }
 
         var configured = _configuration["API__BASE_URL"];

@@ -45,9 +45,8 @@ public sealed class OutcomeLearningApiClient : IOutcomeLearningApiClient
             query["status"] = status.Trim();
         }
 
-        var pathAndQuery = QueryHelpers.AddQueryString("/api/outcome-learning/proposals", query);
-        // The path starts with "/", so it replaces any path already in ApiBaseUri; only scheme,
-        // host and port of the base are kept.
+        var pathAndQuery = QueryHelpers.AddQueryString("api/outcome-learning/proposals", query);
+        // The path is relative, so it is appended to a base path that ends in "/".
         var requestUri = new Uri(context.ApiBaseUri, pathAndQuery);
 
         using var request = new HttpRequestMessage(HttpMethod.Get, requestUri);
@@ -116,7 +115,7 @@ public sealed class OutcomeLearningApiClient : IOutcomeLearningApiClient
 
         // The action word becomes the last path segment, e.g.
         // ".../proposals/{id}/approve?workspaceId=...".
-        var pathAndQuery = QueryHelpers.AddQueryString($"/api/outcome-learning/proposals/{proposalId:D}/{action}", query);
+        var pathAndQuery = QueryHelpers.AddQueryString($"api/outcome-learning/proposals/{proposalId:D}/{action}", query);
         var requestUri = new Uri(context.ApiBaseUri, pathAndQuery);
 
         using var request = new HttpRequestMessage(HttpMethod.Post, requestUri)

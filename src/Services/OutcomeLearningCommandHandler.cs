@@ -266,6 +266,11 @@ public class OutcomeLearningCommandHandler
             return providedUri;
         }
 
+        if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl))
+        {
+            throw new OutcomeLearningCliValidationException("--api-base-url must be an absolute URI.");
+        }
+
         var configured = _configuration["API__BASE_URL"]
                           ?? _configuration["WelsaTo__Api__BaseUrl"];
 

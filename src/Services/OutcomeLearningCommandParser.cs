@@ -75,9 +75,9 @@ public static class OutcomeLearningCommandParser
         if ((command == OutcomeLearningCommand.List &&
              !string.Equals(subCommand, "list", StringComparison.OrdinalIgnoreCase)) ||
             (command != OutcomeLearningCommand.List &&
-             subCommand != "approve" &&
-             subCommand != "reject" &&
-             subCommand != "expire"))
+             !string.Equals(subCommand, "approve", StringComparison.OrdinalIgnoreCase) &&
+             !string.Equals(subCommand, "reject", StringComparison.OrdinalIgnoreCase) &&
+             !string.Equals(subCommand, "expire", StringComparison.OrdinalIgnoreCase)))
         {
             return OutcomeLearningCommandParseResult.Failure(
                 $"Unsupported proposals subcommand '{subCommand}'.",

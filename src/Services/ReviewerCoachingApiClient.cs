@@ -57,9 +57,8 @@ public sealed class ReviewerCoachingApiClient : IReviewerCoachingApiClient
             ["responseTimeThresholdSeconds"] = options.ResponseTimeThresholdSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture)
         };
 
-        var relativePath = QueryHelpers.AddQueryString("/api/admin/reviewer-coaching/export", query);
-        // The path starts with "/", so any path segment in the base URI is replaced rather than
-        // appended to.
+        var relativePath = QueryHelpers.AddQueryString("api/admin/reviewer-coaching/export", query);
+        // The path is relative, so it is appended to a base path that ends in "/".
         return new Uri(apiBaseUri, relativePath);
     }
 

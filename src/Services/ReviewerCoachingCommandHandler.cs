@@ -166,12 +166,17 @@ public class ReviewerCoachingCommandHandler
 
     private Uri ResolveApiBaseUri(ReviewerCoachingCliOptions options)
     {
-        // An argument that is not an absolute URI is silently ignored and the configured or
-        // fallback URL is used instead.
+        // An argument that is not an absolute URI is an error; without one, the configured or
+        // fallback URL is used.
         if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl)
             && Uri.TryCreate(options.ApiBaseUrl.Trim(), UriKind.Absolute, out var parsed))
         {
             return parsed;
+        }
+
+        if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl))
+        {
+            throw new ReviewerCoachingCliValidationException("--api-base-url must be an absolute URI.");
         }
 
         var configured = configuration["API__BASE_URL"];

@@ -28,7 +28,7 @@ public sealed class StatusQueryApiClient : IStatusQueryApiClient
     {
         ArgumentNullException.ThrowIfNull(request);
 
-        var endpoint = new Uri(request.ApiBaseUri, $"/workspaces/{request.WorkspaceId:D}/status/queries");
+        var endpoint = new Uri(request.ApiBaseUri, $"workspaces/{request.WorkspaceId:D}/status/queries");
         using var message = new HttpRequestMessage(HttpMethod.Post, endpoint)
         {
             Content = JsonContent.Create(request.Payload)

@@ -132,9 +132,8 @@ public class StatusQueryCommandHandler
   {
     ArgumentNullException.ThrowIfNull(options);
 
-    // QueryText is dereferenced directly, so a null query text throws NullReferenceException here
-    // and lands in the catch-all as exit code 3, not as a validation error.
-    var queryText = options.QueryText.Trim();
+    // A null query text counts as missing, like a blank one.
+    var queryText = options.QueryText?.Trim();
     if (string.IsNullOrWhiteSpace(queryText))
     {
       throw new StatusQueryCliValidationException("Query text is required.");
@@ -317,11 +316,16 @@ public class StatusQueryCommandHandler
 
   private Uri ResolveApiBaseUri(StatusQueryCliOptions options)
   {
-    // An explicit URL that fails to parse as absolute is silently skipped in favour of
-    // configuration or the default, rather than reported.
+    // An explicit URL that fails to parse as absolute is reported; without one, configuration
+    // or the default is used.
     if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl) && Uri.TryCreate(options.ApiBaseUrl.Trim(), UriKind.Absolute, out var explicitBase))
     {
       return explicitBase;
+    }
+
+    if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl))
+    {
+      throw new StatusQueryCliValidationException("--api-base-url must be an absolute URI.");
     }
 
     var configurationApiBase = configuration["API__BASE_URL"];

@@ -24,7 +24,7 @@ public sealed class TaskHeartbeatApiClient : ITaskHeartbeatApiClient
         ArgumentNullException.ThrowIfNull(context);
         ArgumentNullException.ThrowIfNull(request);
 
-        var endpoint = new Uri(context.ApiBaseUri, $"/api/tasks/{context.TaskId:D}/context/heartbeat");
+        var endpoint = new Uri(context.ApiBaseUri, $"api/tasks/{context.TaskId:D}/context/heartbeat");
 
         using var message = new HttpRequestMessage(HttpMethod.Post, endpoint)
         {

@@ -164,11 +164,16 @@ public class TaskHeartbeatCommandHandler
 
     private Uri ResolveApiBaseUri(TaskHeartbeatCliOptions options)
     {
-        // An override that is not an absolute URI is silently ignored and the configured or
-        // default base is used instead.
+        // An override that is not an absolute URI is an error; without one, the configured or
+        // default base is used.
         if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl) && Uri.TryCreate(options.ApiBaseUrl.Trim(), UriKind.Absolute, out var overrideUri))
         {
             return overrideUri;
+        }
+
+        if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl))
+        {
+            throw new TaskHeartbeatCliValidationException("--api-base-url must be an absolute URI.");
         }
 
         var configured = _configuration["API__BASE_URL"];

@@ -36,7 +36,7 @@ public sealed class TaskRoutingApiClient : ITaskRoutingApiClient
         ArgumentNullException.ThrowIfNull(context);
         ArgumentNullException.ThrowIfNull(workItem);
 
-        var endpoint = new Uri(context.ApiBaseUri, "/api/tasks");
+        var endpoint = new Uri(context.ApiBaseUri, "api/tasks");
         using var message = new HttpRequestMessage(HttpMethod.Post, endpoint);
         message.Content = JsonContent.Create(workItem, options: SerializerOptions);
 

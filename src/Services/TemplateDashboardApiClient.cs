@@ -35,9 +35,9 @@ public sealed class TemplateDashboardApiClient : ITemplateDashboardApiClient
     {
         ArgumentNullException.ThrowIfNull(context);
         
-        // The GUID uses the "D" format (hyphenated, no braces). As with task routing, the leading
-        // slash discards any path on the base URI.
-        var endpoint = new Uri(context.ApiBaseUri, $"/api/workspaces/{context.WorkspaceId:D}/templates/dashboard");
+        // The GUID uses the "D" format (hyphenated, no braces). As with task routing, the path is
+        // relative, so a base path that ends in "/" is kept.
+        var endpoint = new Uri(context.ApiBaseUri, $"api/workspaces/{context.WorkspaceId:D}/templates/dashboard");
         using var message = new HttpRequestMessage(HttpMethod.Get, endpoint);
         ApplyHeaders(message, context.AccessToken);
 

@@ -159,11 +159,15 @@ public class TemplateDashboardCommandHandler
 
     private Uri ResolveApiBaseUri(TemplateDashboardCliOptions options)
     {
-        // An invalid command-line URL is silently ignored and the next source is tried, not
-        // reported.
+        // An invalid command-line URL is reported; without one, the next source is tried.
         if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl) && Uri.TryCreate(options.ApiBaseUrl.Trim(), UriKind.Absolute, out var cliUri))
         {
             return cliUri;
+        }
+
+        if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl))
+        {
+            throw new TemplateDashboardCliValidationException("--api-base-url must be an absolute URI.");
         }
 
         var configured = _configuration["API__BASE_URL"];

@@ -38,7 +38,7 @@ public sealed class TemplateLifecycleApiClient : ITemplateLifecycleApiClient
         ArgumentNullException.ThrowIfNull(context);
         // The GUID is formatted with "D" (hyphenated) and the template name is percent-escaped, so
         // slashes or spaces in a name stay inside one path segment.
-        var path = $"/api/workspaces/{context.WorkspaceId:D}/templates/lifecycle/{Uri.EscapeDataString(context.TemplateName)}";
+        var path = $"api/workspaces/{context.WorkspaceId:D}/templates/lifecycle/{Uri.EscapeDataString(context.TemplateName)}";
         using HttpRequestMessage message = new(HttpMethod.Get, new Uri(context.ApiBaseUri, path));
         ApplyHeaders(message, context.AccessToken);
         using var response = await _httpClient.SendAsync(message, ct).ConfigureAwait(false);
@@ -65,7 +65,7 @@ public sealed class TemplateLifecycleApiClient : ITemplateLifecycleApiClient
         ArgumentNullException.ThrowIfNull(decision);
         // The action word becomes the final path segment. Approve and reject differ only in this
         // segment.
-        var path = $"/api/workspaces/{context.WorkspaceId:D}/templates/lifecycle/{Uri.EscapeDataString(context.TemplateName)}/promotions/{promotionId:D}/{action}";
+        var path = $"api/workspaces/{context.WorkspaceId:D}/templates/lifecycle/{Uri.EscapeDataString(context.TemplateName)}/promotions/{promotionId:D}/{action}";
         using HttpRequestMessage message = new(HttpMethod.Post, new Uri(context.ApiBaseUri, path))
         {
             Content = JsonContent.Create(new

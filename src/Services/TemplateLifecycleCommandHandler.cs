@@ -217,7 +217,7 @@ public class TemplateLifecycleCommandHandler
 
     /// <summary>
     /// Order is command line, then configuration, then the local default. An invalid or relative
-    /// URL at either level is silently skipped rather than reported.
+    /// command-line URL is reported; such a configured URL is silently skipped.
     /// </summary>
     private Uri ResolveApiBaseUri(TemplateLifecycleCliOptions options)
     {
@@ -225,6 +225,11 @@ public class TemplateLifecycleCommandHandler
             Uri.TryCreate(options.ApiBaseUrl.Trim(), UriKind.Absolute, out var cliValue))
         {
             return cliValue;
+        }
+
+        if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl))
+        {
+            throw new TemplateLifecycleCliValidationException("--api-base-url must be an absolute URI.");
         }
 
         var configValue = _configuration["API__BASE_URL"];

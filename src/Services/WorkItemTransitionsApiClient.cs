@@ -61,7 +61,7 @@ public sealed class WorkItemTransitionsApiClient : IWorkItemTransitionsApiClient
 
         var uri = new Uri(
             context.ApiBaseUri,
-            $"/api/projects/{Uri.EscapeDataString(context.ProjectKey)}/items/{Uri.EscapeDataString(context.WorkItemId)}/transitions");
+            $"api/projects/{Uri.EscapeDataString(context.ProjectKey)}/items/{Uri.EscapeDataString(context.WorkItemId)}/transitions");
 
         using var request = new HttpRequestMessage(HttpMethod.Get, uri);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", context.AccessToken);
@@ -90,7 +90,7 @@ public sealed class WorkItemTransitionsApiClient : IWorkItemTransitionsApiClient
 
         var uri = new Uri(
             context.ApiBaseUri,
-            $"/api/projects/{Uri.EscapeDataString(context.ProjectKey)}/items/{Uri.EscapeDataString(context.WorkItemId)}/transitions");
+            $"api/projects/{Uri.EscapeDataString(context.ProjectKey)}/items/{Uri.EscapeDataString(context.WorkItemId)}/transitions");
 
         // Posts to the same URL as the list call; only the method and body differ.
         using var message = new HttpRequestMessage(HttpMethod.Post, uri)

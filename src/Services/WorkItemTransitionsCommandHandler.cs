@@ -163,11 +163,15 @@ public sealed class WorkItemTransitionsCommandHandler
 
     private Uri ResolveApiBaseUri(WorkItemTransitionsCliOptions options)
     {
-        // An explicit URL that is not absolute is silently ignored and configuration is tried
-        // next, rather than failing.
+        // An explicit URL that is not absolute fails; without one, configuration is tried next.
         if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl) && Uri.TryCreate(options.ApiBaseUrl.Trim(), UriKind.Absolute, out var explicitUri))
         {
             return explicitUri;
+        }
+
+        if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl))
+        {
+            throw new WorkItemTransitionsCliValidationException("--api-base-url must be an absolute URI.");
         }
 
         var configured = _configuration["API__BASE_URL"];

@@ -33,7 +33,7 @@ public sealed class WorkspaceDoctorApiClient : IWorkspaceDoctorApiClient
     {
         if (context == null) throw new ArgumentNullException(nameof(context));
 
-        var relative = $"/api/workspaces/{context.WorkspaceId:D}/doctor";
+        var relative = $"api/workspaces/{context.WorkspaceId:D}/doctor";
         var uri = new Uri(context.ApiBaseUri, relative);
 
         using var message = new HttpRequestMessage(HttpMethod.Get, uri);

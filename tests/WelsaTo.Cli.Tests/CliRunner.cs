@@ -10,13 +10,10 @@ public sealed record CliRun(int ExitCode, string Stdout, string Stderr);
 /// </summary>
 public static class CliRunner
 {
-    private const string BannerEnd = "\u001B[0m";
-
     public static string ProgramPath { get; } = Path.Combine(AppContext.BaseDirectory, "welsato.dll");
 
     /// <summary>
-    /// Runs the program with the given environment on top of a clean one; stdout comes back without
-    /// the banner that every run prints first.
+    /// Runs the program with the given environment on top of a clean one.
     /// </summary>
     public static CliRun Run(IReadOnlyDictionary<string, string?>? environment, string? workingDirectory, params string[] args)
     {
@@ -54,14 +51,7 @@ public static class CliRunner
             throw new TimeoutException($"welsato {string.Join(' ', args)} did not finish.");
         }
 
-        var output = stdout.Result;
-        var bannerEnd = output.IndexOf(BannerEnd, StringComparison.Ordinal);
-        if (bannerEnd >= 0)
-        {
-            output = output[(bannerEnd + BannerEnd.Length)..].TrimStart('\r', '\n');
-        }
-
-        return new CliRun(process.ExitCode, output, stderr.Result);
+        return new CliRun(process.ExitCode, stdout.Result, stderr.Result);
     }
 
     public static CliRun Run(params string[] args) => Run(null, null, args);

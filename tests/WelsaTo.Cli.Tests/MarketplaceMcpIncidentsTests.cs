@@ -174,8 +174,7 @@ public class MarketplaceMcpIncidentsTests
     }
 
     [Theory]
-    [InlineData(2, "Provider '5' is not known. Use Jira or AzureDevOps.", "summary", "--provider", "5")]
-    [InlineData(1, "--provider must be Jira or AzureDevOps.", "summary", "--provider", "github")]
+    [InlineData(1, "--provider must be Jira or AzureDevOps.", "summary", "--provider", "5")]
     [InlineData(1, "--output is only supported for summary.", "export", "--output", "json")]
     [InlineData(1, "--hours requires a positive integer value.", "summary", "--hours", "abc")]
     public void Incidents_ErrorPaths(int exitCode, string error, params string[] args)

@@ -1,10 +1,14 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 
 namespace WelsaTo.Cli.Tests;
 
-/// <summary>A server that answers every request with 200 and the JSON body <c>null</c>.</summary>
+/// <summary>
+/// A server that answers every request with 200 and the JSON body <c>null</c>, and keeps each
+/// request's path.
+/// </summary>
 public sealed class NullJsonServer : IDisposable
 {
     private readonly HttpListener _listener = new();
@@ -22,6 +26,7 @@ public sealed class NullJsonServer : IDisposable
             while (_listener.IsListening)
             {
                 var context = await _listener.GetContextAsync();
+                Paths.Enqueue(context.Request.Url!.AbsolutePath);
                 context.Response.ContentType = "application/json";
                 await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes("null"));
                 context.Response.Close();
@@ -30,6 +35,8 @@ public sealed class NullJsonServer : IDisposable
     }
 
     public string BaseUrl { get; }
+
+    public ConcurrentQueue<string> Paths { get; } = new();
 
     public void Dispose() => _listener.Close();
 }

@@ -115,6 +115,7 @@ public class StatusFeedbackTests
     [Theory]
     [InlineData("--helpful must be true or false.", "feedback", "submit", "--task-id", SecretsTask, "--agent", "a", "--helpful", "maybe")]
     [InlineData("Agent name is required. Supply --agent or WELSATO__FEEDBACK__AGENT__NAME.", "feedback", "submit", "--task-id", SecretsTask)]
+    [InlineData("--api-base-url must be an absolute URI.", "feedback", "submit", "--task-id", SecretsTask, "--agent", "a", "--api-base-url", "api.example.test")]
     [InlineData("Missing required option '--agent-id'.", "tasks", "heartbeat", "--task-id", ReleaseTask)]
     [InlineData("Missing required option '--request-file'.", "ensembles", "invoke")]
     [InlineData("ActorId is required. Supply --actor-id or WELSATO__ACTOR__ID.", "status", "query", "What blocks 4.2?")]
@@ -143,15 +144,18 @@ public class StatusFeedbackTests
     [InlineData("Status query returned an empty payload.", "status", "query", "tasks", "--actor-id", "dana")]
     [InlineData("Heartbeat trigger returned an empty response.", "tasks", "heartbeat", "--task-id", ReleaseTask, "--agent-id", ReleaseTask)]
     [InlineData("Ensemble invocation returned an empty payload.", "ensembles", "invoke", "--request-file", "{}")]
-    public void NullResponseBody_ExitsTwoAsAnEmptyPayload(string message, params string[] args)
+    [InlineData("Conversations API returned an empty payload when creating a thread.", "conversations", "start", "--subject", "s", "--initiator-id", ReleaseTask)]
+    [InlineData("Conversations API returned an empty payload when listing threads.", "conversations", "list")]
+    public void NullResponseBody_ExitsTwoAsAnEmptyPayload_AndTheBasePathIsKept(string message, params string[] args)
     {
         using var server = new NullJsonServer();
         args = args.Select(a => a == "{}" ? RequestFile("{}") : a).ToArray();
 
-        var run = StubServer.Instance.Run(new Dictionary<string, string?> { ["WELSATO__API__BASE_URL"] = server.BaseUrl },
+        var run = StubServer.Instance.Run(new Dictionary<string, string?> { ["WELSATO__API__BASE_URL"] = server.BaseUrl + "gw/" },
             [.. args, "--workspace-id", StubServer.AcmeWorkspace]);
 
         Assert.Equal(2, run.ExitCode);
         Assert.StartsWith(message, run.Stderr);
+        Assert.StartsWith("/gw/", Assert.Single(server.Paths));
     }
 }
