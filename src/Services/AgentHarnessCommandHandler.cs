@@ -210,7 +210,17 @@ public sealed class AgentHarnessCommandHandler
             return;
         }
 
-        Directory.CreateDirectory(options.OutputDirectory);
+        try
+        {
+            Directory.CreateDirectory(options.OutputDirectory);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            throw new AgentCliFileException(string.Format(
+                System.Globalization.CultureInfo.InvariantCulture,
+                "Failed to create '{0}'.",
+                options.OutputDirectory), ex);
+        }
     }
 
     private static async Task<string> WriteAsync(string directory, string relativePath, string content, CancellationToken ct)

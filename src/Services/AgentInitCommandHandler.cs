@@ -189,7 +189,14 @@ public class AgentInitCommandHandler
         }
         else
         {
-            Directory.CreateDirectory(options.OutputDirectory);
+            try
+            {
+                Directory.CreateDirectory(options.OutputDirectory);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                throw new AgentCliFileException(string.Format(CultureInfo.InvariantCulture, "Failed to create '{0}'.", options.OutputDirectory), ex);
+            }
         }
 
         foreach (var file in GenerateFiles(options))
@@ -402,8 +409,8 @@ public class AgentInitCommandHandler
     }
 
     /// <summary>
-    /// The name is interpolated into a TypeScript string literal without escaping, so a double
-    /// quote or backslash in it ends up verbatim in the generated source.
+    /// The name is written as a JSON string, which is also a valid TypeScript string literal, so
+    /// a double quote or backslash in it is escaped.
     /// </summary>
     private static string BuildIndexTs(ResolvedAgentInitOptions options)
     {
@@ -411,7 +418,7 @@ public class AgentInitCommandHandler
         builder.AppendLine("import { defineAgent } from \"@welsatoai/agent-sdk\";");
         builder.AppendLine();
         builder.AppendLine("export default defineAgent({");
-        builder.AppendLine($"    name: \"{options.Name}\",");
+        builder.AppendLine($"    name: {JsonSerializer.Serialize(options.Name)},");
         builder.AppendLine("    async execute(context) {");
         builder.AppendLine($"        context.logger.info(\"{options.ClassName} executed.\");");
         builder.AppendLine("        // TODO: implement agent logic using context inputs and WelsaTo APIs.");
@@ -438,7 +445,7 @@ public class AgentInitCommandHandler
     {
         var lines = new[]
         {
-            $"name: {options.Name} CI",
+            $"name: {JsonSerializer.Serialize(options.Name + " CI")}",
             string.Empty,
             "on:",
             "  push:",

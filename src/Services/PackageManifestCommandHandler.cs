@@ -148,6 +148,12 @@ public class PackageManifestCommandHandler
                 {
                     var signatureBase64 = signingMaterial.CreateSignatureBase64(stream);
                     var signatureFileName = artifact.FileName + ".sig";
+                    // Artifacts that share a file name (per-runtime folders) get the runtime in
+                    // front, so one signature file does not overwrite another.
+                    if (artifacts.Any(a => string.Equals(a.Signature?.FileName, signatureFileName, StringComparison.OrdinalIgnoreCase)))
+                    {
+                        signatureFileName = artifact.Runtime + "-" + signatureFileName;
+                    }
                     // Signing is only set when ResolveOptions built signing options, and
                     // signingMaterial is only non-null in that case, so the null-forgiving access
                     // holds here.

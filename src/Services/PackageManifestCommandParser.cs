@@ -146,7 +146,7 @@ public static class PackageManifestCommandParser
                         return PackageManifestCommandParseResult.Failure("--output requires a value.", showUsage: true);
                     }
 
-                    if (!Enum.TryParse<PackageManifestOutputFormat>(optionValue, ignoreCase: true, out var outputFormat))
+                    if (!Enum.TryParse<PackageManifestOutputFormat>(optionValue, ignoreCase: true, out var outputFormat) || !Enum.IsDefined(outputFormat))
                     {
                         return PackageManifestCommandParseResult.Failure("--output must be one of: json, yaml.", showUsage: true);
                     }

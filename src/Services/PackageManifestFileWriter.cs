@@ -329,6 +329,11 @@ internal sealed class PackageSigningMaterial : IDisposable
             privateKey?.Dispose();
             throw new PackageCliValidationException($"Signing key is invalid: {ex.Message}", ex);
         }
+        catch (PackageCliValidationException)
+        {
+            privateKey?.Dispose();
+            throw;
+        }
 
         System.Security.Cryptography.X509Certificates.X509Certificate2? certificate = null;
         // The certificate is optional; a blank path signs without one.

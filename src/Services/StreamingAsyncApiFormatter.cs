@@ -60,16 +60,15 @@ public sealed class StreamingAsyncApiFormatter
             return stringValue;
         }
 
-        // Double is tried before long, so every JSON number comes out as a double; an integer such
-        // as 3 is serialized from a double value, and longs beyond 2^53 lose precision.
-        if (value.TryGetValue<double>(out var doubleValue))
-        {
-            return doubleValue;
-        }
-
+        // Long is tried before double, so integers beyond 2^53 keep every digit.
         if (value.TryGetValue<long>(out var longValue))
         {
             return longValue;
+        }
+
+        if (value.TryGetValue<double>(out var doubleValue))
+        {
+            return doubleValue;
         }
 
         if (value.TryGetValue<bool>(out var boolValue))

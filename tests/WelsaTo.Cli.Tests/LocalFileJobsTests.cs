@@ -108,6 +108,29 @@ public class LocalFileJobsTests
     }
 
     [Fact]
+    public void PackageManifest_ArtifactsWithTheSameFileNameKeepASignatureEach()
+    {
+        var work = NewDirectory();
+        using var rsa = RSA.Create(2048);
+        File.WriteAllText(Path.Combine(work, "key.pem"), rsa.ExportPkcs8PrivateKeyPem());
+        foreach (var runtime in new[] { "linux-x64", "osx-x64" })
+        {
+            Directory.CreateDirectory(Path.Combine(work, runtime));
+            File.WriteAllText(Path.Combine(work, runtime, "welsato"), runtime);
+        }
+
+        var run = Run(work, "package", "manifest", "--version", "1.0.0", "--channel", "stable", "--output-file", "manifest.json", "--signing-key", "key.pem",
+            "--artifact", "runtime=linux-x64;file=linux-x64/welsato;kind=binary", "--artifact", "runtime=osx-x64;file=osx-x64/welsato;kind=binary");
+
+        Assert.Equal(0, run.ExitCode);
+        foreach (var entry in JsonNode.Parse(File.ReadAllText(Path.Combine(work, "manifest.json")))!["artifacts"]!.AsArray())
+        {
+            var signature = Convert.FromBase64String(File.ReadAllText(Path.Combine(work, (string)entry!["signature"]!["fileName"]!)));
+            Assert.True(rsa.VerifyData(Encoding.UTF8.GetBytes((string)entry["runtime"]!), signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+        }
+    }
+
+    [Fact]
     public void PackageManifest_OutputYaml_WritesTheManifestAsYaml()
     {
         var work = NewDirectory();
