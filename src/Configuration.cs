@@ -16,9 +16,9 @@ namespace WelsaTo.Cli;
 
 public static class Configuration
 {
-    public static HostApplicationBuilder CreateHostBuilder(string[] strings)
+    public static HostApplicationBuilder CreateHostBuilder(string[] args)
     {
-        var hostApplicationBuilder = Host.CreateApplicationBuilder(strings);
+        var hostApplicationBuilder = Host.CreateApplicationBuilder(args);
 
         // Order matters: sources added later override earlier ones. Environment variables with the
         // WELSATO__ prefix therefore beat the saved profile, and both beat the sources the
