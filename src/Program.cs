@@ -164,7 +164,7 @@ static async Task<int> RunAsync(string[] args)
                     Console.Error.WriteLine(string.Join(Environment.NewLine, validationErrors));
                     // Exit 2 distinguishes manifest validation failures at write time from parse
                     // failures (1) and handler errors.
-                    return 2;
+                    return (int)PackageManifestCommandHandler.ExitCode.FileAccessError;
                 }
 
                 if (!string.IsNullOrWhiteSpace(result.ErrorMessage))
@@ -364,9 +364,9 @@ static async Task<int> RunAsync(string[] args)
                             Console.Error.WriteLine(error);
                         }
 
-                        // Exit 3 marks spec file validation failures, separate from the handler's
-                        // own codes.
-                        return 3;
+                        // Exit 3 marks spec file validation failures; the handler leaves this code
+                        // to its caller.
+                        return (int)StreamingAsyncApiCommandHandler.ExitCode.FileWriteError;
                     }
 
                     Console.Out.WriteLine("AsyncAPI document written to " + resolved.OutputPath);
