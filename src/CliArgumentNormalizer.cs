@@ -122,8 +122,7 @@ internal static partial class CliArgumentNormalizer
                 var optionHasInlineValue = current.IndexOf('=') > 1;
 
                 // Flag-style options do not consume the next argument.
-                var shouldPullValue = !optionHasInlineValue && !OptionsWithoutValue.Contains(current);
-                expectValue = shouldPullValue;
+                expectValue = !optionHasInlineValue && !OptionsWithoutValue.Contains(current);
                 continue;
             }
 
