@@ -104,10 +104,10 @@ public static class CliConfigurationBuilderExtensions
 
         if (!string.IsNullOrWhiteSpace(document.DefaultProfile))
         {
-            var defaultProfile = FindProfile(document.Profiles!, document.DefaultProfile!);
+            var defaultProfile = FindProfile(document.Profiles!, document.DefaultProfile);
             if (defaultProfile is not null)
             {
-                return new CliProfileSelection(document.DefaultProfile!, defaultProfile);
+                return new CliProfileSelection(document.DefaultProfile, defaultProfile);
             }
         }
 

@@ -79,7 +79,7 @@ public sealed class WorkspaceAccessTokenProvider
             throw new WorkspaceAccessTokenConfigurationException("When generating RBAC tokens, specify at least one role via WELSATO__RBAC__ROLES (comma-separated).");
         }
 
-        var roles = rolesRaw!.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var roles = rolesRaw.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         if (roles.Length == 0)
         {
             throw new WorkspaceAccessTokenConfigurationException("When generating RBAC tokens, specify at least one role via WELSATO__RBAC__ROLES (comma-separated).");
@@ -87,7 +87,7 @@ public sealed class WorkspaceAccessTokenProvider
 
         var tokenOptions = new RbacTokenOptions
         {
-            SigningKey = signingKey!,
+            SigningKey = signingKey,
             Issuer = Normalize(_configuration["RBAC__ISSUER"]),
             Audience = Normalize(_configuration["RBAC__AUDIENCE"])
         };
@@ -109,6 +109,6 @@ public sealed class WorkspaceAccessTokenProvider
     /// </summary>
     private static string? Normalize(string? value)
     {
-        return string.IsNullOrWhiteSpace(value) ? null : value!.Trim();
+        return string.IsNullOrWhiteSpace(value) ? null : value.Trim();
     }
 }
