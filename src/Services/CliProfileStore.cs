@@ -95,19 +95,19 @@ public sealed class CliProfileStore
         var envProfile = Normalize(Environment.GetEnvironmentVariable(ProfileEnvironmentVariable));
         if (!string.IsNullOrWhiteSpace(envProfile))
         {
-            var entry = FindProfileKey(document.Profiles, envProfile);
-            if (entry is not null)
+            var profileKey = FindProfileKey(document.Profiles, envProfile);
+            if (profileKey is not null)
             {
-                return entry;
+                return profileKey;
             }
         }
 
         if (!string.IsNullOrWhiteSpace(document.DefaultProfile))
         {
-            var entry = FindProfileKey(document.Profiles, document.DefaultProfile);
-            if (entry is not null)
+            var profileKey = FindProfileKey(document.Profiles, document.DefaultProfile);
+            if (profileKey is not null)
             {
-                return entry;
+                return profileKey;
             }
         }
 
