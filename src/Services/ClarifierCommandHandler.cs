@@ -397,11 +397,9 @@ public sealed class ClarifierCommandHandler
                 break;
         }
 
-        var outcomeValue = parsedOutcome;
-
         return new ClarifierResolutionPayload
         {
-            Outcome = outcomeValue,
+            Outcome = parsedOutcome,
             Notes = Normalize(options.ResolutionNotes),
             Actor = Normalize(options.Actor),
             ActorDisplayName = Normalize(options.ActorDisplayName),

@@ -92,8 +92,7 @@ Options:
             if (equalsIndex > 1)
             {
                 optionKey = token[..equalsIndex];
-                var valueSpan = token.AsSpan(equalsIndex + 1);
-                optionValue = valueSpan.ToString();
+                optionValue = token.AsSpan(equalsIndex + 1).ToString();
             }
             else
             {
