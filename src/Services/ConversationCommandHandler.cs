@@ -550,10 +550,10 @@ public sealed class ConversationCommandHandler
         // entry inside always gets the ".json" name, so unzipping yields the same file a plain
         // export would write.
         File.Delete(resolvedPath);
-        await using var archiveStream = await ZipFile.OpenAsync(resolvedPath, ZipArchiveMode.Create, ct).ConfigureAwait(false);
+        await using var archive = await ZipFile.OpenAsync(resolvedPath, ZipArchiveMode.Create, ct).ConfigureAwait(false);
         var archiveFileName = BuildExportFileName(export.Thread.Slug, zipExport: false, exportTimestamp);
 
-        var entry = archiveStream.CreateEntry(archiveFileName, CompressionLevel.SmallestSize);
+        var entry = archive.CreateEntry(archiveFileName, CompressionLevel.SmallestSize);
         // The writer is disposed before the entry stream, so the JSON is flushed into the entry
         // before the entry is closed.
         await using (var entryStream = await entry.OpenAsync(ct).ConfigureAwait(false))
@@ -600,8 +600,8 @@ public sealed class ConversationCommandHandler
         // The time is converted to UTC and formatted with the invariant culture, so names are
         // stable across machines. For example, 2024-03-05 14:07:09+02:00 becomes
         // "20240305T120709Z".
-        var dt = timestamp.ToUniversalTime().ToString("yyyyMMdd'T'HHmmss'Z'", System.Globalization.CultureInfo.InvariantCulture);
+        var formattedTimestamp = timestamp.ToUniversalTime().ToString("yyyyMMdd'T'HHmmss'Z'", System.Globalization.CultureInfo.InvariantCulture);
         var extension = zipExport ? "zip" : "json";
-        return $"{baseSlug}-transcript-{dt}.{extension}";
+        return $"{baseSlug}-transcript-{formattedTimestamp}.{extension}";
     }
 }

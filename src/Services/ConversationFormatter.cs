@@ -185,13 +185,13 @@ public sealed class ConversationFormatter
             return builder.ToString();
         }
 
-        foreach (var t in threads)
+        foreach (var thread in threads)
         {
-            builder.AppendLine(string.Format(CultureInfo.InvariantCulture, "Subject: {0}", t.Subject));
-            builder.AppendLine(string.Format(CultureInfo.InvariantCulture, "Slug: {0}", t.Slug));
-            builder.AppendLine(string.Format(CultureInfo.InvariantCulture, "Topic: {0}", t.Topic));
-            builder.AppendLine(string.Format(CultureInfo.InvariantCulture, "Updated: {0:O}", t.UpdatedAt));
-            builder.AppendLine(string.Format(CultureInfo.InvariantCulture, "Participants: {0}", BuildParticipantSummary(t)));
+            builder.AppendLine(string.Format(CultureInfo.InvariantCulture, "Subject: {0}", thread.Subject));
+            builder.AppendLine(string.Format(CultureInfo.InvariantCulture, "Slug: {0}", thread.Slug));
+            builder.AppendLine(string.Format(CultureInfo.InvariantCulture, "Topic: {0}", thread.Topic));
+            builder.AppendLine(string.Format(CultureInfo.InvariantCulture, "Updated: {0:O}", thread.UpdatedAt));
+            builder.AppendLine(string.Format(CultureInfo.InvariantCulture, "Participants: {0}", BuildParticipantSummary(thread)));
             builder.AppendLine(new string('-', 80));
         }
 
