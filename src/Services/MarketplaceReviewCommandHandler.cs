@@ -54,23 +54,23 @@ public sealed class MarketplaceReviewCommandHandler
         }
         catch (MarketplaceReviewCliValidationException ex)
         {
-            return new MarketplaceReviewCommandResult { ExitCode = 1, ErrorMessage = ex.Message };
+            return new MarketplaceReviewCommandResult { ExitCode = (int)ExitCode.ValidationError, ErrorMessage = ex.Message };
         }
         catch (MarketplaceReviewCliRequestException ex)
         {
-            return new MarketplaceReviewCommandResult { ExitCode = 2, ErrorMessage = ex.Message, ErrorDetail = ex.Detail };
+            return new MarketplaceReviewCommandResult { ExitCode = (int)ExitCode.RequestFailed, ErrorMessage = ex.Message, ErrorDetail = ex.Detail };
         }
         catch (OperationCanceledException)
         {
             // Cancellation shares exit code 3 with unexpected errors but is not logged.
-            return new MarketplaceReviewCommandResult { ExitCode = 3, ErrorMessage = "Marketplace review command cancelled." };
+            return new MarketplaceReviewCommandResult { ExitCode = (int)ExitCode.UnexpectedError, ErrorMessage = "Marketplace review command cancelled." };
         }
         catch (Exception ex)
         {
             // Only unexpected errors are logged; validation, request and cancellation failures
             // carry their message in the result alone.
             _logger.LogError(ex, "Unexpected error executing marketplace review command.");
-            return new MarketplaceReviewCommandResult { ExitCode = 3, ErrorMessage = "Unexpected error: " + ex.Message };
+            return new MarketplaceReviewCommandResult { ExitCode = (int)ExitCode.UnexpectedError, ErrorMessage = "Unexpected error: " + ex.Message };
         }
     }
 
@@ -80,7 +80,7 @@ public sealed class MarketplaceReviewCommandHandler
 
         return new MarketplaceReviewCommandResult
         {
-            ExitCode = (int)MarketplaceReviewCommandHandler.ExitCode.Success,
+            ExitCode = (int)ExitCode.Success,
             ResolvedOptions = resolved,
             Reviews = reviews,
             Message = reviews.Count == 0 ? "No reviews found." : null
@@ -96,7 +96,7 @@ public sealed class MarketplaceReviewCommandHandler
 
         return new MarketplaceReviewCommandResult
         {
-            ExitCode = (int)MarketplaceReviewCommandHandler.ExitCode.Success,
+            ExitCode = (int)ExitCode.Success,
             ResolvedOptions = resolved,
             Review = dto
         };
@@ -119,7 +119,7 @@ public sealed class MarketplaceReviewCommandHandler
 
         return new MarketplaceReviewCommandResult
         {
-            ExitCode = (int)MarketplaceReviewCommandHandler.ExitCode.Success,
+            ExitCode = (int)ExitCode.Success,
             Message = successMessage,
             Review = dto,
             ResolvedOptions = resolved
@@ -295,7 +295,7 @@ public sealed class MarketplaceReviewCommandHandler
     }
 
     /// <summary>
-    /// These values match the integers set in ExecuteAsync's catch blocks; keep both in sync.
+    /// The exit codes that ExecuteAsync sets, by name.
     /// </summary>
     public enum ExitCode
     {

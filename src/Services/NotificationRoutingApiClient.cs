@@ -204,7 +204,7 @@ public class NotificationRoutingCommandHandler
                     var configuration = BuildConfiguration(ruleSet);
                     return new NotificationRoutingCliResult
                     {
-                        ExitCode = (int)NotificationRoutingCommandHandler.ExitCode.Success,
+                        ExitCode = (int)ExitCode.Success,
                         Configuration = configuration,
                         ResolvedOptions = resolved
                     };
@@ -221,7 +221,7 @@ public class NotificationRoutingCommandHandler
 
                     return new NotificationRoutingCliResult
                     {
-                        ExitCode = (int)NotificationRoutingCommandHandler.ExitCode.Success,
+                        ExitCode = (int)ExitCode.Success,
                         Configuration = configuration,
                         ResolvedOptions = resolved,
                         Message = "Routing policies updated."
@@ -236,7 +236,7 @@ public class NotificationRoutingCommandHandler
         {
             return new NotificationRoutingCliResult
             {
-                ExitCode = (int)NotificationRoutingCommandHandler.ExitCode.ValidationError,
+                ExitCode = (int)ExitCode.ValidationError,
                 ErrorMessage = ex.Message
             };
         }
@@ -244,7 +244,7 @@ public class NotificationRoutingCommandHandler
         {
             return new NotificationRoutingCliResult
             {
-                ExitCode = (int)NotificationRoutingCommandHandler.ExitCode.RequestFailed,
+                ExitCode = (int)ExitCode.RequestFailed,
                 ErrorMessage = ex.Message,
                 ErrorDetail = ex.Detail
             };
@@ -253,7 +253,7 @@ public class NotificationRoutingCommandHandler
         {
             return new NotificationRoutingCliResult
             {
-                ExitCode = (int)NotificationRoutingCommandHandler.ExitCode.UnexpectedError,
+                ExitCode = (int)ExitCode.UnexpectedError,
                 ErrorMessage = "Notification routing command cancelled."
             };
         }
@@ -262,7 +262,7 @@ public class NotificationRoutingCommandHandler
             _logger.LogError(ex, "Unexpected error executing notification routing command.");
             return new NotificationRoutingCliResult
             {
-                ExitCode = (int)NotificationRoutingCommandHandler.ExitCode.UnexpectedError,
+                ExitCode = (int)ExitCode.UnexpectedError,
                 ErrorMessage = "Unexpected error: " + ex.Message
             };
         }

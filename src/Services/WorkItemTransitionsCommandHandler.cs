@@ -59,7 +59,7 @@ public sealed class WorkItemTransitionsCommandHandler
             if (resolved.Command == WorkItemTransitionsCommand.List)
             {
                 var transitions = await _apiClient.ListTransitionsAsync(context, cancellationToken).ConfigureAwait(false);
-                return new WorkItemTransitionsCliResult { ExitCode = 0, ResolvedOptions = resolved, Transitions = transitions };
+                return new WorkItemTransitionsCliResult { ExitCode = (int)ExitCode.Success, ResolvedOptions = resolved, Transitions = transitions };
             }
 
             var request = new WorkItemTransitionApplyRequest
@@ -69,22 +69,22 @@ public sealed class WorkItemTransitionsCommandHandler
             };
 
             var response = await _apiClient.ApplyTransitionAsync(context, request, cancellationToken).ConfigureAwait(false);
-            return new WorkItemTransitionsCliResult { ExitCode = 0, ResolvedOptions = resolved, UpdatedStatus = response.Status };
+            return new WorkItemTransitionsCliResult { ExitCode = (int)ExitCode.Success, ResolvedOptions = resolved, UpdatedStatus = response.Status };
         }
         catch (WorkItemTransitionsCliValidationException ex)
         {
             // Validation failures carry no ResolvedOptions, so the formatter prints nothing for
             // them and only ErrorMessage remains.
-            return new WorkItemTransitionsCliResult { ExitCode = 1, ErrorMessage = ex.Message };
+            return new WorkItemTransitionsCliResult { ExitCode = (int)ExitCode.ValidationError, ErrorMessage = ex.Message };
         }
         catch (WorkItemTransitionsCliRequestException ex)
         {
-            return new WorkItemTransitionsCliResult { ExitCode = 2, ErrorMessage = ex.Message, ErrorDetail = ex.Detail };
+            return new WorkItemTransitionsCliResult { ExitCode = (int)ExitCode.RequestFailed, ErrorMessage = ex.Message, ErrorDetail = ex.Detail };
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Unexpected error while executing work item transitions command.");
-            return new WorkItemTransitionsCliResult { ExitCode = 3, ErrorMessage = "Unexpected error: " + ex.Message };
+            return new WorkItemTransitionsCliResult { ExitCode = (int)ExitCode.UnexpectedError, ErrorMessage = "Unexpected error: " + ex.Message };
         }
     }
 
