@@ -101,10 +101,9 @@ Options:
             switch (optionName)
             {
                 case "--workspace-id":
-                    var workspaceParsed = Guid.TryParse(optionValue, out var workspaceGuid);
                     // A missing value reaches here as null, and TryParse fails on it, so both
                     // checks reject "--workspace-id" given with no value.
-                    if (string.IsNullOrWhiteSpace(optionValue) || !workspaceParsed)
+                    if (string.IsNullOrWhiteSpace(optionValue) || !Guid.TryParse(optionValue, out var workspaceGuid))
                     {
                         return IntegrationIncidentsCommandParseResult.Failure("--workspace-id requires a valid GUID value.", true);
                     }
@@ -148,8 +147,7 @@ Options:
                 case "--hours":
                     // Zero and negatives are rejected; values above int.MaxValue fail TryParse and
                     // get the same message.
-                    var hoursParsed = int.TryParse(optionValue, out var hoursValue);
-                    if (string.IsNullOrWhiteSpace(optionValue) || !hoursParsed || hoursValue <= 0)
+                    if (string.IsNullOrWhiteSpace(optionValue) || !int.TryParse(optionValue, out var hoursValue) || hoursValue <= 0)
                     {
                         return IntegrationIncidentsCommandParseResult.Failure(
                             "--hours requires a positive integer value.",

@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using WelsaTo.Cli.Models;
+using WelsaTo.Core.Marketplace;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 
@@ -227,7 +228,7 @@ public sealed class MarketplaceListingExecutionCommandHandler
         return new Uri("https://localhost:5001", UriKind.Absolute);
     }
 
-    private static WelsaTo.Core.Marketplace.MarketplaceAgentExecution ResolveExecution(
+    private static MarketplaceAgentExecution ResolveExecution(
         MarketplaceListingExecutionCliOptions options)
     {
         // The containerized flag has no default; the caller must state it explicitly.
@@ -237,11 +238,9 @@ public sealed class MarketplaceListingExecutionCommandHandler
                 "Containerization flag is required. Supply --containerized true|false.");
         }
 
-        var containerized = options.Containerized.Value;
-
-        return new WelsaTo.Core.Marketplace.MarketplaceAgentExecution
+        return new MarketplaceAgentExecution
         {
-            Containerized = containerized,
+            Containerized = options.Containerized.Value,
             DefaultRuntime = string.IsNullOrWhiteSpace(options.DefaultRuntime)
                 ? null
                 : options.DefaultRuntime.Trim(),

@@ -40,7 +40,7 @@ public sealed class WorkItemTransitionsCommandHandler
     /// <param name="options">The options.</param>
     /// <param name="cancellationToken">The cancellation token.</param>
     /// <returns>A task containing the result.</returns>
-    public async System.Threading.Tasks.Task<WorkItemTransitionsCliResult> ExecuteAsync(WorkItemTransitionsCliOptions options, System.Threading.CancellationToken cancellationToken)
+    public async Task<WorkItemTransitionsCliResult> ExecuteAsync(WorkItemTransitionsCliOptions options, CancellationToken cancellationToken)
     {
         // Maps failures to exit codes: 1 for option or token configuration problems, 2 for API
         // request failures, 3 for anything else, which is also logged.
@@ -92,7 +92,7 @@ public sealed class WorkItemTransitionsCommandHandler
     {
         // Validation is repeated here as well as in the parser, so options built without the
         // parser are still checked.
-        if (options == null) throw new System.ArgumentNullException(nameof(options));
+        if (options == null) throw new ArgumentNullException(nameof(options));
 
         if (string.IsNullOrWhiteSpace(options.ProjectKey))
         {
