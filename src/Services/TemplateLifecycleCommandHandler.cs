@@ -49,7 +49,7 @@ public class TemplateLifecycleCommandHandler
                     var timeline = await _apiClient.GetTimelineAsync(context, ct).ConfigureAwait(false);
                     return new TemplateLifecycleCliResult
                     {
-                        ExitCode = 0,
+                        ExitCode = (int)ExitCode.Success,
                         Timeline = timeline,
                         ResolvedOptions = resolved
                     };
@@ -62,7 +62,7 @@ public class TemplateLifecycleCommandHandler
                     var promotion = await _apiClient.ApproveAsync(context, resolved.PromotionId!.Value, decision, ct).ConfigureAwait(false);
                     return new TemplateLifecycleCliResult
                     {
-                        ExitCode = 0,
+                        ExitCode = (int)ExitCode.Success,
                         Promotion = promotion,
                         ResolvedOptions = resolved,
                         Message = "Promotion approved."
@@ -74,7 +74,7 @@ public class TemplateLifecycleCommandHandler
                     var promotion = await _apiClient.RejectAsync(context, resolved.PromotionId!.Value, decision, ct).ConfigureAwait(false);
                     return new TemplateLifecycleCliResult
                     {
-                        ExitCode = 0,
+                        ExitCode = (int)ExitCode.Success,
                         Promotion = promotion,
                         ResolvedOptions = resolved,
                         Message = "Promotion rejected."
@@ -90,7 +90,7 @@ public class TemplateLifecycleCommandHandler
         {
             return new TemplateLifecycleCliResult
             {
-                ExitCode = 1,
+                ExitCode = (int)ExitCode.ValidationError,
                 ErrorMessage = ex.Message
             };
         }
@@ -98,7 +98,7 @@ public class TemplateLifecycleCommandHandler
         {
             return new TemplateLifecycleCliResult
             {
-                ExitCode = 2,
+                ExitCode = (int)ExitCode.RequestFailed,
                 ErrorMessage = ex.Message,
                 ErrorDetail = ex.Detail
             };
@@ -107,7 +107,7 @@ public class TemplateLifecycleCommandHandler
         {
             return new TemplateLifecycleCliResult
             {
-                ExitCode = 3,
+                ExitCode = (int)ExitCode.UnexpectedError,
                 ErrorMessage = "Template lifecycle command cancelled."
             };
         }
@@ -116,7 +116,7 @@ public class TemplateLifecycleCommandHandler
             _logger.LogError(ex, "Unexpected error executing template lifecycle command.");
             return new TemplateLifecycleCliResult
             {
-                ExitCode = 3,
+                ExitCode = (int)ExitCode.UnexpectedError,
                 ErrorMessage = "Unexpected error: " + ex.Message
             };
         }
@@ -242,7 +242,7 @@ public class TemplateLifecycleCommandHandler
     }
 
     /// <summary>
-    /// Values mirror the literal exit codes returned by ExecuteAsync; keep both in step.
+    /// Process exit codes returned by ExecuteAsync.
     /// </summary>
     public enum ExitCode
     {
