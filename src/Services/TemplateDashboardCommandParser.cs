@@ -138,7 +138,7 @@ public sealed class TemplateDashboardCommandParser
                         "table" => TemplateDashboardOutputFormat.Table,
                         "json" => TemplateDashboardOutputFormat.Json,
                         "csv" => TemplateDashboardOutputFormat.Csv,
-                        _ => (TemplateDashboardOutputFormat?)null
+                        _ => null
                     };
                     if (outputFormat is null)
                     {
