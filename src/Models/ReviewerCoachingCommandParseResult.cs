@@ -43,13 +43,13 @@ public sealed record ReviewerCoachingCommandParseResult(
     /// Creates a failed parse result.
     /// </summary>
     /// <param name="message">A safe parse error message.</param>
-    /// <param name="isHelpRequest">
+    /// <param name="showUsage">
     /// Indicates whether usage text should also be displayed.
     /// </param>
     /// <returns>A failed parse result.</returns>
     public static ReviewerCoachingCommandParseResult Failure(
         string message,
-        bool isHelpRequest)
+        bool showUsage)
     {
         // Failure always leaves Options null; ShowUsage is the caller's choice, letting errors
         // such as an unknown command print usage while a bad value shows only the message.
@@ -57,7 +57,7 @@ public sealed record ReviewerCoachingCommandParseResult(
             false,
             null,
             message,
-            isHelpRequest
+            showUsage
         );
     }
 }

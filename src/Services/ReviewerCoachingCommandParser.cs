@@ -6,7 +6,7 @@ using System.Globalization;
 
 /// <summary>
 /// Parses "reviewer-coaching &lt;subcommand&gt; [options]"; every failure except a non-matching
-/// first word is flagged as a help request so usage is shown.
+/// first word asks for usage to be shown.
 /// </summary>
 public sealed class ReviewerCoachingCommandParser
 {
@@ -31,26 +31,26 @@ Options:
     {
         if (args.Length == 0)
         {
-            return ReviewerCoachingCommandParseResult.Failure("No command provided.", isHelpRequest: true);
+            return ReviewerCoachingCommandParseResult.Failure("No command provided.", showUsage: true);
         }
 
-        // A different first word is reported without help so the caller can try another command
+        // A different first word is reported without usage so the caller can try another command
         // parser.
         if (!IsReviewerCoachingCommand(args))
         {
-            return ReviewerCoachingCommandParseResult.Failure("Not a reviewer-coaching command.", isHelpRequest: false);
+            return ReviewerCoachingCommandParseResult.Failure("Not a reviewer-coaching command.", showUsage: false);
         }
 
         // Only exactly "reviewer-coaching -h" or "reviewer-coaching --help" counts; help after a
         // subcommand falls to the unrecognized-option branch.
         if (IsTopLevelHelpRequest(args))
         {
-            return ReviewerCoachingCommandParseResult.Failure(null, isHelpRequest: true);
+            return ReviewerCoachingCommandParseResult.Failure(null, showUsage: true);
         }
 
         if (args.Length < 2)
         {
-            return ReviewerCoachingCommandParseResult.Failure("Missing reviewer-coaching subcommand.", isHelpRequest: true);
+            return ReviewerCoachingCommandParseResult.Failure("Missing reviewer-coaching subcommand.", showUsage: true);
         }
 
         ReviewerCoachingCommand? command = args[1].ToLowerInvariant() switch
@@ -61,7 +61,7 @@ Options:
 
         if (command == null)
         {
-            return ReviewerCoachingCommandParseResult.Failure("Unsupported reviewer-coaching command.", isHelpRequest: true);
+            return ReviewerCoachingCommandParseResult.Failure("Unsupported reviewer-coaching command.", showUsage: true);
         }
 
         var options = new ReviewerCoachingCliOptions
@@ -81,12 +81,12 @@ Options:
                 case "--workspace-id":
                     if (!TryReadValue(args, ref i, out var workspaceRaw))
                     {
-                        return ReviewerCoachingCommandParseResult.Failure("--workspace-id requires a value.", isHelpRequest: true);
+                        return ReviewerCoachingCommandParseResult.Failure("--workspace-id requires a value.", showUsage: true);
                     }
 
                     if (!Guid.TryParse(workspaceRaw, out var workspaceId))
                     {
-                        return ReviewerCoachingCommandParseResult.Failure("Invalid workspace id. Provide a GUID.", isHelpRequest: true);
+                        return ReviewerCoachingCommandParseResult.Failure("Invalid workspace id. Provide a GUID.", showUsage: true);
                     }
 
                     // Options is an immutable record, so each option produces a new copy with one
@@ -98,7 +98,7 @@ Options:
                 case "--api-base-uri":
                     if (!TryReadValue(args, ref i, out var apiBaseUrl))
                     {
-                        return ReviewerCoachingCommandParseResult.Failure("--api-base-url requires a value.", isHelpRequest: true);
+                        return ReviewerCoachingCommandParseResult.Failure("--api-base-url requires a value.", showUsage: true);
                     }
 
                     options = options with { ApiBaseUrl = apiBaseUrl };
@@ -107,7 +107,7 @@ Options:
                 case "--access-token":
                     if (!TryReadValue(args, ref i, out var accessToken))
                     {
-                        return ReviewerCoachingCommandParseResult.Failure("--access-token requires a value.", isHelpRequest: true);
+                        return ReviewerCoachingCommandParseResult.Failure("--access-token requires a value.", showUsage: true);
                     }
 
                     options = options with { AccessToken = accessToken };
@@ -116,7 +116,7 @@ Options:
                 case "--output-file":
                     if (!TryReadValue(args, ref i, out var outputFile))
                     {
-                        return ReviewerCoachingCommandParseResult.Failure("--output-file requires a value.", isHelpRequest: true);
+                        return ReviewerCoachingCommandParseResult.Failure("--output-file requires a value.", showUsage: true);
                     }
 
                     options = options with { OutputFile = outputFile };
@@ -125,13 +125,13 @@ Options:
                 case "--output-format":
                     if (!TryReadValue(args, ref i, out var outputFormatRaw))
                     {
-                        return ReviewerCoachingCommandParseResult.Failure("--output-format requires a value.", isHelpRequest: true);
+                        return ReviewerCoachingCommandParseResult.Failure("--output-format requires a value.", showUsage: true);
                     }
 
                     // Enum.TryParse also accepts numeric strings, so "0" or "1" parse as a format.
                     if (!Enum.TryParse<ReviewerCoachingOutputFormat>(outputFormatRaw, ignoreCase: true, out var outputFormat))
                     {
-                        return ReviewerCoachingCommandParseResult.Failure("--output-format must be either text or json.", isHelpRequest: true);
+                        return ReviewerCoachingCommandParseResult.Failure("--output-format must be either text or json.", showUsage: true);
                     }
 
                     options = options with { OutputFormat = outputFormat };
@@ -142,7 +142,7 @@ Options:
                 case "--lookback-days":
                     if (!TryReadInt(args, ref i, out var lookbackDays))
                     {
-                        return ReviewerCoachingCommandParseResult.Failure("--lookback-days requires an integer value.", isHelpRequest: true);
+                        return ReviewerCoachingCommandParseResult.Failure("--lookback-days requires an integer value.", showUsage: true);
                     }
 
                     options = options with { LookbackDays = lookbackDays };
@@ -151,7 +151,7 @@ Options:
                 case "--minimum-reviews":
                     if (!TryReadInt(args, ref i, out var minimumReviews))
                     {
-                        return ReviewerCoachingCommandParseResult.Failure("--minimum-reviews requires an integer value.", isHelpRequest: true);
+                        return ReviewerCoachingCommandParseResult.Failure("--minimum-reviews requires an integer value.", showUsage: true);
                     }
 
                     options = options with { MinimumReviews = minimumReviews };
@@ -160,7 +160,7 @@ Options:
                 case "--comment-word-threshold":
                     if (!TryReadInt(args, ref i, out var commentWordThreshold))
                     {
-                        return ReviewerCoachingCommandParseResult.Failure("--comment-word-threshold requires an integer value.", isHelpRequest: true);
+                        return ReviewerCoachingCommandParseResult.Failure("--comment-word-threshold requires an integer value.", showUsage: true);
                     }
 
                     options = options with { CommentWordThreshold = commentWordThreshold };
@@ -169,14 +169,14 @@ Options:
                 case "--response-time-threshold-seconds":
                     if (!TryReadInt(args, ref i, out var responseTimeThresholdSeconds))
                     {
-                        return ReviewerCoachingCommandParseResult.Failure("--response-time-threshold-seconds requires an integer value.", isHelpRequest: true);
+                        return ReviewerCoachingCommandParseResult.Failure("--response-time-threshold-seconds requires an integer value.", showUsage: true);
                     }
 
                     options = options with { ResponseTimeThresholdSeconds = responseTimeThresholdSeconds };
                     break;
 
                 default:
-                    return ReviewerCoachingCommandParseResult.Failure($"Unrecognized option '{token}'.", isHelpRequest: true);
+                    return ReviewerCoachingCommandParseResult.Failure($"Unrecognized option '{token}'.", showUsage: true);
             }
         }
 
