@@ -190,8 +190,8 @@ public sealed class AgentMemoryTelemetryCommandHandler
             return options.WorkspaceId.Value;
         }
 
-        var resolved = configuration["WORKSPACE__ID"];
-        if (Guid.TryParse(resolved, out var workspaceId))
+        var configured = configuration["WORKSPACE__ID"];
+        if (Guid.TryParse(configured, out var workspaceId))
         {
             return workspaceId;
         }
