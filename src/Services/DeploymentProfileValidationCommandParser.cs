@@ -53,7 +53,7 @@ public static class DeploymentProfileValidationCommandParser
             }
 
             string optionName;
-            string? inlineValue = null;
+            string? optionValue = null;
 
             var equalsIndex = token.IndexOf('=');
             // Requiring the '=' past index 1 means a token like "--=x" is treated as a whole
@@ -61,7 +61,7 @@ public static class DeploymentProfileValidationCommandParser
             if (equalsIndex > 1)
             {
                 optionName = token[..equalsIndex];
-                inlineValue = token[(equalsIndex + 1)..];
+                optionValue = token[(equalsIndex + 1)..];
             }
             else
             {
@@ -70,20 +70,20 @@ public static class DeploymentProfileValidationCommandParser
                 // "--", so "--profile --help" leaves the value empty.
                 if (i + 1 < args.Length && !args[i + 1].StartsWith("--", StringComparison.Ordinal))
                 {
-                    inlineValue = args[++i];
+                    optionValue = args[++i];
                 }
             }
 
             switch (optionName)
             {
                 case "--profile":
-                    if (string.IsNullOrWhiteSpace(inlineValue))
+                    if (string.IsNullOrWhiteSpace(optionValue))
                     {
                         return DeploymentProfileValidationCommandParseResult.Failure("--profile requires a value.", showUsage: true);
                     }
 
                     // Repeating --profile is allowed; the last value wins.
-                    options.ProfilePath = inlineValue.Trim();
+                    options.ProfilePath = optionValue.Trim();
                     break;
                 default:
                     return DeploymentProfileValidationCommandParseResult.Failure($"Unknown option '{optionName}'.", showUsage: true);

@@ -81,19 +81,19 @@ Options:
             }
 
             string optionName = current;
-            string? inlineValue = null;
+            string? optionValue = null;
             var equalsIndex = current.IndexOf('=');
             // Requiring the '=' past index 1 keeps "--=x" from splitting into an empty option
             // name; "--format=yaml" yields name "--format" and value "yaml".
             if (equalsIndex > 1)
             {
                 optionName = current[..equalsIndex];
-                inlineValue = current[(equalsIndex + 1)..];
+                optionValue = current[(equalsIndex + 1)..];
             }
             else if (i + 1 < args.Length && !args[i + 1].StartsWith("--", StringComparison.Ordinal))
             {
                 // Advances the loop past the consumed value so it is not parsed as an option next.
-                inlineValue = args[++i];
+                optionValue = args[++i];
             }
 
             // Option names match case-sensitively, unlike the command words and "--help", which
@@ -101,122 +101,122 @@ Options:
             switch (optionName)
             {
                 case "--output":
-                    if (string.IsNullOrWhiteSpace(inlineValue))
+                    if (string.IsNullOrWhiteSpace(optionValue))
                     {
                         return StreamingAsyncApiCommandParseResult.Failure("--output requires a value.", true);
                     }
-                    options.OutputPath = inlineValue.Trim();
+                    options.OutputPath = optionValue.Trim();
                     break;
                 case "--format":
-                    if (string.IsNullOrWhiteSpace(inlineValue))
+                    if (string.IsNullOrWhiteSpace(optionValue))
                     {
                         return StreamingAsyncApiCommandParseResult.Failure("--format requires a value (json or yaml).", true);
                     }
-                    if (!TryParseFormat(inlineValue.Trim(), out var format))
+                    if (!TryParseFormat(optionValue.Trim(), out var format))
                     {
                         return StreamingAsyncApiCommandParseResult.Failure("Unsupported format. Valid values: json, yaml.", true);
                     }
                     options.Format = format;
                     break;
                 case "--asyncapi-version":
-                    if (string.IsNullOrWhiteSpace(inlineValue))
+                    if (string.IsNullOrWhiteSpace(optionValue))
                     {
                         return StreamingAsyncApiCommandParseResult.Failure("--asyncapi-version requires a value.", true);
                     }
-                    options.AsyncApiVersion = inlineValue.Trim();
+                    options.AsyncApiVersion = optionValue.Trim();
                     break;
                 case "--info-title":
-                    if (string.IsNullOrWhiteSpace(inlineValue))
+                    if (string.IsNullOrWhiteSpace(optionValue))
                     {
                         return StreamingAsyncApiCommandParseResult.Failure("--info-title requires a value.", true);
                     }
-                    options.InfoTitle = inlineValue.Trim();
+                    options.InfoTitle = optionValue.Trim();
                     break;
                 case "--info-version":
-                    if (string.IsNullOrWhiteSpace(inlineValue))
+                    if (string.IsNullOrWhiteSpace(optionValue))
                     {
                         return StreamingAsyncApiCommandParseResult.Failure("--info-version requires a value.", true);
                     }
-                    options.InfoVersion = inlineValue.Trim();
+                    options.InfoVersion = optionValue.Trim();
                     break;
                 case "--info-description":
-                    if (string.IsNullOrWhiteSpace(inlineValue))
+                    if (string.IsNullOrWhiteSpace(optionValue))
                     {
                         return StreamingAsyncApiCommandParseResult.Failure("--info-description requires a value.", true);
                     }
-                    options.InfoDescription = inlineValue.Trim();
+                    options.InfoDescription = optionValue.Trim();
                     break;
                 case "--server-url":
-                    if (string.IsNullOrWhiteSpace(inlineValue))
+                    if (string.IsNullOrWhiteSpace(optionValue))
                     {
                         return StreamingAsyncApiCommandParseResult.Failure("--server-url requires a value.", true);
                     }
-                    options.ServerUrl = inlineValue.Trim();
+                    options.ServerUrl = optionValue.Trim();
                     break;
                 case "--server-protocol":
-                    if (string.IsNullOrWhiteSpace(inlineValue))
+                    if (string.IsNullOrWhiteSpace(optionValue))
                     {
                         return StreamingAsyncApiCommandParseResult.Failure("--server-protocol requires a value.", true);
                     }
-                    options.ServerProtocol = inlineValue.Trim();
+                    options.ServerProtocol = optionValue.Trim();
                     break;
                 case "--server-description":
-                    if (string.IsNullOrWhiteSpace(inlineValue))
+                    if (string.IsNullOrWhiteSpace(optionValue))
                     {
                         return StreamingAsyncApiCommandParseResult.Failure("--server-description requires a value.", true);
                     }
-                    options.ServerDescription = inlineValue.Trim();
+                    options.ServerDescription = optionValue.Trim();
                     break;
                 case "--terms-of-service":
-                    if (string.IsNullOrWhiteSpace(inlineValue))
+                    if (string.IsNullOrWhiteSpace(optionValue))
                     {
                         return StreamingAsyncApiCommandParseResult.Failure("--terms-of-service requires a value.", true);
                     }
-                    options.TermsOfService = inlineValue.Trim();
+                    options.TermsOfService = optionValue.Trim();
                     break;
                 case "--contact-name":
-                    if (string.IsNullOrWhiteSpace(inlineValue))
+                    if (string.IsNullOrWhiteSpace(optionValue))
                     {
                         return StreamingAsyncApiCommandParseResult.Failure("--contact-name requires a value.", true);
                     }
-                    options.ContactName = inlineValue.Trim();
+                    options.ContactName = optionValue.Trim();
                     break;
                 case "--contact-email":
-                    if (string.IsNullOrWhiteSpace(inlineValue))
+                    if (string.IsNullOrWhiteSpace(optionValue))
                     {
                         return StreamingAsyncApiCommandParseResult.Failure("--contact-email requires a value.", true);
                     }
-                    options.ContactEmail = inlineValue.Trim();
+                    options.ContactEmail = optionValue.Trim();
                     break;
                 case "--contact-url":
-                    if (string.IsNullOrWhiteSpace(inlineValue))
+                    if (string.IsNullOrWhiteSpace(optionValue))
                     {
                         return StreamingAsyncApiCommandParseResult.Failure("--contact-url requires a value.", true);
                     }
-                    options.ContactUrl = inlineValue.Trim();
+                    options.ContactUrl = optionValue.Trim();
                     break;
                 case "--license-name":
-                    if (string.IsNullOrWhiteSpace(inlineValue))
+                    if (string.IsNullOrWhiteSpace(optionValue))
                     {
                         return StreamingAsyncApiCommandParseResult.Failure("--license-name requires a value.", true);
                     }
-                    options.LicenseName = inlineValue.Trim();
+                    options.LicenseName = optionValue.Trim();
                     break;
                 case "--license-url":
-                    if (string.IsNullOrWhiteSpace(inlineValue))
+                    if (string.IsNullOrWhiteSpace(optionValue))
                     {
                         return StreamingAsyncApiCommandParseResult.Failure("--license-url requires a value.", true);
                     }
-                    options.LicenseUrl = inlineValue.Trim();
+                    options.LicenseUrl = optionValue.Trim();
                     break;
                 case "--include-samples":
-                    if (string.IsNullOrWhiteSpace(inlineValue))
+                    if (string.IsNullOrWhiteSpace(optionValue))
                     {
                         return StreamingAsyncApiCommandParseResult.Failure("--include-samples requires a value of true or false.", true);
                     }
                     // bool.TryParse accepts "true"/"false" in any case and with surrounding
                     // spaces, but not "1", "0", "yes" or "no".
-                    if (!bool.TryParse(inlineValue.Trim(), out var include))
+                    if (!bool.TryParse(optionValue.Trim(), out var include))
                     {
                         return StreamingAsyncApiCommandParseResult.Failure("--include-samples must be true or false.", true);
                     }
