@@ -204,7 +204,7 @@ public static class PackageManifestCommandParser
         }
 
         // The minimum defaults to the version only when the option never appeared. An explicit but
-        // empty minimum keeps whatever line 583 set.
+        // empty minimum keeps whatever the --min-supported-version case set.
         if (!minSupportedProvided)
         {
             options.MinSupportedVersion = options.Version;
