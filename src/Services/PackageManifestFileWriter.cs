@@ -38,7 +38,7 @@ public class PackageManifestFileWriter
         // written next to a missing manifest.
         try
         {
-            await PersistManifestAsync(manifestContent, options.OutputFile, ct).ConfigureAwait(false);
+            await PersistFileAsync(manifestContent, options.OutputFile, ct).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -56,7 +56,7 @@ public class PackageManifestFileWriter
             {
                 // Signing errors are recorded but do not stop the latest and checksums files from
                 // being written.
-                await PersistSignatureAsync(manifestContent, manifest.ManifestSignature, options.Signing, ct).ConfigureAwait(false);
+                await PersistManifestSignatureAsync(manifestContent, manifest.ManifestSignature, options.Signing, ct).ConfigureAwait(false);
             }
             catch (PackageCliException ex)
             {
@@ -115,7 +115,7 @@ public class PackageManifestFileWriter
 
         try
         {
-            await PersistManifestAsync(latestContent, options.LatestOutputFile, ct).ConfigureAwait(false);
+            await PersistFileAsync(latestContent, options.LatestOutputFile, ct).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -141,7 +141,7 @@ public class PackageManifestFileWriter
 
         try
         {
-            await PersistManifestAsync(checksumsContent, options.ChecksumsOutputFile, ct).ConfigureAwait(false);
+            await PersistFileAsync(checksumsContent, options.ChecksumsOutputFile, ct).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -178,7 +178,7 @@ public class PackageManifestFileWriter
         }
     }
 
-    private static async Task PersistManifestAsync(string content, string outputFile, CancellationToken ct)
+    private static async Task PersistFileAsync(string content, string outputFile, CancellationToken ct)
     {
         // A bare file name has no directory part, so the working directory is used and nothing is
         // created.
@@ -224,7 +224,7 @@ public class PackageManifestFileWriter
         await File.WriteAllTextAsync(signatureFile, signature + Environment.NewLine, new UTF8Encoding(false), ct).ConfigureAwait(false);
     }
 
-    private static async Task PersistSignatureAsync(
+    private static async Task PersistManifestSignatureAsync(
         string manifestContent,
         CliPackageSignature manifestSignature,
         PackageManifestSigningOptions signingOptions,
@@ -382,19 +382,19 @@ internal sealed class PackageSigningMaterial : IDisposable
         var label = pemSpan[fields.Label].ToString();
         var base64 = pemSpan[fields.Base64Data].ToString();
         // Invalid base64 throws FormatException, which FromOptions reports as an invalid key.
-        var pkcs8 = Convert.FromBase64String(base64);
+        var keyBytes = Convert.FromBase64String(base64);
         try
         {
             // "PRIVATE KEY" is PKCS#8; "RSA PRIVATE KEY" is PKCS#1; any other label is rejected.
             if (string.Equals(label, "PRIVATE KEY", StringComparison.Ordinal))
             {
-                rsa.ImportPkcs8PrivateKey(pkcs8, out _);
+                rsa.ImportPkcs8PrivateKey(keyBytes, out _);
                 return;
             }
 
             if (string.Equals(label, "RSA PRIVATE KEY", StringComparison.Ordinal))
             {
-                rsa.ImportRSAPrivateKey(pkcs8, out _);
+                rsa.ImportRSAPrivateKey(keyBytes, out _);
                 return;
             }
 
@@ -404,7 +404,7 @@ internal sealed class PackageSigningMaterial : IDisposable
         finally
         {
             // Clears the decoded key bytes whether the import succeeded or failed.
-            CryptographicOperations.ZeroMemory(pkcs8);
+            CryptographicOperations.ZeroMemory(keyBytes);
         }
     }
 }
