@@ -498,8 +498,7 @@ public class AgentInitCommandHandler
             }
         }
 
-        var result = builder.ToString().Trim('-');
-        return result;
+        return builder.ToString().Trim('-');
     }
 
     /// <summary>

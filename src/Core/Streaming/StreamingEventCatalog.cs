@@ -119,7 +119,7 @@ public sealed class StreamingEventCatalog : IStreamingEventCatalog
                 return new JsonObject
                 {
                     ["type"] = "object",
-                    ["required"] = new JsonArray([.. info.Properties.Select(property => (JsonNode)property.Name)]),
+                    ["required"] = new JsonArray([.. info.Properties.Select(property => property.Name)]),
                     ["properties"] = properties
                 };
             default:
