@@ -102,8 +102,7 @@ Options:
             if (equalsIndex > 1)
             {
                 optionKey = token[..equalsIndex];
-                var valueSpan = token.AsSpan(equalsIndex + 1);
-                optionValue = valueSpan.ToString();
+                optionValue = token[(equalsIndex + 1)..];
             }
             else
             {
