@@ -12,7 +12,7 @@ public sealed record SecretStorageCliOptions
         = SecretStorageCommand.None;
 
     /// <summary>
-    /// Gets the optional SQL Server connection string override.
+    /// Gets the optional SQL connection string override.
     /// </summary>
     public string? ConnectionString { get; init; }
         = null;

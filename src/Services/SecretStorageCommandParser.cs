@@ -172,8 +172,8 @@ Options:
                         return SecretStorageCommandParseResult.Failure("--output requires a value (table or json).", showUsage: true);
                     }
 
-                    // Format names are matched after trimming and without regard to case, so "
-                    // JSON " is accepted.
+                    // Format names are matched after trimming and without regard to case, so
+                    // " JSON " is accepted.
                     outputFormat = optionValue.Trim().ToLowerInvariant() switch
                     {
                         "table" => SecretStorageOutputFormat.Table,
