@@ -153,16 +153,16 @@ static async Task<int> RunAsync(string[] args)
                             .Format(System.Text.Json.Nodes.JsonNode.Parse(json)!.AsObject(), StreamingAsyncApiOutputFormat.Yaml);
                     }
 
-                    var validationErrors = await writer.WriteAsync(json, result.Manifest, result.ResolvedOptions, CancellationToken.None).ConfigureAwait(false);
+                    var writeErrors = await writer.WriteAsync(json, result.Manifest, result.ResolvedOptions, CancellationToken.None).ConfigureAwait(false);
 
-                    if (validationErrors.Count == 0)
+                    if (writeErrors.Count == 0)
                     {
                         Console.Out.WriteLine("Manifest written to " + result.ResolvedOptions.OutputFile);
                         return result.ExitCode;
                     }
 
-                    Console.Error.WriteLine(string.Join(Environment.NewLine, validationErrors));
-                    // Exit 2 distinguishes manifest validation failures at write time from parse
+                    Console.Error.WriteLine(string.Join(Environment.NewLine, writeErrors));
+                    // Exit 2 marks files that could not be written or signed, as distinct from parse
                     // failures (1) and handler errors.
                     return (int)PackageManifestCommandHandler.ExitCode.FileAccessError;
                 }
@@ -355,17 +355,17 @@ static async Task<int> RunAsync(string[] args)
                 }
                 else
                 {
-                    var validationErrors = await writer.WriteAsync(specContent, resolved, CancellationToken.None).ConfigureAwait(false);
+                    var writeErrors = await writer.WriteAsync(specContent, resolved, CancellationToken.None).ConfigureAwait(false);
 
-                    if (validationErrors.Count > 0)
+                    if (writeErrors.Count > 0)
                     {
-                        foreach (var error in validationErrors)
+                        foreach (var error in writeErrors)
                         {
                             Console.Error.WriteLine(error);
                         }
 
-                        // Exit 3 marks spec file validation failures; the handler leaves this code
-                        // to its caller.
+                        // Exit 3 marks a spec file that could not be written; the handler leaves this
+                        // code to its caller.
                         return (int)StreamingAsyncApiCommandHandler.ExitCode.FileWriteError;
                     }
 
