@@ -92,7 +92,7 @@ Options:
             if (equalsIndex > 1)
             {
                 optionKey = token[..equalsIndex];
-                optionValue = token.AsSpan(equalsIndex + 1).ToString();
+                optionValue = token[(equalsIndex + 1)..];
             }
             else
             {
