@@ -33,8 +33,8 @@ public sealed class SecretProtector : ISecretProtector
 {
     public const string Prefix = "enc:v1:";
 
-    private const int NonceSize = 12;
-    private const int TagSize = 16;
+    internal const int NonceSize = 12;
+    internal const int TagSize = 16;
 
     private readonly WorkspaceKeyService keyService;
 
@@ -60,21 +60,7 @@ public sealed class SecretProtector : ISecretProtector
     public async Task<string> ProtectAsync(Guid workspaceId, string plaintext, CancellationToken cancellationToken)
     {
         var key = await this.keyService.GetOrCreateKeyAsync(workspaceId, cancellationToken).ConfigureAwait(false);
-        var plainBytes = Encoding.UTF8.GetBytes(plaintext);
-        var payload = new byte[NonceSize + plainBytes.Length + TagSize];
-        var nonce = payload.AsSpan(0, NonceSize);
-        RandomNumberGenerator.Fill(nonce);
-
-        using (var aes = new AesGcm(key, TagSize))
-        {
-            aes.Encrypt(
-                nonce,
-                plainBytes,
-                payload.AsSpan(NonceSize, plainBytes.Length),
-                payload.AsSpan(NonceSize + plainBytes.Length, TagSize));
-        }
-
-        return Prefix + Convert.ToBase64String(payload);
+        return Prefix + Convert.ToBase64String(Seal(key, Encoding.UTF8.GetBytes(plaintext)));
     }
 
     public async Task<string> UnprotectAsync(Guid workspaceId, string value, CancellationToken cancellationToken)
@@ -102,16 +88,7 @@ public sealed class SecretProtector : ISecretProtector
         var key = await this.keyService.GetKeyAsync(workspaceId, cancellationToken).ConfigureAwait(false)
                   ?? throw new CryptographicException($"No data key is registered for workspace {workspaceId}.");
 
-        var cipherLength = payload.Length - NonceSize - TagSize;
-        var plainBytes = new byte[cipherLength];
-        using (var aes = new AesGcm(key, TagSize))
-        {
-            aes.Decrypt(
-                payload.AsSpan(0, NonceSize),
-                payload.AsSpan(NonceSize, cipherLength),
-                payload.AsSpan(NonceSize + cipherLength, TagSize),
-                plainBytes);
-        }
+        var plainBytes = Open(key, payload);
 
         try
         {
@@ -121,5 +98,33 @@ public sealed class SecretProtector : ISecretProtector
         {
             throw new CryptographicException("Protected value does not decrypt to UTF-8 text.", ex);
         }
+    }
+
+    /// <summary>
+    /// Encrypts with AES-256-GCM under a random nonce and returns nonce|ciphertext|tag; the data
+    /// keys are wrapped under the master key in the same form.
+    /// </summary>
+    internal static byte[] Seal(byte[] key, byte[] plaintext)
+    {
+        var payload = new byte[NonceSize + plaintext.Length + TagSize];
+        var nonce = payload.AsSpan(0, NonceSize);
+        RandomNumberGenerator.Fill(nonce);
+
+        using var aes = new AesGcm(key, TagSize);
+        aes.Encrypt(nonce, plaintext, payload.AsSpan(NonceSize, plaintext.Length), payload.AsSpan(NonceSize + plaintext.Length, TagSize));
+        return payload;
+    }
+
+    /// <summary>
+    /// Reverses <see cref="Seal"/>; throws an <see cref="AuthenticationTagMismatchException"/> when
+    /// the key or the payload does not match.
+    /// </summary>
+    internal static byte[] Open(byte[] key, byte[] payload)
+    {
+        var cipherLength = payload.Length - NonceSize - TagSize;
+        var plaintext = new byte[cipherLength];
+        using var aes = new AesGcm(key, TagSize);
+        aes.Decrypt(payload.AsSpan(0, NonceSize), payload.AsSpan(NonceSize, cipherLength), payload.AsSpan(NonceSize + cipherLength, TagSize), plaintext);
+        return plaintext;
     }
 }

@@ -13,9 +13,7 @@ namespace WelsaTo.Data.Sql.Services;
 public sealed class WorkspaceKeyService
 {
     private const int KeySize = 32;
-    private const int NonceSize = 12;
-    private const int TagSize = 16;
-    private const int WrappedKeySize = NonceSize + KeySize + TagSize;
+    private const int WrappedKeySize = SecretProtector.NonceSize + KeySize + SecretProtector.TagSize;
 
     private readonly SecretKeyRegistryRepository repository;
     private readonly IMemoryCache cache;
@@ -90,7 +88,7 @@ public sealed class WorkspaceKeyService
         }
 
         var key = RandomNumberGenerator.GetBytes(KeySize);
-        var wrapped = Wrap(this.currentMasterKey, key);
+        var wrapped = SecretProtector.Seal(this.currentMasterKey, key);
         await this.repository.InsertIfAbsentAsync(workspaceId, wrapped, this.timeProvider.GetUtcNow(), cancellationToken)
             .ConfigureAwait(false);
 
@@ -119,18 +117,11 @@ public sealed class WorkspaceKeyService
             throw new CryptographicException($"Stored data key for workspace {workspaceId} is malformed.");
         }
 
-        var nonce = wrapped.AsSpan(0, NonceSize);
-        var ciphertext = wrapped.AsSpan(NonceSize, KeySize);
-        var tag = wrapped.AsSpan(NonceSize + KeySize, TagSize);
-        var key = new byte[KeySize];
-
         foreach (var masterKey in this.unwrapKeys)
         {
-            using var aes = new AesGcm(masterKey, TagSize);
             try
             {
-                aes.Decrypt(nonce, ciphertext, tag, key);
-                return key;
+                return SecretProtector.Open(masterKey, wrapped);
             }
             catch (AuthenticationTagMismatchException)
             {
@@ -139,17 +130,6 @@ public sealed class WorkspaceKeyService
         }
 
         throw new CryptographicException($"No master key can unwrap the data key for workspace {workspaceId}.");
-    }
-
-    private static byte[] Wrap(byte[] masterKey, byte[] key)
-    {
-        var wrapped = new byte[WrappedKeySize];
-        var nonce = wrapped.AsSpan(0, NonceSize);
-        RandomNumberGenerator.Fill(nonce);
-
-        using var aes = new AesGcm(masterKey, TagSize);
-        aes.Encrypt(nonce, key, wrapped.AsSpan(NonceSize, KeySize), wrapped.AsSpan(NonceSize + KeySize, TagSize));
-        return wrapped;
     }
 
     private static byte[] DecodeMasterKey(string value, string description)
